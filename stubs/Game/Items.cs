@@ -184,13 +184,20 @@ public class ItemUpgrade : MonoBehaviour
 
     private void Update()
     {
-        if (!upgradeDone && itemToggle != null && itemToggle.toggleState)
+        if (upgradeDone)
+        {
+            // Used up: the item goes at the frame after the upgrade, so PlayerUpgrade's callers
+            // still see it.
+            Destroy(gameObject);
+        }
+        else if (itemToggle != null && itemToggle.toggleState)
         {
             PlayerUpgrade();
         }
     }
 
-    /// <summary>Applies the upgrade to the target (or to whoever toggled it), removes the item from the save and destroys it.</summary>
+    /// <summary>Applies the upgrade to the target (or to whoever toggled it) and removes the item from the run's
+    /// items directly (not through StatsManager.ItemRemove); the item is destroyed on its next Update.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlayerUpgrade()
     {
@@ -213,11 +220,10 @@ public class ItemUpgrade : MonoBehaviour
             stats.DictionaryAdd(upgradeStat, target.playerName, 1);
             if (itemAttributes != null && !string.IsNullOrEmpty(itemAttributes.instanceName))
             {
-                stats.ItemRemove(itemAttributes.instanceName);
+                stats.ForgetItem(itemAttributes.instanceName);
             }
         }
         upgradeDone = true;
-        Destroy(gameObject);
     }
 }
 

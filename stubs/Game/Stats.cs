@@ -120,6 +120,12 @@ public class StatsManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ItemRemove(string instanceName)
     {
+        ForgetItem(instanceName);
+    }
+
+    /// <summary>The item instance leaves the run's items (used by ItemRemove and by an applied upgrade).</summary>
+    internal void ForgetItem(string instanceName)
+    {
         if (string.IsNullOrEmpty(instanceName) || !item.TryGetValue(instanceName, out string itemName))
         {
             return;

@@ -91,7 +91,7 @@ namespace UnityEngine
 
         private static bool Runs(MonoBehaviour b) => !b.destroyed && b.awoken && b.isActiveAndEnabled;
 
-        // Destroys every object (OnDestroy runs), puts Time back to 0, clears the GUI lines, reseeds Random and
+        // Destroys every object (OnDestroy runs; Time keeps going forward), clears the GUI lines, reseeds Random and
         // makes a fresh default material for later primitives.
         public static void Reset()
         {
@@ -114,9 +114,9 @@ namespace UnityEngine
                 }
             }
             Object.Live.Clear();
-            Time.Elapsed = 0d;
+            // Time only moves forward, as in a running game: what was timed before a reset
+            // (throttles, deadlines) is in the past, never in a rewound future.
             Time.deltaTime = 0f;
-            Time.frameCount = 0;
             drawing = new List<string>();
             lastFrame = new List<string>();
             Random.InitState(0);
