@@ -218,7 +218,8 @@ public class ExtractionPoint : MonoBehaviour
         }
     }
 
-    /// <summary>Sets this check's goal and shows it on the screen.</summary>
+    /// <summary>Sets this check's goal and shows it on the screen; for the current check it is also the
+    /// round's goal, which StateSuccess judges the haul against.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void HaulGoalSet(int value)
     {
@@ -226,6 +227,7 @@ public class ExtractionPoint : MonoBehaviour
         if (RoundDirector.instance != null && RoundDirector.instance.extractionPointCurrent == this)
         {
             RoundDirector.instance.extractionHaulGoal = value;
+            RoundDirector.instance.haulGoal = value;
         }
         ScreenText("$" + SemiFunc.DollarGetString(value));
     }

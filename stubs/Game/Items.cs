@@ -83,6 +83,11 @@ public class ItemAttributes : MonoBehaviour
 
     private void Start()
     {
+        // An item nobody owns yet (no instance name) standing in the shop is stock, however it was spawned.
+        if (SemiFunc.RunIsShop() && string.IsNullOrEmpty(instanceName))
+        {
+            shopItem = true;
+        }
         if (item != null)
         {
             if (string.IsNullOrEmpty(itemName))

@@ -24,8 +24,10 @@ public abstract class HostTest : IDisposable
         Console.SetOut(Log);
         GameHost.Reset();
         StandInRoom.Reset();
-        // What earlier tests left in the session-wide state: a host payload, accounts and charge.
+        // What earlier tests left in the session-wide state: a host payload, a level's haul and round, accounts and charge.
         HostConfig.Apply(null);
+        TeamHaul.Reset();
+        TeamState.ResetRound();
         TeamSave.ClearRun();
         TeamCharge.ClearRun();
         TeamRound.ForgetCheckPoints();
