@@ -33,13 +33,6 @@ public class ChargingStation : MonoBehaviour
         instance = this;
     }
 
-    private void OnDestroy()
-    {
-        if (ReferenceEquals(instance, this))
-        {
-            instance = null;
-        }
-    }
 
     /// <summary>The pool comes from the run's saved station charge.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

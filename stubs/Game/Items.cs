@@ -114,13 +114,6 @@ public class ItemManager : MonoBehaviour
         instance = this;
     }
 
-    private void OnDestroy()
-    {
-        if (ReferenceEquals(instance, this))
-        {
-            instance = null;
-        }
-    }
 
     /// <summary>Rebuilds purchasedItems from StatsManager.itemsPurchased, each capped at the item's maxAmount.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

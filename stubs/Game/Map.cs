@@ -18,14 +18,6 @@ public class Map : MonoBehaviour
     {
         Instance = this;
     }
-
-    private void OnDestroy()
-    {
-        if (ReferenceEquals(Instance, this))
-        {
-            Instance = null;
-        }
-    }
 }
 
 /// <summary>A drawn piece of the map (its renderers are the map graphics).</summary>

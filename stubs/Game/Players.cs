@@ -33,10 +33,6 @@ public class PlayerAvatar : MonoBehaviour
 
     private void OnDestroy()
     {
-        if (ReferenceEquals(instance, this))
-        {
-            instance = null;
-        }
         if (playerDeathHead != null)
         {
             Destroy(playerDeathHead.gameObject);
@@ -101,13 +97,6 @@ public class PlayerController : MonoBehaviour
         playerAvatarScript = GetComponent<PlayerAvatar>();
     }
 
-    private void OnDestroy()
-    {
-        if (ReferenceEquals(instance, this))
-        {
-            instance = null;
-        }
-    }
 }
 
 /// <summary>The head a dead player leaves behind; revives bring the player back here.</summary>
@@ -165,13 +154,6 @@ public class Aim : MonoBehaviour
         instance = this;
     }
 
-    private void OnDestroy()
-    {
-        if (ReferenceEquals(instance, this))
-        {
-            instance = null;
-        }
-    }
 
     private void Update()
     {

@@ -42,13 +42,6 @@ public class RoundDirector : MonoBehaviour
         instance = this;
     }
 
-    private void OnDestroy()
-    {
-        if (ReferenceEquals(instance, this))
-        {
-            instance = null;
-        }
-    }
 
     private void Update()
     {
@@ -191,13 +184,6 @@ public class RunManager : MonoBehaviour
         instance = this;
     }
 
-    private void OnDestroy()
-    {
-        if (ReferenceEquals(instance, this))
-        {
-            instance = null;
-        }
-    }
 
     /// <summary>The truck leaves: counts the level and asks the host for the next scene.</summary>
     public void ChangeLevel(bool _completedLevel)
@@ -233,13 +219,6 @@ public class GameDirector : MonoBehaviour
         instance = this;
     }
 
-    private void OnDestroy()
-    {
-        if (ReferenceEquals(instance, this))
-        {
-            instance = null;
-        }
-    }
 
     private void Update()
     {
@@ -278,13 +257,6 @@ public class HaulUI : MonoBehaviour
         instance = this;
     }
 
-    private void OnDestroy()
-    {
-        if (ReferenceEquals(instance, this))
-        {
-            instance = null;
-        }
-    }
 
     // The plug-in's transpiler replaces the currentHaul and extractionHaulGoal loads below.
     [MethodImpl(MethodImplOptions.NoInlining)]

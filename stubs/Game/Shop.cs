@@ -24,13 +24,6 @@ public class ShopManager : MonoBehaviour
         instance = this;
     }
 
-    private void OnDestroy()
-    {
-        if (ReferenceEquals(instance, this))
-        {
-            instance = null;
-        }
-    }
 
     private void Update()
     {
@@ -190,13 +183,6 @@ public class PunManager : MonoBehaviour
         instance = this;
     }
 
-    private void OnDestroy()
-    {
-        if (ReferenceEquals(instance, this))
-        {
-            instance = null;
-        }
-    }
 
     /// <summary>Fills every shop shelf from the shop's potential items.</summary>
     public void ShopPopulateItemVolumes()

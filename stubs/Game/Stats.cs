@@ -45,13 +45,6 @@ public class StatsManager : MonoBehaviour
         RunStartStats();
     }
 
-    private void OnDestroy()
-    {
-        if (ReferenceEquals(instance, this))
-        {
-            instance = null;
-        }
-    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()

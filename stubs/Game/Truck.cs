@@ -45,13 +45,6 @@ public class TruckScreenText : MonoBehaviour
         instance = this;
     }
 
-    private void OnDestroy()
-    {
-        if (ReferenceEquals(instance, this))
-        {
-            instance = null;
-        }
-    }
 
     private void Update()
     {

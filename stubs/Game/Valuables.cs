@@ -178,13 +178,6 @@ public class ValuableDirector : MonoBehaviour
         instance = this;
     }
 
-    private void OnDestroy()
-    {
-        if (ReferenceEquals(instance, this))
-        {
-            instance = null;
-        }
-    }
 
     /// <summary>On the master: computes the level's value and amounts from the curves.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
