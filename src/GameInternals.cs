@@ -126,11 +126,11 @@ internal static class GameInternals
     /// </summary>
     public static void DriveExtraction(ExtractionPoint point, string stateName)
     {
-        if (point == null || string.IsNullOrEmpty(stateName))
+        if (point == null)
         {
             return;
         }
-        if (!Enum.TryParse(stateName, out ExtractionPoint.State state) || !Enum.IsDefined(typeof(ExtractionPoint.State), state))
+        if (!Enum.TryParse(stateName, out ExtractionPoint.State state))
         {
             Plugin.Log($"Extraction drive: {point.name} has no state named {stateName}");
             return;
@@ -424,7 +424,7 @@ internal static class GameInternals
         }
         PhysGrabObject body = valuable.physGrabObject != null ? valuable.physGrabObject : valuable.GetComponent<PhysGrabObject>();
         PhysGrabObjectImpactDetector detector = body != null ? body.impactDetector : null;
-        return detector != null && detector.currentCart != null ? detector.currentCart : null;
+        return detector != null ? detector.currentCart : null;
     }
 
     /// <summary>
@@ -494,11 +494,7 @@ internal static class GameInternals
     /// <summary>The player who held the object last; the game keeps it after the release.</summary>
     public static PlayerAvatar Deliverer(PhysGrabObject grabObject)
     {
-        if (grabObject == null || grabObject.lastPlayerGrabbing == null)
-        {
-            return null;
-        }
-        return grabObject.lastPlayerGrabbing;
+        return grabObject != null ? grabObject.lastPlayerGrabbing : null;
     }
 
     /// <summary>Team of the last holder, -1 when nobody held it or the holder has no team.</summary>
@@ -517,20 +513,12 @@ internal static class GameInternals
 
     public static PhysGrabObject LookingAt(PhysGrabber grabber)
     {
-        if (grabber == null || grabber.currentlyLookingAtPhysGrabObject == null)
-        {
-            return null;
-        }
-        return grabber.currentlyLookingAtPhysGrabObject;
+        return grabber != null ? grabber.currentlyLookingAtPhysGrabObject : null;
     }
 
     public static StaticGrabObject LookingAtStatic(PhysGrabber grabber)
     {
-        if (grabber == null || grabber.currentlyLookingAtStaticGrabObject == null)
-        {
-            return null;
-        }
-        return grabber.currentlyLookingAtStaticGrabObject;
+        return grabber != null ? grabber.currentlyLookingAtStaticGrabObject : null;
     }
 
     /// <summary>Forgets what the grabber aims at, so the game cannot start a refused grab.</summary>
@@ -573,11 +561,7 @@ internal static class GameInternals
     /// <summary>The head a dead player left behind; revives need it.</summary>
     public static PlayerDeathHead DeathHead(PlayerAvatar avatar)
     {
-        if (avatar == null || avatar.playerDeathHead == null)
-        {
-            return null;
-        }
-        return avatar.playerDeathHead;
+        return avatar != null ? avatar.playerDeathHead : null;
     }
 
     public static string PlayerName(PlayerAvatar avatar)
@@ -644,13 +628,13 @@ internal static class GameInternals
 
     public static GameObject ItemPrefab(Item def)
     {
-        return def != null && def.prefab != null ? def.prefab : null;
+        return def != null ? def.prefab : null;
     }
 
     /// <summary>Path the room-object spawn takes for this item.</summary>
     public static string ItemResourcePath(Item def)
     {
-        return def?.resourcePath;
+        return def != null ? def.resourcePath : null;
     }
 
     /// <summary>The item sits in a player's inventory slot.</summary>

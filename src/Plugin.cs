@@ -35,10 +35,6 @@ public class Plugin : BaseUnityPlugin
         Log($"{PluginName} {PluginVersion} loaded");
     }
 
-    /// <summary>
-    /// Applies each patch class on its own, so one class whose target is missing or changed is
-    /// logged and skipped instead of stopping every patch after it (PatchAll throws on the first).
-    /// </summary>
     private static void ApplyPatches()
     {
         // A second load in the same process (the same patches already in place) would run every
@@ -48,28 +44,7 @@ public class Plugin : BaseUnityPlugin
             Log("Harmony patches already applied, not patching again");
             return;
         }
-        var harmony = new Harmony(PluginGuid);
-        int applied = 0;
-        int failed = 0;
-        foreach (Type type in AccessTools.GetTypesFromAssembly(typeof(Plugin).Assembly))
-        {
-            try
-            {
-                // Classes without patch attributes come back null; a Prepare that declines gives
-                // an empty list.
-                var patched = harmony.CreateClassProcessor(type).Patch();
-                if (patched != null && patched.Count > 0)
-                {
-                    applied++;
-                }
-            }
-            catch (Exception e)
-            {
-                failed++;
-                Log($"Patch {type.FullName} failed: {e.GetBaseException().Message}");
-            }
-        }
-        Log($"Harmony: {applied} patch class(es) applied, {failed} failed");
+        new Harmony(PluginGuid).PatchAll(typeof(Plugin).Assembly);
     }
 
     public static void Log(string message)

@@ -171,7 +171,7 @@ internal static class ShopPurchases
                 changed = true;
             }
         }
-        if (TeamState.PurchasedByName.TryGetValue(itemName, out int[] counts) && counts != null && counts.Length >= 2)
+        if (TeamState.PurchasedByName.TryGetValue(itemName, out int[] counts))
         {
             // A bought item's owner is the team whose buy it was paired to (PairPurchases), so
             // that count drops; a report with neither team falls back to the latest buyer.
@@ -258,7 +258,7 @@ internal static class ShopPurchases
         int held = 0;
         foreach (KeyValuePair<string, int[]> entry in TeamState.PurchasedByName)
         {
-            if (IsWalkie(entry.Key) && entry.Value != null && entry.Value.Length > team) { held += entry.Value[team]; }
+            if (IsWalkie(entry.Key)) { held += entry.Value[team]; }
         }
         return Mathf.Max(0, HostConfig.FreeWalkies - held);
     }

@@ -193,10 +193,6 @@ internal static class TeamCarts
     /// <summary>View ids of whatever rides in a team cart: sheltered from the ownership grace.</summary>
     public static void CollectCartContentViewIds(HashSet<int> into)
     {
-        if (into == null)
-        {
-            return;
-        }
         foreach (PhysGrabCart cart in LiveCarts())
         {
             int team = TeamOfCart(cart);

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -17,7 +16,6 @@ internal class TeamController : MonoBehaviour
     // Identity of the level being played (0 = none). A new scene brings a new RoundDirector, so its
     // instance id tells two consecutive levels apart even when no shop lies between them.
     private int levelKey;
-    private bool armed;
     private bool verboseScanned;
     // What the level looked like last frame while waiting to arm: the round arms only once the
     // checks and valuables stop changing between two frames, so a level still spawning its
@@ -33,9 +31,6 @@ internal class TeamController : MonoBehaviour
     // Set while the confirm buttons are kept under the dual-grab gate, so a switch away from it (a
     // guest adopting the host's setting, for one) takes them down once.
     private bool confirmBuilt;
-
-    // One log line per distinct failure: a poll that throws every frame must not flood the log.
-    private readonly HashSet<string> loggedFailures = new HashSet<string>();
 
     private void Awake()
     {
@@ -73,26 +68,19 @@ internal class TeamController : MonoBehaviour
         Pin(box.gameObject, box.GetComponentInParent<PhysGrabObject>());
     }
 
-    private void Pin(GameObject target, PhysGrabObject grabObject)
+    private static void Pin(GameObject target, PhysGrabObject grabObject)
     {
-        try
+        int team = grabObject != null ? GameInternals.DelivererTeam(grabObject) : TeamApi.TeamNone;
+        // Nobody of a team brought it (never held, or the holder has no team yet): there is
+        // nothing to record, and the haul falls back on its other rules (claims, carts).
+        if (team != TeamApi.TeamRed && team != TeamApi.TeamBlue)
         {
-            int team = grabObject != null ? GameInternals.DelivererTeam(grabObject) : TeamApi.TeamNone;
-            // Nobody of a team brought it (never held, or the holder has no team yet): there is
-            // nothing to record, and the haul falls back on its other rules (claims, carts).
-            if (team != TeamApi.TeamRed && team != TeamApi.TeamBlue)
-            {
-                return;
-            }
-            TeamHaul.Pin(target, team);
-            PlayerAvatar deliverer = GameInternals.Deliverer(grabObject);
-            Plugin.LogVerbose($"Deliverer pin: {target.name} -> {TeamName(team)}"
-                + (deliverer != null ? $" ({GameInternals.PlayerName(deliverer)})" : ""));
+            return;
         }
-        catch (Exception e)
-        {
-            Fail("PinDeliverer", e);
-        }
+        TeamHaul.Pin(target, team);
+        PlayerAvatar deliverer = GameInternals.Deliverer(grabObject);
+        Plugin.LogVerbose($"Deliverer pin: {target.name} -> {TeamName(team)}"
+            + (deliverer != null ? $" ({GameInternals.PlayerName(deliverer)})" : ""));
     }
 
     // ---------------------------------------------------------------
@@ -128,7 +116,7 @@ internal class TeamController : MonoBehaviour
         {
             LevelFrame();
         }
-        else if (SafeBool(SemiFunc.RunIsShop) || SafeBool(SemiFunc.RunIsLobby))
+        else if (RunManager.instance != null && (SemiFunc.RunIsShop() || SemiFunc.RunIsLobby()))
         {
             ShopFrame();
         }
@@ -137,24 +125,17 @@ internal class TeamController : MonoBehaviour
     private static bool InLevel(out int key)
     {
         key = 0;
-        try
-        {
-            if (RunManager.instance == null || !SemiFunc.RunIsLevel())
-            {
-                return false;
-            }
-            RoundDirector director = RoundDirector.instance;
-            if (director == null)
-            {
-                return false;
-            }
-            key = director.GetInstanceID();
-            return key != 0;
-        }
-        catch (Exception)
+        if (RunManager.instance == null || !SemiFunc.RunIsLevel())
         {
             return false;
         }
+        RoundDirector director = RoundDirector.instance;
+        if (director == null)
+        {
+            return false;
+        }
+        key = director.GetInstanceID();
+        return key != 0;
     }
 
     private void EnterLevel(int key)
@@ -175,24 +156,23 @@ internal class TeamController : MonoBehaviour
     // level's first poll) and on leaving.
     private void ResetLevelState()
     {
-        Safe("TeamExclusiveClaims.Forget", TeamExclusiveClaims.Forget);
-        Safe("TeamCheckConfirm.Forget", TeamCheckConfirm.Forget);
-        Safe("TeamCheckNotice.Clear", TeamCheckNotice.Clear);
-        Safe("TeamTruckHold.Forget", TeamTruckHold.Forget);
-        Safe("CheckCartGatePatch.ClearPending", CheckCartGatePatch.ClearPending);
-        Safe("HaulIsolation.Clear", HaulIsolation.Clear);
-        Safe("TeamShopLayout.Forget", TeamShopLayout.Forget);
-        Safe("TeamSouls.Forget", TeamSouls.Forget);
-        Safe("TeamOwnership.Reset", TeamOwnership.Reset);
-        Safe("TeamExtractionGuard.Reset", TeamExtractionGuard.Reset);
-        Safe("TeamCrowns.StripAll", TeamCrowns.StripAll);
+        TeamExclusiveClaims.Forget();
+        TeamCheckConfirm.Forget();
+        TeamCheckNotice.Clear();
+        TeamTruckHold.Forget();
+        CheckCartGatePatch.ClearPending();
+        HaulIsolation.Clear();
+        TeamShopLayout.Forget();
+        TeamSouls.Forget();
+        TeamOwnership.Reset();
+        TeamExtractionGuard.Reset();
+        TeamCrowns.StripAll();
         // TeamHaul folds this level's contributions into the earned totals (host) before the
         // round reset clears the hauls.
-        Safe("TeamHaul.Reset", TeamHaul.Reset);
-        Safe("TeamCarts.Forget", TeamCarts.Forget);
-        Safe("TeamState.ResetRound", TeamState.ResetRound);
+        TeamHaul.Reset();
+        TeamCarts.Forget();
+        TeamState.ResetRound();
 
-        armed = false;
         verboseScanned = false;
         confirmBuilt = false;
         waitChecks = -1;
@@ -206,42 +186,42 @@ internal class TeamController : MonoBehaviour
 
     private void LevelFrame()
     {
-        Safe("Arm", TryArm);
-        Safe("TeamMapFilter.Discover", VerboseScan);
+        TryArm();
+        VerboseScan();
 
         // The animation latch first: the intake and gate code below asks whether a check is
         // mid-animation.
-        Safe("TeamExtractionGuard.Poll", TeamExtractionGuard.Poll);
+        TeamExtractionGuard.Poll();
         // Team carts before anything reads them (ownership grace, cart gate, notices, map).
-        Safe("TeamCarts.Poll", TeamCarts.Poll);
+        TeamCarts.Poll();
         // Hauls, then the goals that depend on them, before the gates and notices judge.
-        Safe("TeamHaul.Track", TeamHaul.Track);
-        Safe("TeamRound.RecalculateGoals", RecalculateGoalsOnChange);
-        Safe("TeamCharge.Poll", TeamCharge.Poll);
-        Safe("TeamExclusiveClaims.Poll", TeamExclusiveClaims.Poll);
-        Safe("TeamExclusiveClaims.Ensure", TeamExclusiveClaims.Ensure);
-        Safe("TeamCheckConfirm", ConfirmButtons);
+        TeamHaul.Track();
+        RecalculateGoalsOnChange();
+        TeamCharge.Poll();
+        TeamExclusiveClaims.Poll();
+        TeamExclusiveClaims.Ensure();
+        ConfirmButtons();
         // Held edges are retried once this frame's hold flags are known.
-        Safe("CheckCartGatePatch.RetryHeldExtractions", CheckCartGatePatch.RetryHeldExtractions);
-        Safe("HaulIsolation.Poll", HaulIsolation.Poll);
-        Safe("TeamCheckNotice.Poll", TeamCheckNotice.Poll);
-        Safe("TeamTruckHold.Poll", TeamTruckHold.Poll);
-        Safe("TeamOwnership.PollGrace", TeamOwnership.PollGrace);
-        Safe("TeamCrowns.Poll", TeamCrowns.Poll);
-        Safe("TeamMapFilter.Poll", TeamMapFilter.Poll);
-        Safe("TeamReviveTerminal.Ensure", TeamReviveTerminal.Ensure);
-        Safe("TeamShopLayout.Arrange", TeamShopLayout.Arrange);
-        Safe("TeamShopLayout.PollUnfreeze", TeamShopLayout.PollUnfreeze);
+        CheckCartGatePatch.RetryHeldExtractions();
+        HaulIsolation.Poll();
+        TeamCheckNotice.Poll();
+        TeamTruckHold.Poll();
+        TeamOwnership.PollGrace();
+        TeamCrowns.Poll();
+        TeamMapFilter.Poll();
+        TeamReviveTerminal.Ensure();
+        TeamShopLayout.Arrange();
+        TeamShopLayout.PollUnfreeze();
     }
 
     private void ShopFrame()
     {
         // Both are host-only inside; guests call them harmlessly.
-        Safe("TeamShopLayout.Arrange", TeamShopLayout.Arrange);
-        Safe("TeamShopLayout.PollUnfreeze", TeamShopLayout.PollUnfreeze);
+        TeamShopLayout.Arrange();
+        TeamShopLayout.PollUnfreeze();
         if (TeamNetworking.IsMasterSession)
         {
-            Safe("TeamOwnership.ReconcilePurchases", TeamOwnership.ReconcilePurchases);
+            TeamOwnership.ReconcilePurchases();
         }
     }
 
@@ -249,7 +229,7 @@ internal class TeamController : MonoBehaviour
     // total is taken, the clock armed and the goals set; then everyone gets the full state.
     private void TryArm()
     {
-        if (armed || !TeamNetworking.IsMasterSession)
+        if (TeamState.RoundActive || !TeamNetworking.IsMasterSession)
         {
             return;
         }
@@ -272,7 +252,6 @@ internal class TeamController : MonoBehaviour
             return;
         }
 
-        armed = true;
         TeamState.LevelTotal = total;
         TeamState.RoundStartTotal = total;
         TeamState.LivingCounts(out int red, out int blue);
@@ -289,7 +268,7 @@ internal class TeamController : MonoBehaviour
     // Host, armed round: the goals follow the hauls and the living crew.
     private void RecalculateGoalsOnChange()
     {
-        if (!armed || !TeamNetworking.IsMasterSession)
+        if (!TeamState.RoundActive || !TeamNetworking.IsMasterSession)
         {
             return;
         }
@@ -343,39 +322,6 @@ internal class TeamController : MonoBehaviour
         TeamMapFilter.ScanChecks();
     }
 
-    private void Safe(string what, Action action)
-    {
-        try
-        {
-            action();
-        }
-        catch (Exception e)
-        {
-            Fail(what, e);
-        }
-    }
-
-    private static bool SafeBool(Func<bool> query)
-    {
-        try
-        {
-            return query();
-        }
-        catch (Exception)
-        {
-            return false;
-        }
-    }
-
-    private void Fail(string what, Exception e)
-    {
-        string message = $"{what} failed: {e.GetType().Name}: {e.Message}";
-        if (loggedFailures.Add(message))
-        {
-            Plugin.Log(message + Environment.NewLine + e.StackTrace);
-        }
-    }
-
     // ---------------------------------------------------------------
     // HUD
     // ---------------------------------------------------------------
@@ -391,18 +337,11 @@ internal class TeamController : MonoBehaviour
         {
             return;
         }
-        try
+        float y = HudY;
+        foreach (string line in HudLines())
         {
-            float y = HudY;
-            foreach (string line in HudLines())
-            {
-                GUI.Label(new Rect(HudX, y, HudWidth, HudLineHeight), line);
-                y += HudLineHeight;
-            }
-        }
-        catch (Exception e)
-        {
-            Fail("HUD", e);
+            GUI.Label(new Rect(HudX, y, HudWidth, HudLineHeight), line);
+            y += HudLineHeight;
         }
     }
 

@@ -48,11 +48,6 @@ internal static class TeamHaul
 
     private static readonly HashSet<int> seenScratch = new();
     private static readonly List<int> idScratch = new();
-    /// <summary>
-    /// Track awards, recalculates and broadcasts; anything it calls that reads the haul back
-    /// (the tally reads the funds) must not start a second pass.
-    /// </summary>
-    private static bool tracking;
 
     // ---------------------------------------------------------------
     // A valuable's team
@@ -451,7 +446,7 @@ internal static class TeamHaul
     /// </summary>
     public static void Track()
     {
-        if (tracking || !TeamNetworking.IsMasterSession || RunManager.instance == null || !SemiFunc.RunIsLevel())
+        if (!TeamNetworking.IsMasterSession || RunManager.instance == null || !SemiFunc.RunIsLevel())
         {
             return;
         }
@@ -460,18 +455,10 @@ internal static class TeamHaul
         {
             return;
         }
-        tracking = true;
-        try
-        {
-            Follow(director);
-            Settle();
-            AwardFinished();
-            ForgetGoneSouls();
-        }
-        finally
-        {
-            tracking = false;
-        }
+        Follow(director);
+        Settle();
+        AwardFinished();
+        ForgetGoneSouls();
     }
 
     /// <summary>Records every listed item in a check with its current team and value.</summary>
@@ -689,7 +676,6 @@ internal static class TeamHaul
         awarded.Clear();
         contributions[0] = 0;
         contributions[1] = 0;
-        tracking = false;
     }
 
     // ---------------------------------------------------------------

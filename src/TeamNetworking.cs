@@ -97,7 +97,7 @@ internal class TeamNetworking : MonoBehaviour, IOnEventCallback, IInRoomCallback
             return;
         }
         TeamState.AssignTeams();
-        Plugin.Log($"Player joined: actor {(newPlayer != null ? newPlayer.ActorNumber : -1)} is {TeamLabel(TeamState.GetTeam(newPlayer != null ? newPlayer.ActorNumber : -1))}; sending the full state");
+        Plugin.Log($"Player joined: actor {newPlayer.ActorNumber} is {TeamLabel(TeamState.GetTeam(newPlayer.ActorNumber))}; sending the full state");
         BroadcastFullState();
     }
 
@@ -277,7 +277,7 @@ internal class TeamNetworking : MonoBehaviour, IOnEventCallback, IInRoomCallback
 
     public void OnEvent(EventData photonEvent)
     {
-        if (photonEvent == null || photonEvent.Code < EventHold || photonEvent.Code > EventRoundClosed)
+        if (photonEvent.Code < EventHold || photonEvent.Code > EventRoundClosed)
         {
             return;
         }
@@ -518,16 +518,12 @@ internal class TeamNetworking : MonoBehaviour, IOnEventCallback, IInRoomCallback
         {
             index[entry.Key] = names.Count;
             names.Add(entry.Key);
-            counts.Add(entry.Value != null && entry.Value.Length > 0 ? entry.Value[0] : 0);
-            counts.Add(entry.Value != null && entry.Value.Length > 1 ? entry.Value[1] : 0);
+            counts.Add(entry.Value[0]);
+            counts.Add(entry.Value[1]);
         }
         var order = new List<int>();
         foreach ((string name, int team) in TeamState.PurchaseOrder)
         {
-            if (name == null)
-            {
-                continue;
-            }
             if (!index.TryGetValue(name, out int at))
             {
                 at = names.Count;
@@ -644,14 +640,9 @@ internal class TeamNetworking : MonoBehaviour, IOnEventCallback, IInRoomCallback
 
     private static bool IsMasterActor(int actor)
     {
-        Player[] players = PhotonNetwork.PlayerList;
-        if (players == null)
+        foreach (Player player in PhotonNetwork.PlayerList)
         {
-            return false;
-        }
-        foreach (Player player in players)
-        {
-            if (player != null && player.ActorNumber == actor)
+            if (player.ActorNumber == actor)
             {
                 return player.IsMasterClient;
             }

@@ -81,44 +81,24 @@ internal static class TeamState
     }
 
     /// <summary>
-    /// The session's participants: in a room the players present in join order, with or without
-    /// a team yet (TeamCharge treats a teamless one as unprovable); without a room the actors
-    /// that were given a team.
+    /// The players in the room, in join order, with or without a team yet (TeamCharge treats a
+    /// teamless one as unprovable). No room, no players.
     /// </summary>
     public static IEnumerable<int> AllActors()
     {
         var actors = new List<int>();
-        if (PhotonNetwork.InRoom && PhotonNetwork.PlayerList != null)
+        foreach (Player player in PhotonNetwork.PlayerList)
         {
-            foreach (Player player in PhotonNetwork.PlayerList)
-            {
-                if (player != null)
-                {
-                    actors.Add(player.ActorNumber);
-                }
-            }
-            return actors;
+            actors.Add(player.ActorNumber);
         }
-        actors.AddRange(assignOrder);
         return actors;
     }
 
-    /// <summary>Members of a team: its actors still in the room (all of them with no room).</summary>
+    /// <summary>Members of a team still in the room.</summary>
     public static int TeamCount(int team)
     {
         int count = 0;
-        if (PhotonNetwork.InRoom && PhotonNetwork.PlayerList != null)
-        {
-            foreach (Player player in PhotonNetwork.PlayerList)
-            {
-                if (player != null && GetTeam(player.ActorNumber) == team)
-                {
-                    count++;
-                }
-            }
-            return count;
-        }
-        foreach (int actor in assignOrder)
+        foreach (int actor in AllActors())
         {
             if (GetTeam(actor) == team)
             {
@@ -164,9 +144,7 @@ internal static class TeamState
         {
             return 0;
         }
-        int[] level = TeamHaul.LevelContributions();
-        int contributed = level != null && level.Length > team ? level[team] : 0;
-        return Earned[team] + contributed - Spent[team];
+        return Earned[team] + TeamHaul.LevelContributions()[team] - Spent[team];
     }
 
     public static void AddPurchased(string name, int team, int count)
@@ -235,14 +213,10 @@ internal static class TeamState
     /// </summary>
     internal static bool AssignTeams()
     {
-        if (!PhotonNetwork.InRoom || PhotonNetwork.PlayerList == null)
-        {
-            return false;
-        }
         bool changed = false;
         foreach (Player player in PhotonNetwork.PlayerList)
         {
-            if (player == null || teamByActor.ContainsKey(player.ActorNumber))
+            if (teamByActor.ContainsKey(player.ActorNumber))
             {
                 continue;
             }

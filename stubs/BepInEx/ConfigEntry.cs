@@ -8,15 +8,13 @@ namespace BepInEx.Configuration
     public class ConfigEntry<T> : IBoundEntry
     {
         private readonly ConfigFile file;
-        private readonly string section;
         private readonly string key;
         private readonly string description;
         private T value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description)
+        internal ConfigEntry(ConfigFile file, string key, T defaultValue, string description)
         {
             this.file = file;
-            this.section = section;
             this.key = key;
             this.description = description;
             DefaultValue = defaultValue;
@@ -36,8 +34,6 @@ namespace BepInEx.Configuration
             }
         }
 
-        string IBoundEntry.Section => section;
-
         string IBoundEntry.Key => key;
 
         string IBoundEntry.Description => description;
@@ -54,7 +50,5 @@ namespace BepInEx.Configuration
             value = (T)parsed;
             return true;
         }
-
-        public override string ToString() => "[" + section + "] " + key + " = " + ConfigFile.Format(value, typeof(T));
     }
 }

@@ -35,7 +35,7 @@ namespace BepInEx.Configuration
                 if (bound is ConfigEntry<T> same) return same;
                 throw new ArgumentException("[" + section + "] " + key + " is already bound as " + bound.SettingType.Name);
             }
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
+            var entry = new ConfigEntry<T>(this, key, defaultValue, description);
             if (orphans.TryGetValue((section, key), out string text))
             {
                 orphans.Remove((section, key));
@@ -154,7 +154,6 @@ namespace BepInEx.Configuration
     // What the file writer needs of an entry, whatever its type.
     internal interface IBoundEntry
     {
-        string Section { get; }
         string Key { get; }
         string Description { get; }
         Type SettingType { get; }

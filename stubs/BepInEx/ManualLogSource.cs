@@ -1,5 +1,5 @@
 // Stand-in for the BepInEx loader's log source. Not the real BepInEx: there are no listeners or log files;
-// each line is written to Console.Out as "[Level  :Source] text", the level padded to 7 characters.
+// each line is written to Console.Out as "[Info   :Source] text".
 using System;
 
 namespace BepInEx.Logging
@@ -13,17 +13,6 @@ namespace BepInEx.Logging
 
         public string SourceName { get; }
 
-        public void LogInfo(object data) => Write("Info", data);
-
-        public void LogWarning(object data) => Write("Warning", data);
-
-        public void LogError(object data) => Write("Error", data);
-
-        public void LogDebug(object data) => Write("Debug", data);
-
-        private void Write(string level, object data)
-        {
-            Console.Out.WriteLine("[" + level.PadRight(7) + ":" + SourceName + "] " + data);
-        }
+        public void LogInfo(object data) => Console.Out.WriteLine("[Info   :" + SourceName + "] " + data);
     }
 }

@@ -33,7 +33,6 @@ public class ChargingStation : MonoBehaviour
         instance = this;
     }
 
-
     /// <summary>The pool comes from the run's saved station charge.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()

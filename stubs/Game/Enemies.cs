@@ -51,7 +51,6 @@ public class EnemyParent : MonoBehaviour
 
 public class EnemyHealth : MonoBehaviour
 {
-    public int health = 100;
     public int healthCurrent = 100;
     public bool dead;
     public Enemy enemy;

@@ -10,15 +10,11 @@ using TMPro;
 using UnityEngine;
 
 /// <summary>
-/// An extraction point ("check"). Flow: Idle -> (button press, activation through RoundDirector)
-/// Active -> haul (the round's haul lists) reaches the goal -> Surplus (haul above the goal, shown on the screen) or
-/// straight to Warning -> countdown -> Success (haul compared with the goal: Extracting, or
-/// CancelExtraction) -> Extracting (the tube is down, the haul is destroyed and paid) -> TaxReturn
-/// (a surplus bag) or Complete. Cancel goes back to Active after a pause. The shop's check
-/// (isShop) buys its shopping list instead: pressed, it goes Active; an affordable list starts
-/// Extracting, where the tube buys the list item by item (DestroyTheFirstPhysObjectsInShopList; a
-/// refused item ends in Cancel) and what is left after extractingSeconds is bought at once
-/// (DestroyAllPhysObjectsInShoppingList); then Complete and back to Idle.
+/// An extraction point ("check"): Idle -> (button, RoundDirector activation) Active -> haul reaches the
+/// goal -> Surplus (shown on the screen) or Warning -> Success (haul against the goal) -> Extracting
+/// (haul destroyed and paid) -> TaxReturn (surplus bag) or Complete; a short haul goes to Cancel, then
+/// Active again. The shop's check (isShop) buys its shopping list: the tube item by item, the rest
+/// after extractingSeconds, a refused item ends in Cancel; then Complete and Idle.
 /// </summary>
 public class ExtractionPoint : MonoBehaviour
 {
@@ -33,12 +29,9 @@ public class ExtractionPoint : MonoBehaviour
         Complete,
         Surplus,
         TaxReturn,
-        Shop,
     }
 
     public State currentState = State.Idle;
-    /// <summary>The last state StateSet was asked for (StateSetRPC then applies it).</summary>
-    public State stateSetTo = State.Idle;
     /// <summary>Time.time when the current state was entered.</summary>
     public float stateStartTime;
 
@@ -178,7 +171,6 @@ public class ExtractionPoint : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StateSet(State newState)
     {
-        stateSetTo = newState;
         StateSetRPC(newState);
     }
 
@@ -633,11 +625,10 @@ public class ExtractionPoint : MonoBehaviour
     }
 }
 
-/// <summary>A room volume: a box area that is the truck or an extraction area.</summary>
+/// <summary>A room volume: a box area (here only the truck's).</summary>
 public class RoomVolume : MonoBehaviour
 {
     public bool Truck;
-    public bool Extraction;
     /// <summary>Half size of the box (world axes, around the transform).</summary>
     public Vector3 extents = new Vector3(2f, 2f, 2f);
 
@@ -651,7 +642,6 @@ public class RoomVolume : MonoBehaviour
 /// <summary>Tells in which room volumes its object stands (truck, extraction point).</summary>
 public class RoomVolumeCheck : MonoBehaviour
 {
-    public List<RoomVolume> CurrentRooms = new List<RoomVolume>();
     public bool inTruck;
     public bool inExtractionPoint;
 
@@ -660,10 +650,9 @@ public class RoomVolumeCheck : MonoBehaviour
         CheckSet();
     }
 
-    /// <summary>Recomputes the rooms from the object's position (extraction areas of the checks count too).</summary>
+    /// <summary>Recomputes inTruck and inExtractionPoint from the object's position (a check's area counts).</summary>
     public void CheckSet()
     {
-        CurrentRooms.Clear();
         inTruck = false;
         inExtractionPoint = false;
         Vector3 position = transform.position;
@@ -673,9 +662,7 @@ public class RoomVolumeCheck : MonoBehaviour
             {
                 continue;
             }
-            CurrentRooms.Add(room);
             inTruck |= room.Truck;
-            inExtractionPoint |= room.Extraction;
         }
         foreach (ExtractionPoint point in FindObjectsOfType<ExtractionPoint>())
         {

@@ -1,30 +1,14 @@
-// Stand-in only, not a type of the game: the host's way (for the example and the tests) to put the
-// game's scenes in place and to drive game actions, in place of the game's own level loading,
-// player input and physics.
-//
-// Use:
-//   GameHost.Reset()                              everything destroyed, input released
-//   GameHost.LoadLobby() / LoadLobbyMenu() / LoadArena() / LoadShop() / LoadLevel(haulGoal, modules)
-//                                                 destroys the previous scene's objects (players stay,
-//                                                 revived), creates the run managers once (RunManager,
-//                                                 StatsManager, ItemManager, PunManager, GameDirector)
-//                                                 and the scene's own (RoundDirector, HaulUI, Aim,
-//                                                 ValuableDirector (SetupHost on the master), Map,
-//                                                 MapBacktrack; in the shop ShopManager, the shop's check
-//                                                 and ShopCostUI)
-//   AddPlayer(actor, position, name)              an avatar owned by that actor; the local actor's
-//                                                 (PhotonNetwork.LocalPlayer, or the first player when not
-//                                                 in a room) becomes PlayerAvatar.instance
-//   AddExtractionPoint(position)                  a check (button, spotlights, screen, map floors, surplus
-//                                                 bag prefabs registered as "Valuables/<name>")
-//   AddValuable(position, value, name)            a valuable (PhysGrabObject, PhotonView, impact detector,
-//                                                 RoomVolumeCheck, map dot)
-//   AddBox, AddCart, AddTruck (screen + lock + healer + truck room + truck item volumes, then the
-//                                                 run's purchased items laid in: TruckPopulateItemVolumes),
-//   AddChargingStation, DefineItem / AddItem / AddItemVolume / StockShop (ShopPopulateItemVolumes),
-//   AddUpgradeStand, AddEnemy, AddReviveItem
-//   Hold(key, held) / Press(key)                  input read by SemiFunc.InputHold / InputDown (from the
-//                                                 next Engine.Step on)
+// Stand-in only, not a type of the game: how the example and the tests put the game's scenes in place
+// and drive game actions, in place of the game's level loading, player input and physics.
+//   Reset()                                  every object destroyed, input released
+//   LoadShop(checkPosition) / LoadLevel(haulGoal, modules)
+//                                            a new scene: the previous scene's objects go (players stay,
+//                                            revived); the run managers are made once, then the scene's own
+//   AddPlayer(actor, position)               an avatar of that actor; the local actor's (or, without a
+//                                            room, the first) becomes PlayerAvatar.instance
+//   AddExtractionPoint, AddValuable, AddBox, AddCart, AddTruck, AddChargingStation, DefineItem, AddItem,
+//   AddItemVolume, StockShop, AddUpgradeStand, AddEnemy, AddReviveItem: the level's content
+//   Hold(key, held) / Press(key)             input that SemiFunc.InputHold / InputDown read from the next frame
 //   Grab / GrabStatic / Release, Place, AimAt, PressButton, HurtEnemy, Kill, Frames(count, dt)
 
 using System.Collections.Generic;
@@ -57,21 +41,6 @@ public static class GameHost
         prefabHolder = null;
         surplusPrefabs = null;
         checkCounter = 0;
-    }
-
-    public static void LoadLobby()
-    {
-        BeginScene(RunManager.LevelKind.Lobby);
-    }
-
-    public static void LoadLobbyMenu()
-    {
-        BeginScene(RunManager.LevelKind.LobbyMenu);
-    }
-
-    public static void LoadArena()
-    {
-        BeginScene(RunManager.LevelKind.Arena);
     }
 
     /// <summary>The shop: ShopManager, the shop's check at shopCheckPosition and the cost label.</summary>
@@ -126,7 +95,6 @@ public static class GameHost
             director.SetupHost();
         }
 
-        SceneObject("Map").AddComponent<Map>();
         GameObject trail = SceneObject("Map Backtrack");
         MapBacktrack backtrack = trail.AddComponent<MapBacktrack>();
         for (int i = 0; i < 5; i++)
@@ -221,7 +189,7 @@ public static class GameHost
     // ------------------------------------------------------------------ players
 
     /// <summary>A player owned by this actor (PhotonView, PhysGrabber, RoomVolumeCheck, visuals, camera, death head).</summary>
-    public static PlayerAvatar AddPlayer(int actor, Vector3 position, string name = null)
+    public static PlayerAvatar AddPlayer(int actor, Vector3 position)
     {
         GameObject body = new GameObject("Player " + actor);
         body.transform.position = position;
@@ -233,14 +201,13 @@ public static class GameHost
         avatar.photonView = view;
         avatar.physGrabber = grabber;
         avatar.RoomVolumeCheck = rooms;
-        avatar.playerName = name ?? "Player " + actor;
+        avatar.playerName = "Player " + actor;
         grabber.playerAvatar = avatar;
         grabber.photonView = view;
 
         GameObject visuals = new GameObject("Visuals");
         visuals.transform.SetParent(body.transform, false);
         PlayerAvatarVisuals look = visuals.AddComponent<PlayerAvatarVisuals>();
-        look.playerAvatar = avatar;
         GameObject top = new GameObject("Top Head Middle");
         top.transform.SetParent(visuals.transform, false);
         top.transform.localPosition = new Vector3(0f, 1.9f, 0f);
@@ -255,7 +222,6 @@ public static class GameHost
         GameObject head = new GameObject("Death Head " + avatar.playerName);
         head.transform.position = position;
         PlayerDeathHead deathHead = head.AddComponent<PlayerDeathHead>();
-        deathHead.playerAvatar = avatar;
         head.SetActive(false);
         avatar.playerDeathHead = deathHead;
 
@@ -352,7 +318,6 @@ public static class GameHost
         drawn.transform.SetParent(floor.transform, false);
         Object.Destroy(drawn.GetComponent<Collider>());
         tile.MapObject = drawn.AddComponent<MapObject>();
-        tile.MapObject.parent = root.transform;
         return tile;
     }
 
@@ -396,18 +361,15 @@ public static class GameHost
         body.transform.localScale = Vector3.one * 0.5f;
         body.tag = "Phys Grab Object";
         PhotonView view = body.AddComponent<PhotonView>();
-        Rigidbody rb = body.AddComponent<Rigidbody>();
+        body.AddComponent<Rigidbody>();
         RoomVolumeCheck rooms = body.AddComponent<RoomVolumeCheck>();
         PhysGrabObjectImpactDetector impact = body.AddComponent<PhysGrabObjectImpactDetector>();
         PhysGrabObject grab = body.AddComponent<PhysGrabObject>();
         ValuableObject valuable = body.AddComponent<ValuableObject>();
         grab.photonView = view;
-        grab.rb = rb;
         grab.impactDetector = impact;
-        grab.isValuable = true;
         impact.physGrabObject = grab;
         impact.valuableObject = valuable;
-        impact.isValuable = true;
         valuable.physGrabObject = grab;
         valuable.roomVolumeCheck = rooms;
         valuable.DollarValueSetLogic(value);
@@ -519,7 +481,6 @@ public static class GameHost
             itemVolume = volume,
             value = value,
             maxAmount = maxAmount,
-            maxAmountInShop = maxAmount,
             resourcePath = "Items/" + name,
         };
         GameObject template = GameObject.CreatePrimitive(PrimitiveType.Cube);
@@ -600,16 +561,14 @@ public static class GameHost
     }
 
     /// <summary>An enemy (EnemyParent root, Enemy and EnemyHealth) with this much health; a kill drops an orb worth orbValue.</summary>
-    public static Enemy AddEnemy(Vector3 position, int health = 100, int orbValue = 1000, string name = "Enemy")
+    public static Enemy AddEnemy(Vector3 position, int health, int orbValue)
     {
-        GameObject root = SceneObject("Enemy " + name);
+        GameObject root = SceneObject("Enemy");
         root.transform.position = position;
         EnemyParent parent = root.AddComponent<EnemyParent>();
-        parent.enemyName = name;
         parent.orbValue = orbValue;
-        GameObject body = Child(root, name, Vector3.zero);
+        GameObject body = Child(root, parent.enemyName, Vector3.zero);
         EnemyHealth life = body.AddComponent<EnemyHealth>();
-        life.health = health;
         life.healthCurrent = health;
         Enemy enemy = body.AddComponent<Enemy>();
         enemy.Health = life;

@@ -16,18 +16,14 @@ public class PhysGrabObject : MonoBehaviour
     public bool grabbed;
     public PhotonView photonView;
     public PhysGrabObjectImpactDetector impactDetector;
-    public Rigidbody rb;
     /// <summary>Spin given to a freshly spawned object (SetSpawnTorque).</summary>
     public Vector3 spawnTorque;
-    public bool isValuable;
     public bool isCart;
 
     private void Awake()
     {
         photonView = GetComponent<PhotonView>();
         impactDetector = GetComponent<PhysGrabObjectImpactDetector>();
-        rb = GetComponent<Rigidbody>();
-        isValuable = GetComponent<ValuableObject>() != null;
         isCart = GetComponent<PhysGrabCart>() != null;
         playerGrabbing = new List<PhysGrabber>();
     }
@@ -283,8 +279,6 @@ public class PhysGrabCart : MonoBehaviour
 {
     public PhysGrabObject physGrabObject;
     public List<PhysGrabObject> itemsInCart = new List<PhysGrabObject>();
-    /// <summary>Value of the valuables in the cart.</summary>
-    public int haulCurrent;
     /// <summary>Half size of the basket around the cart's position (world axes).</summary>
     public Vector3 basketExtents = new Vector3(0.8f, 0.8f, 1.2f);
 
@@ -303,7 +297,6 @@ public class PhysGrabCart : MonoBehaviour
     public void ObjectsInCart()
     {
         List<PhysGrabObject> now = new List<PhysGrabObject>();
-        int value = 0;
         foreach (PhysGrabObject grabObject in FindObjectsOfType<PhysGrabObject>())
         {
             if (grabObject == null || grabObject == physGrabObject || grabObject.isCart || !InBasket(grabObject.transform.position))
@@ -311,11 +304,6 @@ public class PhysGrabCart : MonoBehaviour
                 continue;
             }
             now.Add(grabObject);
-            ValuableObject valuable = grabObject.GetComponent<ValuableObject>();
-            if (valuable != null)
-            {
-                value += (int)valuable.dollarValueCurrent;
-            }
         }
         foreach (PhysGrabObject left in itemsInCart)
         {
@@ -334,7 +322,6 @@ public class PhysGrabCart : MonoBehaviour
             }
         }
         itemsInCart = now;
-        haulCurrent = value;
     }
 
     public bool InBasket(Vector3 position)
@@ -347,25 +334,20 @@ public class PhysGrabCart : MonoBehaviour
 /// <summary>Impacts of a physics object: cart membership and breaks (a valuable loses value).</summary>
 public class PhysGrabObjectImpactDetector : MonoBehaviour
 {
-    public bool inCart;
     public PhysGrabCart currentCart;
-    public bool isValuable;
     public PhysGrabObject physGrabObject;
     public ValuableObject valuableObject;
-    public int breakCount;
 
     private void Awake()
     {
         physGrabObject = GetComponent<PhysGrabObject>();
         valuableObject = GetComponent<ValuableObject>();
-        isValuable = valuableObject != null;
     }
 
     /// <summary>The object entered or left a cart (an RPC in the game).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void InCartRPC(bool inCartState)
     {
-        inCart = inCartState;
         if (!inCartState)
         {
             currentCart = null;
@@ -376,7 +358,6 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Break(float valueLost)
     {
-        breakCount++;
         ValuableObject valuable = valuableObject != null ? valuableObject : GetComponent<ValuableObject>();
         if (valuable == null)
         {

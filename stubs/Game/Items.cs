@@ -12,31 +12,20 @@ public enum itemVolume
     small,
     medium,
     large,
-    large_wide,
-    large_high,
-    upgrade,
-    healthPack,
     power_crystal,
-    cart,
-    pocket_cart,
 }
 
 /// <summary>Kind of item (the plug-in compares the raw codes 2 and 5).</summary>
 public enum itemType
 {
-    drone,
-    orb,
-    cart,
-    item_upgrade,
-    player_upgrade,
-    pocket_cart,
-    power_crystal,
-    grenade,
-    melee,
-    healthPack,
-    mine,
-    gun,
-    tracker,
+    drone = 0,
+    cart = 2,
+    player_upgrade = 4,
+    pocket_cart = 5,
+    power_crystal = 6,
+    melee = 8,
+    gun = 11,
+    tracker = 12,
 }
 
 /// <summary>An item definition (a data asset in the game).</summary>
@@ -47,7 +36,6 @@ public class Item
     public itemVolume itemVolume;
     /// <summary>How many of it a run may own.</summary>
     public int maxAmount = 1;
-    public int maxAmountInShop = 1;
     public bool disabled;
     /// <summary>Price in thousands.</summary>
     public int value = 1;
@@ -55,11 +43,6 @@ public class Item
     public GameObject prefab;
     /// <summary>Path of the prefab for PhotonNetwork.InstantiateRoomObject ("Items/" + name).</summary>
     public string resourcePath;
-
-    public override string ToString()
-    {
-        return itemName;
-    }
 }
 
 /// <summary>The item on an object: its definition, its instance name in the save and its price.</summary>
@@ -73,12 +56,10 @@ public class ItemAttributes : MonoBehaviour
     public int value;
     public bool shopItem;
     public PhysGrabObject physGrabObject;
-    public RoomVolumeCheck roomVolumeCheck;
 
     private void Awake()
     {
         physGrabObject = GetComponent<PhysGrabObject>();
-        roomVolumeCheck = GetComponent<RoomVolumeCheck>();
     }
 
     private void Start()
@@ -113,7 +94,6 @@ public class ItemManager : MonoBehaviour
     {
         instance = this;
     }
-
 
     /// <summary>Rebuilds purchasedItems from StatsManager.itemsPurchased, each capped at the item's maxAmount.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -151,18 +131,11 @@ public class ItemVolume : MonoBehaviour
 /// <summary>An item's on/off switch; remembers who toggled it.</summary>
 public class ItemToggle : MonoBehaviour
 {
-    public bool toggleState;
     /// <summary>PhotonView id of the player avatar that toggled it last (0 nobody).</summary>
     public int playerTogglePhotonID;
-
-    public void ToggleItem(bool toggle, int player)
-    {
-        toggleState = toggle;
-        playerTogglePhotonID = player;
-    }
 }
 
-/// <summary>A player-upgrade item: used (toggled) it upgrades the player and is consumed.</summary>
+/// <summary>A player-upgrade item: PlayerUpgrade upgrades the player and the item is consumed.</summary>
 public class ItemUpgrade : MonoBehaviour
 {
     public ItemAttributes itemAttributes;
@@ -187,10 +160,6 @@ public class ItemUpgrade : MonoBehaviour
             // Used up: the item goes at the frame after the upgrade, so PlayerUpgrade's callers
             // still see it.
             Destroy(gameObject);
-        }
-        else if (itemToggle != null && itemToggle.toggleState)
-        {
-            PlayerUpgrade();
         }
     }
 
@@ -237,23 +206,11 @@ public class ItemBattery : MonoBehaviour
     }
 }
 
-/// <summary>An item that can sit in a player's inventory slot.</summary>
+/// <summary>An item that can sit in a player's inventory slot (nothing here equips one).</summary>
 public class ItemEquippable : MonoBehaviour
 {
     public bool isEquipped;
     public PlayerAvatar ownerPlayer;
-
-    public void Equip(PlayerAvatar player)
-    {
-        isEquipped = player != null;
-        ownerPlayer = player;
-    }
-
-    public void Unequip()
-    {
-        isEquipped = false;
-        ownerPlayer = null;
-    }
 }
 
 /// <summary>

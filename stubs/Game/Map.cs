@@ -6,41 +6,24 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
-/// <summary>The player's map.</summary>
+/// <summary>The player's map: only looked up by name (the plug-in lists its members in a verbose log).</summary>
 public class Map : MonoBehaviour
 {
-    public static Map Instance;
-
-    public bool Active;
-    public List<MapObject> MapObjects = new List<MapObject>();
-
-    private void Awake()
-    {
-        Instance = this;
-    }
 }
 
 /// <summary>A drawn piece of the map (its renderers are the map graphics).</summary>
 public class MapObject : MonoBehaviour
 {
-    public Transform parent;
 }
 
 /// <summary>A custom map dot (valuables, carts); Hide takes it off the map.</summary>
 public class MapCustom : MonoBehaviour
 {
     public bool hidden;
-    public int hideCount;
 
     public void Hide()
     {
         hidden = true;
-        hideCount++;
-    }
-
-    public void Show()
-    {
-        hidden = false;
     }
 }
 

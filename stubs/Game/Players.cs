@@ -57,7 +57,6 @@ public class PlayerAvatar : MonoBehaviour
         {
             playerDeathHead.transform.position = transform.position;
             playerDeathHead.gameObject.SetActive(true);
-            playerDeathHead.triggered = true;
         }
     }
 
@@ -75,7 +74,6 @@ public class PlayerAvatar : MonoBehaviour
         }
         if (playerDeathHead != null)
         {
-            playerDeathHead.triggered = false;
             playerDeathHead.gameObject.SetActive(false);
         }
         deadSet = false;
@@ -89,21 +87,15 @@ public class PlayerController : MonoBehaviour
 {
     public static PlayerController instance;
 
-    public PlayerAvatar playerAvatarScript;
-
     private void Awake()
     {
         instance = this;
-        playerAvatarScript = GetComponent<PlayerAvatar>();
     }
-
 }
 
 /// <summary>The head a dead player leaves behind; revives bring the player back here.</summary>
 public class PlayerDeathHead : MonoBehaviour
 {
-    public PlayerAvatar playerAvatar;
-    public bool triggered;
     public PhysGrabObject physGrabObject;
 
     private void Awake()
@@ -114,19 +106,16 @@ public class PlayerDeathHead : MonoBehaviour
 
 public class PlayerAvatarVisuals : MonoBehaviour
 {
-    public PlayerAvatar playerAvatar;
     /// <summary>Anchor on top of the head (crowns and name tags go here).</summary>
     public Transform attachPointTopHeadMiddle;
 }
 
-/// <summary>The local player's camera rig; its override transform is the eye the aim ray starts from.</summary>
+/// <summary>The local player's camera rig; its transform is the eye the aim ray starts from.</summary>
 public class PlayerLocalCamera : MonoBehaviour
 {
-    public Transform overrideTransform;
-
     public Transform GetOverrideTransform()
     {
-        return overrideTransform != null ? overrideTransform : transform;
+        return transform;
     }
 }
 
@@ -135,37 +124,18 @@ public class Aim : MonoBehaviour
 {
     public enum State
     {
-        None,
-        Default,
-        Grabbable,
-        Grab,
         GrabForbidden,
-        Rotate,
     }
 
     public static Aim instance;
-
-    public State currentState = State.Default;
-    /// <summary>Frame of the last SetState; the crosshair falls back to Default the frame after.</summary>
-    public int stateFrame = -1;
 
     private void Awake()
     {
         instance = this;
     }
 
-
-    private void Update()
-    {
-        if (stateFrame < Time.frameCount - 1)
-        {
-            currentState = State.Default;
-        }
-    }
-
+    // Nothing here draws the crosshair or reads its state back.
     public void SetState(State state)
     {
-        currentState = state;
-        stateFrame = Time.frameCount;
     }
 }

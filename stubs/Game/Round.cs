@@ -35,13 +35,11 @@ public class RoundDirector : MonoBehaviour
     public bool allExtractionPointsCompleted;
     /// <summary>The single-active flag: a check is running, so another press is refused.</summary>
     public bool extractionPointActive;
-    public List<ExtractionPoint> extractionPointList = new List<ExtractionPoint>();
 
     private void Awake()
     {
         instance = this;
     }
-
 
     private void Update()
     {
@@ -66,15 +64,14 @@ public class RoundDirector : MonoBehaviour
     /// <summary>Registers the level's extraction points (the host calls it after placing them).</summary>
     public void ExtractionPointsRefresh()
     {
-        extractionPointList.Clear();
+        extractionPoints = 0;
         foreach (ExtractionPoint point in FindObjectsOfType<ExtractionPoint>())
         {
             if (!point.isShop)
             {
-                extractionPointList.Add(point);
+                extractionPoints++;
             }
         }
-        extractionPoints = extractionPointList.Count;
     }
 
     /// <summary>On the master: a client asks to activate the check with this view id.</summary>
@@ -184,7 +181,6 @@ public class RunManager : MonoBehaviour
         instance = this;
     }
 
-
     /// <summary>The truck leaves: counts the level and asks the host for the next scene.</summary>
     public void ChangeLevel(bool _completedLevel)
     {
@@ -202,7 +198,6 @@ public class GameDirector : MonoBehaviour
     public enum gameState
     {
         Load,
-        Start,
         Main,
         Outro,
         End,
@@ -218,7 +213,6 @@ public class GameDirector : MonoBehaviour
     {
         instance = this;
     }
-
 
     private void Update()
     {
@@ -249,14 +243,11 @@ public class HaulUI : MonoBehaviour
     public static HaulUI instance;
 
     public TextMeshProUGUI Text;
-    /// <summary>Frame of the last Hide call; the text stays empty in that frame.</summary>
-    public int hiddenFrame = -1;
 
     private void Awake()
     {
         instance = this;
     }
-
 
     // The plug-in's transpiler replaces the currentHaul and extractionHaulGoal loads below.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -279,7 +270,6 @@ public class HaulUI : MonoBehaviour
 
     public void Hide()
     {
-        hiddenFrame = Time.frameCount;
         if (Text != null)
         {
             Text.text = string.Empty;

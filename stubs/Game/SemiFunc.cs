@@ -123,11 +123,9 @@ public static class SemiFunc
 public class Sound
 {
     public int PlayCount;
-    public Vector3 LastPosition;
 
     public void Play(Vector3 position, float volumeMultiplier = 1f, float falloffMultiplier = 1f, float offscreenVolumeMultiplier = 1f, float offscreenFalloffMultiplier = 1f)
     {
         PlayCount++;
-        LastPosition = position;
     }
 }

@@ -24,7 +24,6 @@ public class ShopManager : MonoBehaviour
         instance = this;
     }
 
-
     private void Update()
     {
         if (SemiFunc.RunIsShop())
@@ -87,8 +86,8 @@ public class ShopCostUI : MonoBehaviour
 }
 
 /// <summary>
-/// The upgrade stand: a press rerolls the upgrade on offer for rerollCost (thousands); each reroll
-/// makes the next one dearer. States: Idle -> Press (a player presses) -> PressSucceed -> Idle.
+/// The upgrade stand: a press buys a reroll for rerollCost (thousands); each reroll
+/// makes the next one dearer. States: Idle -> Press (a player presses) -> PressSucceed or PressFail -> Idle.
 /// </summary>
 public class UpgradeStand : MonoBehaviour
 {
@@ -107,11 +106,7 @@ public class UpgradeStand : MonoBehaviour
     public float pressSeconds = 0.5f;
     public int rerollCost = 1;
     public int rerollCostIncrease = 1;
-    public int rerollCount;
     public PlayerAvatar pressPlayer;
-    /// <summary>The upgrades the stand offers in turn.</summary>
-    public List<Item> offers = new List<Item>();
-    public int offerIndex;
 
     /// <summary>A player presses the stand (the host's input).</summary>
     public void Press(PlayerAvatar player)
@@ -151,7 +146,7 @@ public class UpgradeStand : MonoBehaviour
         }
     }
 
-    /// <summary>On entry: pays the reroll, moves to the next offer and raises the next cost.</summary>
+    /// <summary>On entry: pays the reroll and raises the next cost.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StatePressSucceed()
     {
@@ -164,12 +159,7 @@ public class UpgradeStand : MonoBehaviour
         {
             stats.RunStatAdd("currency", -rerollCost);
         }
-        rerollCount++;
         rerollCost += rerollCostIncrease;
-        if (offers.Count > 0)
-        {
-            offerIndex = (offerIndex + 1) % offers.Count;
-        }
     }
 }
 
@@ -182,7 +172,6 @@ public class PunManager : MonoBehaviour
     {
         instance = this;
     }
-
 
     /// <summary>Fills every shop shelf from the shop's potential items.</summary>
     public void ShopPopulateItemVolumes()

@@ -21,16 +21,10 @@ public class StatsManager : MonoBehaviour
 
     /// <summary>Every save dictionary by name.</summary>
     public Dictionary<string, Dictionary<string, int>> dictionaryOfDictionaries = new Dictionary<string, Dictionary<string, int>>();
-    /// <summary>Run counters: "level", "currency" (thousands), "totalHaul", "chargingStationCharge", ...</summary>
+    /// <summary>Run counters: "currency" (thousands), "totalHaul", "chargingStationCharge".</summary>
     public Dictionary<string, int> runStats = new Dictionary<string, int>();
     /// <summary>How many of each item (by name) the run owns.</summary>
     public Dictionary<string, int> itemsPurchased = new Dictionary<string, int>();
-    /// <summary>How many of each item (by name) the run ever bought.</summary>
-    public Dictionary<string, int> itemsPurchasedTotal = new Dictionary<string, int>();
-    /// <summary>Battery charge of each item instance (by instance name).</summary>
-    public Dictionary<string, int> itemStatBattery = new Dictionary<string, int>();
-    /// <summary>Health upgrades per player name.</summary>
-    public Dictionary<string, int> playerUpgradeHealth = new Dictionary<string, int>();
     /// <summary>Item instances the run owns: instance name -> item name.</summary>
     public Dictionary<string, string> item = new Dictionary<string, string>();
     /// <summary>Every item definition by name.</summary>
@@ -45,7 +39,6 @@ public class StatsManager : MonoBehaviour
         RunStartStats();
     }
 
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
@@ -57,9 +50,6 @@ public class StatsManager : MonoBehaviour
     {
         dictionaryOfDictionaries["runStats"] = runStats;
         dictionaryOfDictionaries["itemsPurchased"] = itemsPurchased;
-        dictionaryOfDictionaries["itemsPurchasedTotal"] = itemsPurchasedTotal;
-        dictionaryOfDictionaries["itemStatBattery"] = itemStatBattery;
-        dictionaryOfDictionaries["playerUpgradeHealth"] = playerUpgradeHealth;
     }
 
     public int RunStat(string key)
@@ -91,7 +81,6 @@ public class StatsManager : MonoBehaviour
             return;
         }
         itemsPurchased[itemName] = (itemsPurchased.TryGetValue(itemName, out int owned) ? owned : 0) + 1;
-        itemsPurchasedTotal[itemName] = (itemsPurchasedTotal.TryGetValue(itemName, out int total) ? total : 0) + 1;
     }
 
     /// <summary>Registers a new owned instance of an item; returns its instance name.</summary>
@@ -105,7 +94,6 @@ public class StatsManager : MonoBehaviour
         }
         while (item.ContainsKey(instanceName));
         item[instanceName] = itemName;
-        itemStatBattery[instanceName] = 100;
         return instanceName;
     }
 
@@ -124,7 +112,6 @@ public class StatsManager : MonoBehaviour
             return;
         }
         item.Remove(instanceName);
-        itemStatBattery.Remove(instanceName);
         if (itemsPurchased.TryGetValue(itemName, out int owned))
         {
             if (owned <= 1)
@@ -143,14 +130,10 @@ public class StatsManager : MonoBehaviour
     public void RunStartStats()
     {
         runStats.Clear();
-        runStats["level"] = 0;
         runStats["currency"] = 0;
         runStats["totalHaul"] = 0;
-        runStats["lives"] = 3;
         runStats["chargingStationCharge"] = 100;
         itemsPurchased.Clear();
-        itemsPurchasedTotal.Clear();
-        itemStatBattery.Clear();
         item.Clear();
     }
 

@@ -17,7 +17,6 @@ public class TruckScreenText : MonoBehaviour
     {
         Idle = 0,
         Typing = 1,
-        LockedDestroySlackers = 2,
         LockedStartingTruck = 3,
     }
 
@@ -44,7 +43,6 @@ public class TruckScreenText : MonoBehaviour
     {
         instance = this;
     }
-
 
     private void Update()
     {
@@ -139,16 +137,12 @@ public class TuckScreenLocked : MonoBehaviour
 {
     public bool locked;
     public string lockedMessage = string.Empty;
-    public Color lightColor;
-    public Color darkColor;
     public TextMeshProUGUI lockedText;
 
     public void LockChatToggle(bool _lock, string _chatMessage, Color _lightColor, Color _darkColor)
     {
         locked = _lock;
         lockedMessage = _lock ? _chatMessage ?? string.Empty : string.Empty;
-        lightColor = _lightColor;
-        darkColor = _darkColor;
         if (lockedText != null)
         {
             lockedText.text = lockedMessage;

@@ -134,8 +134,9 @@ public class ItemValuableBox : MonoBehaviour
 }
 
 /// <summary>
-/// The level's valuable budget: SetupHost evaluates its curves at the run's level (curve 1 for the
-/// first ten levels, curve 2 after) into the value and size-class amounts, capped by totalMaxAmount.
+/// The level's valuable budget: SetupHost evaluates the value and tiny-amount curves at the run's level
+/// (curve 1 for the first ten levels, curve 2 after). The other size curves and totalMaxAmount are only
+/// what the plug-in scales.
 /// </summary>
 public class ValuableDirector : MonoBehaviour
 {
@@ -163,21 +164,11 @@ public class ValuableDirector : MonoBehaviour
     // Results of SetupHost.
     public float totalMaxValue;
     public int tinyMaxAmount;
-    public int smallMaxAmount;
-    public int mediumMaxAmount;
-    public int bigMaxAmount;
-    public int wideMaxAmount;
-    public int tallMaxAmount;
-    public int veryTallMaxAmount;
-    /// <summary>How many valuables the level spawns: the size amounts' sum, capped by totalMaxAmount.</summary>
-    public int valuableTargetAmount;
-    public bool setupComplete;
 
     private void Awake()
     {
         instance = this;
     }
-
 
     /// <summary>On the master: computes the level's value and amounts from the curves.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -188,15 +179,6 @@ public class ValuableDirector : MonoBehaviour
         float time = early ? level / 10f : (level - 10) / 10f;
         totalMaxValue = Evaluate(early ? totalMaxValueCurve1 : totalMaxValueCurve2, time);
         tinyMaxAmount = Amount(early ? tinyMaxAmountCurve1 : tinyMaxAmountCurve2, time);
-        smallMaxAmount = Amount(early ? smallMaxAmountCurve1 : smallMaxAmountCurve2, time);
-        mediumMaxAmount = Amount(early ? mediumMaxAmountCurve1 : mediumMaxAmountCurve2, time);
-        bigMaxAmount = Amount(early ? bigMaxAmountCurve1 : bigMaxAmountCurve2, time);
-        wideMaxAmount = Amount(early ? wideMaxAmountCurve1 : wideMaxAmountCurve2, time);
-        tallMaxAmount = Amount(early ? tallMaxAmountCurve1 : tallMaxAmountCurve2, time);
-        veryTallMaxAmount = Amount(early ? veryTallMaxAmountCurve1 : veryTallMaxAmountCurve2, time);
-        int wanted = tinyMaxAmount + smallMaxAmount + mediumMaxAmount + bigMaxAmount + wideMaxAmount + tallMaxAmount + veryTallMaxAmount;
-        valuableTargetAmount = Mathf.Min(wanted, totalMaxAmount);
-        setupComplete = true;
     }
 
     private static int Amount(AnimationCurve curve, float time)

@@ -1,6 +1,6 @@
 // Stand-in for Photon's ExitGames.Client.Photon types (EventData, SendOptions). Not the real Photon library:
-// EventData is what the in-process room hands to IOnEventCallback targets; SendOptions only says whether
-// a send was meant to be reliable (every in-process delivery is).
+// EventData is what the in-process room hands to IOnEventCallback targets; SendOptions carries nothing
+// (every in-process delivery is reliable).
 namespace ExitGames.Client.Photon
 {
     /// <summary>An event as received: its code, its (copied) content and the sending actor.</summary>
@@ -13,8 +13,6 @@ namespace ExitGames.Client.Photon
 
     public struct SendOptions
     {
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-
-        public bool Reliability;
+        public static readonly SendOptions SendReliable = new SendOptions();
     }
 }

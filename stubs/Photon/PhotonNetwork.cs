@@ -18,8 +18,6 @@ namespace Photon.Pun
         /// <summary>The local player while in a room, otherwise null.</summary>
         public static Player LocalPlayer => StandInRoom.LocalPlayer;
 
-        public static Player MasterClient => StandInRoom.MasterPlayer;
-
         /// <summary>The players of the room in join order (empty outside a room).</summary>
         public static Player[] PlayerList
         {

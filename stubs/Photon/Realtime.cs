@@ -16,10 +16,6 @@ namespace Photon.Realtime
         public int ActorNumber { get; }
 
         public bool IsMasterClient => StandInRoom.IsMaster(ActorNumber);
-
-        public bool IsLocal => StandInRoom.IsLocal(ActorNumber);
-
-        public override string ToString() => "#" + ActorNumber;
     }
 
     /// <summary>The room the local client is in (PhotonNetwork.CurrentRoom while one is open).</summary>
@@ -28,8 +24,6 @@ namespace Photon.Realtime
         internal Room()
         {
         }
-
-        public int PlayerCount => StandInRoom.Players.Count;
     }
 
     /// <summary>Who an event goes to. Values as in Photon.</summary>

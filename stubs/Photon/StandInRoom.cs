@@ -15,13 +15,7 @@ namespace Photon.Pun
     {
         public byte Code;
         public object Content;
-        public ReceiverGroup Receivers;
         public int[] TargetActors;
-        public int SenderActor;
-
-        public override string ToString() =>
-            "event " + Code + " from #" + SenderActor + " to "
-            + (TargetActors != null ? "[" + string.Join(",", TargetActors) + "]" : Receivers.ToString());
     }
 
     public static class StandInRoom
@@ -124,11 +118,7 @@ namespace Photon.Pun
 
         internal static Player LocalPlayer => room != null ? FindPlayer(localActor) : null;
 
-        internal static Player MasterPlayer => room != null ? FindPlayer(masterActor) : null;
-
         internal static bool IsMaster(int actor) => room != null && actor == masterActor;
-
-        internal static bool IsLocal(int actor) => room != null && actor == localActor;
 
         internal static bool TryGetPrefab(string path, out GameObject prefab) => prefabs.TryGetValue(path, out prefab);
 
@@ -162,9 +152,7 @@ namespace Photon.Pun
                 {
                     Code = code,
                     Content = WireCopy(content),
-                    Receivers = receivers,
-                    TargetActors = targets != null ? (int[])targets.Clone() : null,
-                    SenderActor = localActor
+                    TargetActors = targets != null ? (int[])targets.Clone() : null
                 });
             }
             if (toLocal) DeliverLocally(localActor, code, content);

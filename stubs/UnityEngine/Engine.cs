@@ -11,10 +11,7 @@ namespace UnityEngine
         internal static double Elapsed;
 
         public static float time => (float)Elapsed;
-        public static float deltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
-        public static float unscaledTime => time;
-        public static float realtimeSinceStartup => time;
     }
 
     public static class GUI
@@ -35,11 +32,10 @@ namespace UnityEngine
         internal static void Draw(string text) => drawing.Add(text ?? "");
 
         // One frame. Behaviours live when the frame starts take part: Start (once, before the first Update) for
-        // every one not yet started, then Update, LateUpdate, then OnGUI, each pass over those still enabled and
-        // active in the hierarchy. Objects created during the frame join from the next frame on.
+        // every one not yet started, then Update, then OnGUI, each pass over those still enabled and active in
+        // the hierarchy. Objects created during the frame join from the next frame on.
         public static void Step(float deltaTime = 0.1f)
         {
-            Time.deltaTime = deltaTime;
             Time.Elapsed += deltaTime;
             Time.frameCount++;
             var frame = new List<MonoBehaviour>();
@@ -68,13 +64,6 @@ namespace UnityEngine
                         Messages.Send(b, "Start");
                     }
                     Messages.Send(b, "Update");
-                }
-            }
-            foreach (MonoBehaviour b in frame)
-            {
-                if (Runs(b) && b.started)
-                {
-                    Messages.Send(b, "LateUpdate");
                 }
             }
             drawing = new List<string>();
@@ -116,7 +105,6 @@ namespace UnityEngine
             Object.Live.Clear();
             // Time only moves forward, as in a running game: what was timed before a reset
             // (throttles, deadlines) is in the past, never in a rewound future.
-            Time.deltaTime = 0f;
             drawing = new List<string>();
             lastFrame = new List<string>();
             Random.InitState(0);

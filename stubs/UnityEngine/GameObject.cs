@@ -10,10 +10,8 @@ namespace UnityEngine
     public enum PrimitiveType
     {
         Sphere = 0,
-        Capsule = 1,
         Cylinder = 2,
         Cube = 3,
-        Plane = 4,
         Quad = 5,
     }
 
@@ -25,27 +23,13 @@ namespace UnityEngine
         private string m_Tag = "Untagged";
         private int m_Layer;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
             m_Transform = (Transform)Attach(typeof(Transform));
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components)
-            {
-                AddComponent(t);
-            }
-        }
-
         public Transform transform => m_Transform;
-
-        public GameObject gameObject => this;
 
         public string tag
         {
@@ -99,13 +83,9 @@ namespace UnityEngine
             {
                 ActivateTree();
             }
-            else if (was && !now)
-            {
-                DeactivateTree();
-            }
         }
 
-        // This object just became active in the hierarchy: Awake (first time) and OnEnable, then its active children.
+        // This object just became active in the hierarchy: Awake (first time), then its active children.
         internal void ActivateTree()
         {
             foreach (Component c in components.ToArray())
@@ -131,28 +111,6 @@ namespace UnityEngine
             {
                 c.awoken = true;
                 Messages.Send(c, "Awake");
-            }
-            if (c is Behaviour b && b.enabled && !c.destroyed)
-            {
-                Messages.Send(c, "OnEnable");
-            }
-        }
-
-        internal void DeactivateTree()
-        {
-            foreach (Component c in components.ToArray())
-            {
-                if (!c.destroyed && c.awoken && c is Behaviour b && b.enabled)
-                {
-                    Messages.Send(c, "OnDisable");
-                }
-            }
-            foreach (Transform child in m_Transform.ChildList())
-            {
-                if (child.gameObject.m_ActiveSelf)
-                {
-                    child.gameObject.DeactivateTree();
-                }
             }
         }
 
@@ -207,31 +165,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in components)
-            {
-                if (type.IsInstanceOfType(c) && !c.destroyed)
-                {
-                    return c;
-                }
-            }
-            return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
-        public T[] GetComponents<T>()
-        {
-            var found = new List<T>();
-            Collect(this, found);
-            return found.ToArray();
-        }
-
         private static void Collect<T>(GameObject go, List<T> into)
         {
             foreach (Component c in go.components)
@@ -275,8 +208,6 @@ namespace UnityEngine
         }
 
         // Self first, then each parent up to the root.
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
         public T[] GetComponentsInParent<T>(bool includeInactive)
         {
             var found = new List<T>();
@@ -298,38 +229,6 @@ namespace UnityEngine
             return all.Length > 0 ? all[0] : default;
         }
 
-        // First live GameObject active in the hierarchy with this name ("a/b" paths descend from a root).
-        public static GameObject Find(string name)
-        {
-            if (string.IsNullOrEmpty(name))
-            {
-                return null;
-            }
-            string[] path = name.Trim('/').Split('/');
-            foreach (Object o in Live.ToArray())
-            {
-                if (o is GameObject go && !go.destroyed && go.activeInHierarchy && go.name == path[path.Length - 1])
-                {
-                    if (path.Length == 1)
-                    {
-                        return go;
-                    }
-                    Transform t = go.transform;
-                    bool match = true;
-                    for (int i = path.Length - 2; i >= 0 && match; i--)
-                    {
-                        t = t.parent;
-                        match = t != null && t.name == path[i];
-                    }
-                    if (match && (!name.StartsWith("/") || t.parent == null))
-                    {
-                        return go;
-                    }
-                }
-            }
-            return null;
-        }
-
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             string typeName = type.ToString();
@@ -337,8 +236,6 @@ namespace UnityEngine
             Vector3 size = type switch
             {
                 PrimitiveType.Cylinder => new Vector3(1f, 2f, 1f),
-                PrimitiveType.Capsule => new Vector3(1f, 2f, 1f),
-                PrimitiveType.Plane => new Vector3(10f, 0f, 10f),
                 PrimitiveType.Quad => new Vector3(1f, 1f, 0f),
                 _ => Vector3.one,
             };
@@ -351,7 +248,7 @@ namespace UnityEngine
             }
             else
             {
-                // Sphere/Capsule/Cylinder/Plane colliders are approximated by their box.
+                // Sphere/Cylinder/Quad colliders are approximated by their box.
                 Collider c = (Collider)go.Attach(typeof(Collider));
                 c.SetLocalBox(Vector3.zero, size);
                 Wake(c);
@@ -359,7 +256,7 @@ namespace UnityEngine
             return go;
         }
 
-        // Destroys this object, its components and children (OnDisable/OnDestroy where Unity sends them).
+        // Destroys this object, its components and children (OnDestroy where Unity sends it).
         internal void DestroyTree(bool detach)
         {
             if (destroyed)
@@ -394,40 +291,13 @@ namespace UnityEngine
     // lists of them) are pointed at the copy's. Awake runs on the copies once the whole tree is built.
     internal static class Cloner
     {
-        internal static T Clone<T>(T original, Vector3? position, Quaternion? rotation, Transform parent) where T : Object
+        internal static GameObject Clone(GameObject original, Vector3 position, Quaternion rotation)
         {
             if (original == null)
             {
                 throw new ArgumentException("The Object you want to instantiate is null.");
             }
-            switch (original)
-            {
-                case GameObject go:
-                    return (T)(Object)CloneTree(go, position, rotation, parent);
-                case Component comp:
-                {
-                    var map = new Dictionary<Object, Object>();
-                    CloneTree(comp.gameObject, position, rotation, parent, map);
-                    return (T)map[comp];
-                }
-                case Material m:
-                    return (T)(Object)new Material(m);
-                default:
-                {
-                    var copy = (T)Activator.CreateInstance(original.GetType(), true);
-                    CopyFields(original, copy, original.GetType(), new Dictionary<Object, Object>());
-                    copy.name = original.name + "(Clone)";
-                    return copy;
-                }
-            }
-        }
-
-        private static GameObject CloneTree(GameObject original, Vector3? position, Quaternion? rotation, Transform parent) =>
-            CloneTree(original, position, rotation, parent, new Dictionary<Object, Object>());
-
-        private static GameObject CloneTree(GameObject original, Vector3? position, Quaternion? rotation, Transform parent,
-            Dictionary<Object, Object> map)
-        {
+            var map = new Dictionary<Object, Object>();
             var pairs = new List<(Component from, Component to)>();
             GameObject root = Build(original, map, pairs);
             root.name = original.name + "(Clone)";
@@ -435,29 +305,8 @@ namespace UnityEngine
             {
                 CopyFields(from, to, from.GetType(), map);
             }
-            Transform rt = root.transform;
-            Transform ot = original.transform;
-            if (parent != null)
-            {
-                rt.SetParent(parent, false);
-            }
-            rt.localScale = ot.localScale;
-            if (position.HasValue)
-            {
-                rt.position = position.Value;
-                rt.rotation = rotation ?? Quaternion.identity;
-            }
-            else if (parent != null)
-            {
-                // Unity keeps the original's world placement relative to the new parent.
-                rt.position = ot.position;
-                rt.rotation = ot.rotation;
-            }
-            else
-            {
-                rt.localPosition = ot.localPosition;
-                rt.localRotation = ot.localRotation;
-            }
+            root.transform.position = position;
+            root.transform.rotation = rotation;
             if (root.activeInHierarchy)
             {
                 root.ActivateTree();
@@ -499,7 +348,7 @@ namespace UnityEngine
             return copy;
         }
 
-        internal static void CopyFields(object from, object to, Type type, Dictionary<Object, Object> map)
+        private static void CopyFields(object from, object to, Type type, Dictionary<Object, Object> map)
         {
             for (Type t = type; t != null && t != typeof(Component) && t != typeof(Object) && t != typeof(object); t = t.BaseType)
             {

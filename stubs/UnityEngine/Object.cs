@@ -10,14 +10,6 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61,
     }
 
@@ -30,7 +22,6 @@ namespace UnityEngine
         private readonly int instanceId;
         private string objectName = "";
         internal bool destroyed;
-        internal bool dontDestroyOnLoad;
 
         public Object()
         {
@@ -90,14 +81,9 @@ namespace UnityEngine
 
         public override int GetHashCode() => instanceId;
 
-        public override string ToString() => $"{name} ({GetType().FullName})";
-
+        // The host's scene changes (GameHost) destroy only their own objects, so nothing needs marking.
         public static void DontDestroyOnLoad(Object target)
         {
-            if (!IsNull(target))
-            {
-                target.dontDestroyOnLoad = true;
-            }
         }
 
         // Takes effect at once (Unity defers it to the end of the frame): the object compares equal to null
@@ -124,10 +110,6 @@ namespace UnityEngine
                     break;
             }
         }
-
-        public static void Destroy(Object obj, float t) => Destroy(obj);
-
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
 
         internal void MarkDestroyed()
         {
@@ -179,12 +161,6 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public static Object FindObjectOfType(Type type)
-        {
-            Object[] all = FindObjectsOfType(type, false);
-            return all.Length > 0 ? all[0] : null;
-        }
-
         public static T FindObjectOfType<T>() where T : Object
         {
             foreach (Object o in Live.ToArray())
@@ -197,16 +173,9 @@ namespace UnityEngine
             return null;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Cloner.Clone(original, null, null, null);
-
+        // Only GameObjects (prefabs) are instantiated here.
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-            Cloner.Clone(original, position, rotation, null);
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            Cloner.Clone(original, position, rotation, parent);
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object =>
-            Cloner.Clone(original, null, null, parent);
+            (T)(Object)Cloner.Clone((GameObject)(Object)original, position, rotation);
     }
 
     public class Component : Object
@@ -229,24 +198,9 @@ namespace UnityEngine
 
         public Transform transform => gameObjectRef?.transform;
 
-        public string tag
-        {
-            get => gameObjectRef?.tag;
-            set => gameObjectRef.tag = value;
-        }
-
-        public bool CompareTag(string tag) => gameObjectRef != null && gameObjectRef.CompareTag(tag);
-
         public T GetComponent<T>() => gameObjectRef.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObjectRef.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObjectRef.TryGetComponent(out component);
-        public T[] GetComponents<T>() => gameObjectRef.GetComponents<T>();
         public T GetComponentInParent<T>() => gameObjectRef.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => gameObjectRef.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>() => gameObjectRef.GetComponentsInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => gameObjectRef.GetComponentsInParent<T>(includeInactive);
         public T GetComponentInChildren<T>() => gameObjectRef.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) => gameObjectRef.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObjectRef.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObjectRef.GetComponentsInChildren<T>(includeInactive);
 
@@ -255,10 +209,6 @@ namespace UnityEngine
             if (destroyed)
             {
                 return;
-            }
-            if (this is Behaviour b && b.enabled && awoken && gameObjectRef != null && gameObjectRef.activeInHierarchy)
-            {
-                Messages.Send(this, "OnDisable");
             }
             if (awoken)
             {
@@ -274,26 +224,9 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        private bool m_Enabled = true;
+        public bool enabled { get; set; } = true;
 
-        public bool enabled
-        {
-            get => m_Enabled;
-            set
-            {
-                if (m_Enabled == value)
-                {
-                    return;
-                }
-                m_Enabled = value;
-                if (awoken && !destroyed && gameObjectRef != null && gameObjectRef.activeInHierarchy)
-                {
-                    Messages.Send(this, value ? "OnEnable" : "OnDisable");
-                }
-            }
-        }
-
-        public bool isActiveAndEnabled => m_Enabled && !destroyed && gameObjectRef != null && gameObjectRef.activeInHierarchy;
+        public bool isActiveAndEnabled => enabled && !destroyed && gameObjectRef != null && gameObjectRef.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour

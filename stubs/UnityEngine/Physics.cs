@@ -9,12 +9,11 @@ namespace UnityEngine
     {
         UseGlobal = 0,
         Ignore = 1,
-        Collide = 2,
     }
 
     public class Collider : Component
     {
-        // Local box for colliders other than BoxCollider (primitives' sphere/capsule/mesh colliders).
+        // Local box for colliders other than BoxCollider (the non-cube primitives').
         private Vector3 m_BoxCenter = Vector3.zero;
         private Vector3 m_BoxSize = Vector3.one;
 
@@ -57,7 +56,6 @@ namespace UnityEngine
         public Collider collider { get; internal set; }
         public float distance { get; set; }
         public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
 
         // The rigidbody's transform when the collider has one, else the collider's, as in Unity.
         public Transform transform
@@ -72,17 +70,12 @@ namespace UnityEngine
                 return body != null ? body.transform : collider.transform;
             }
         }
-
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public static class Physics
     {
         public const int IgnoreRaycastLayer = 1 << 2;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = ~0;
-
-        public static bool queriesHitTriggers { get; set; } = true;
 
         // World AABB of a local box (its eight corners through the transform).
         internal static Bounds WorldBounds(Transform t, Vector3 center, Vector3 size)
@@ -102,13 +95,10 @@ namespace UnityEngine
         }
 
         // Slab test. A ray that starts inside a box does not hit it (as with Unity's raycasts).
-        private static bool Intersect(Vector3 origin, Vector3 dir, Bounds box, float maxDistance, out float distance, out Vector3 normal)
+        private static bool Intersect(Vector3 origin, Vector3 dir, Bounds box, float maxDistance, out float distance)
         {
             distance = 0f;
-            normal = Vector3.zero;
             float tMin = float.NegativeInfinity, tMax = float.PositiveInfinity;
-            int axisMin = 0;
-            float signMin = 0f;
             Vector3 lo = box.min, hi = box.max;
             for (int axis = 0; axis < 3; axis++)
             {
@@ -125,26 +115,14 @@ namespace UnityEngine
                     continue;
                 }
                 float t1 = (l - o) / d, t2 = (h - o) / d;
-                float sign = -1f;
-                if (t1 > t2)
-                {
-                    (t1, t2) = (t2, t1);
-                    sign = 1f;
-                }
-                if (t1 > tMin)
-                {
-                    tMin = t1;
-                    axisMin = axis;
-                    signMin = sign;
-                }
-                tMax = Math.Min(tMax, t2);
+                tMin = Math.Max(tMin, Math.Min(t1, t2));
+                tMax = Math.Min(tMax, Math.Max(t1, t2));
             }
             if (tMin > tMax || tMin < 0f || tMin > maxDistance)
             {
                 return false;
             }
             distance = tMin;
-            normal = axisMin == 0 ? new Vector3(signMin, 0f, 0f) : axisMin == 1 ? new Vector3(0f, signMin, 0f) : new Vector3(0f, 0f, signMin);
             return true;
         }
 
@@ -156,8 +134,8 @@ namespace UnityEngine
             {
                 return hits;
             }
-            bool triggers = query == QueryTriggerInteraction.Collide
-                            || (query == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            // UseGlobal: Unity's default setting, triggers are hit.
+            bool triggers = query != QueryTriggerInteraction.Ignore;
             foreach (Object o in Object.Live.ToArray())
             {
                 if (!(o is Collider c) || c.destroyed || !c.enabled || c.gameObject == null || !c.gameObject.activeInHierarchy)
@@ -168,9 +146,9 @@ namespace UnityEngine
                 {
                     continue;
                 }
-                if (Intersect(origin, dir, c.bounds, maxDistance, out float distance, out Vector3 normal))
+                if (Intersect(origin, dir, c.bounds, maxDistance, out float distance))
                 {
-                    hits.Add(new RaycastHit { collider = c, distance = distance, point = origin + dir * distance, normal = normal });
+                    hits.Add(new RaycastHit { collider = c, distance = distance, point = origin + dir * distance });
                 }
             }
             return hits;
@@ -179,9 +157,6 @@ namespace UnityEngine
         // In collider creation order: like Unity's, the order is not by distance.
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) =>
-            RaycastAll(origin, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
 
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
@@ -204,8 +179,5 @@ namespace UnityEngine
 
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) =>
-            Raycast(origin, direction, out _, maxDistance, layerMask);
     }
 }

@@ -65,7 +65,6 @@ namespace UnityEngine
         internal static void ResetDefault() => defaultMaterial = null;
 
         private readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
-        private readonly HashSet<string> keywords = new HashSet<string>();
 
         public Material(Shader shader)
         {
@@ -81,7 +80,6 @@ namespace UnityEngine
             name = source.name;
             hideFlags = source.hideFlags;
             colors = new Dictionary<int, Color>(source.colors);
-            keywords = new HashSet<string>(source.keywords);
         }
 
         public Shader shader { get; set; }
@@ -111,20 +109,17 @@ namespace UnityEngine
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => colors.TryGetValue(nameID, out Color c) ? c : new Color(0f, 0f, 0f, 0f);
 
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
+        // Nothing is rendered and nothing reads keywords back, so enabling one changes nothing here.
+        public void EnableKeyword(string keyword)
+        {
+        }
     }
 
     public sealed class MaterialPropertyBlock
     {
         internal readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
 
-        public bool isEmpty => colors.Count == 0;
         public void SetColor(int nameID, Color value) => colors[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public Color GetColor(int nameID) => colors.TryGetValue(nameID, out Color c) ? c : new Color(0f, 0f, 0f, 0f);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public void Clear() => colors.Clear();
     }
 
@@ -136,12 +131,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-
-        public Mesh mesh
-        {
-            get => sharedMesh;
-            set => sharedMesh = value;
-        }
     }
 
     public class Renderer : Component
@@ -152,8 +141,6 @@ namespace UnityEngine
         [NonSerialized] private MaterialPropertyBlock m_Block;
 
         public bool enabled { get; set; } = true;
-
-        public bool isVisible => enabled && gameObject != null && gameObject.activeInHierarchy;
 
         public Material sharedMaterial
         {
@@ -210,8 +197,6 @@ namespace UnityEngine
                 return Physics.WorldBounds(transform, local.center, local.size);
             }
         }
-
-        public bool HasPropertyBlock() => m_Block != null && !m_Block.isEmpty;
 
         public void GetPropertyBlock(MaterialPropertyBlock properties)
         {

@@ -15,22 +15,14 @@ namespace TMPro
 {
     public enum TextAlignmentOptions
     {
-        TopLeft = 257,
-        Top = 258,
-        TopRight = 260,
-        Left = 513,
         Center = 514,
-        Right = 516,
-        BottomLeft = 1025,
-        Bottom = 1026,
-        BottomRight = 1028,
     }
 
     public class TMP_Text : UnityEngine.UI.Graphic
     {
         public string text { get; set; } = "";
         public float fontSize { get; set; } = 36f;
-        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
+        public TextAlignmentOptions alignment { get; set; }
         public bool enableWordWrapping { get; set; } = true;
         public Color32 outlineColor { get; set; } = new Color32(0, 0, 0, 255);
         public float outlineWidth { get; set; }
