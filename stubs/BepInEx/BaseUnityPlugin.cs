@@ -1,6 +1,7 @@
 // Stand-in for the BepInEx loader's plug-in base, attribute and paths. Not the real BepInEx: the host program
 // adds the plug-in component to a GameObject itself (as the loader would); the constructor reads the class's
-// [BepInPlugin] and opens its settings file under Paths.ConfigPath and a log source named after the plug-in.
+// [BepInPlugin] and opens its settings file under Paths.ConfigPath and a log source named after the plug-in, and
+// keeps the plug-in's GameObject through scene loads, as the loader never unloads its manager object.
 using System;
 using System.IO;
 using System.Reflection;
@@ -37,6 +38,7 @@ namespace BepInEx
             if (info == null) throw new InvalidOperationException(GetType().FullName + " has no [BepInPlugin] attribute");
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), true);
             Logger = new ManualLogSource(info.Name);
+            DontDestroyOnLoad(gameObject);
         }
 
         protected ConfigFile Config { get; }

@@ -2,8 +2,8 @@
 // and drive game actions, in place of the game's level loading, player input and physics.
 //   Reset()                                  every object destroyed, input released
 //   LoadShop(checkPosition) / LoadLevel(haulGoal, modules)
-//                                            a new scene: the previous scene's objects go (players stay,
-//                                            revived); the run managers are made once, then the scene's own
+//                                            a new scene: every object not marked DontDestroyOnLoad goes (players
+//                                            stay, revived); the run managers are made once, then the scene's own
 //   AddPlayer(actor, position)               an avatar of that actor; the local actor's (or, without a
 //                                            room, the first) becomes PlayerAvatar.instance
 //   AddExtractionPoint, AddValuable, AddBox, AddCart, AddTruck, AddChargingStation, DefineItem, AddItem,
@@ -18,7 +18,6 @@ using UnityEngine;
 
 public static class GameHost
 {
-    private static readonly List<GameObject> scene = new List<GameObject>();
     private static readonly List<PlayerAvatar> players = new List<PlayerAvatar>();
     private static readonly HashSet<InputKey> held = new HashSet<InputKey>();
     private static readonly Dictionary<InputKey, int> downFrame = new Dictionary<InputKey, int>();
@@ -29,11 +28,10 @@ public static class GameHost
 
     // ------------------------------------------------------------------ lifetime and scenes
 
-    /// <summary>Destroys every object (Engine.Reset), forgets the scene and releases all input.</summary>
+    /// <summary>Destroys every object (Engine.Reset), forgets the players and releases all input.</summary>
     public static void Reset()
     {
         Engine.Reset();
-        scene.Clear();
         players.Clear();
         held.Clear();
         downFrame.Clear();
@@ -117,14 +115,7 @@ public static class GameHost
     private static void BeginScene(RunManager.LevelKind kind)
     {
         EnsureRun();
-        foreach (GameObject body in scene)
-        {
-            if (body != null)
-            {
-                Object.Destroy(body);
-            }
-        }
-        scene.Clear();
+        Engine.UnloadScene();
         checkCounter = 0;
         players.RemoveAll(player => player == null);
         foreach (PlayerAvatar player in players)
@@ -159,9 +150,7 @@ public static class GameHost
 
     private static GameObject SceneObject(string name)
     {
-        GameObject body = new GameObject(name);
-        scene.Add(body);
-        return body;
+        return new GameObject(name);
     }
 
     private static GameObject ScenePrimitive(string name, PrimitiveType type, Vector3 position, float scale)
@@ -170,7 +159,6 @@ public static class GameHost
         body.name = name;
         body.transform.position = position;
         body.transform.localScale = Vector3.one * scale;
-        scene.Add(body);
         return body;
     }
 
@@ -192,6 +180,7 @@ public static class GameHost
     public static PlayerAvatar AddPlayer(int actor, Vector3 position)
     {
         GameObject body = new GameObject("Player " + actor);
+        Object.DontDestroyOnLoad(body);
         body.transform.position = position;
         PhotonView view = body.AddComponent<PhotonView>();
         view.OwnerActorNr = actor;
@@ -220,6 +209,7 @@ public static class GameHost
         avatar.localCamera = eye.AddComponent<PlayerLocalCamera>();
 
         GameObject head = new GameObject("Death Head " + avatar.playerName);
+        Object.DontDestroyOnLoad(head);
         head.transform.position = position;
         PlayerDeathHead deathHead = head.AddComponent<PlayerDeathHead>();
         head.SetActive(false);
@@ -342,9 +332,7 @@ public static class GameHost
     /// <summary>A valuable worth this much (dollars).</summary>
     public static ValuableObject AddValuable(Vector3 position, float value, string name = null)
     {
-        ValuableObject valuable = BuildValuable(name ?? "Valuable " + Mathf.RoundToInt(value), position, value);
-        scene.Add(valuable.gameObject);
-        return valuable;
+        return BuildValuable(name ?? "Valuable " + Mathf.RoundToInt(value), position, value);
     }
 
     /// <summary>Used by the enemy stand-in for the orbs a kill drops.</summary>
@@ -523,7 +511,6 @@ public static class GameHost
     {
         GameObject body = Object.Instantiate(def.prefab, position, Quaternion.identity);
         body.name = def.itemName;
-        scene.Add(body);
         ItemAttributes attributes = body.GetComponent<ItemAttributes>();
         attributes.shopItem = shopItem;
         if (!shopItem && StatsManager.instance != null)

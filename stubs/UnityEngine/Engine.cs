@@ -80,6 +80,18 @@ namespace UnityEngine
 
         private static bool Runs(MonoBehaviour b) => !b.destroyed && b.awoken && b.isActiveAndEnabled;
 
+        // A scene load: every root object not marked DontDestroyOnLoad is destroyed with its children (OnDestroy runs).
+        public static void UnloadScene()
+        {
+            foreach (Object o in Object.Live.ToArray())
+            {
+                if (o is GameObject go && !go.destroyed && go.transform.parent == null && !go.dontDestroyOnLoad)
+                {
+                    Object.Destroy(go);
+                }
+            }
+        }
+
         // Destroys every object (OnDestroy runs; Time keeps going forward), clears the GUI lines, reseeds Random and
         // makes a fresh default material for later primitives.
         public static void Reset()

@@ -22,6 +22,7 @@ namespace UnityEngine
         private bool m_ActiveSelf = true;
         private string m_Tag = "Untagged";
         private int m_Layer;
+        internal bool dontDestroyOnLoad;
 
         public GameObject(string name)
         {

@@ -81,9 +81,10 @@ namespace UnityEngine
 
         public override int GetHashCode() => instanceId;
 
-        // The host's scene changes (GameHost) destroy only their own objects, so nothing needs marking.
+        // Keeps the object's GameObject through scene loads (Engine.UnloadScene); as in Unity, only a root object's mark counts.
         public static void DontDestroyOnLoad(Object target)
         {
+            (target is Component c ? c.gameObjectRef : (GameObject)target).dontDestroyOnLoad = true;
         }
 
         // Takes effect at once (Unity defers it to the end of the frame): the object compares equal to null
