@@ -80,6 +80,8 @@ public class ExtractionPoint : MonoBehaviour
 
     private float lastDestroyStep;
     private bool buttonHeldLastFrame;
+    /// <summary>Warning was asked for since the haul was last short: it is asked once per arrival.</summary>
+    private bool warningAsked;
 
     private void Awake()
     {
@@ -117,6 +119,10 @@ public class ExtractionPoint : MonoBehaviour
         {
             ShopUpdate();
             return;
+        }
+        if (haulCurrent < haulGoal)
+        {
+            warningAsked = false;
         }
         switch (currentState)
         {
@@ -255,10 +261,12 @@ public class ExtractionPoint : MonoBehaviour
 
     private void StateActive()
     {
-        if (haulGoal <= 0 || haulCurrent < haulGoal)
+        if (haulGoal <= 0 || haulCurrent < haulGoal || warningAsked)
         {
             return;
         }
+        // Surplus asks for Warning itself once it has counted up.
+        warningAsked = haulCurrent == haulGoal;
         StateSet(haulCurrent > haulGoal ? State.Surplus : State.Warning);
     }
 
@@ -284,8 +292,9 @@ public class ExtractionPoint : MonoBehaviour
             }
             return;
         }
-        if (Time.time - stateStartTime >= surplusShowSeconds)
+        if (Time.time - stateStartTime >= surplusShowSeconds && !warningAsked)
         {
+            warningAsked = true;
             StateSet(State.Warning);
         }
     }

@@ -87,8 +87,12 @@ public class GateCloseTests : HostTest
         Assert.Equal(State.Warning, check.currentState);
         GameHost.Release(level.Players[1]);
         Run(30);
-        Assert.Equal(State.Surplus, check.currentState);
+        Assert.Equal(State.Active, check.currentState);
         Assert.Contains("aborted Warning -> Active (release lost mid-countdown)", Log.ToString());
+
+        GameHost.GrabStatic(level.Players[1], Knob(check));
+        Run(40);
+        Assert.Equal(State.Warning, check.currentState);
     }
 
     [Fact]
