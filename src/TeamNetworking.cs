@@ -72,6 +72,8 @@ internal class TeamNetworking : MonoBehaviour, IOnEventCallback, IInRoomCallback
         {
             return;
         }
+        // The master plays by its own settings, the ones it publishes.
+        HostConfig.Apply(null);
         // Players already in the room when it opened (or when the host took over) get no join
         // callback; they are picked up here.
         if (TeamState.AssignTeams())
@@ -111,6 +113,7 @@ internal class TeamNetworking : MonoBehaviour, IOnEventCallback, IInRoomCallback
         }
         sessionRoom = room;
         TeamState.ClearTeams();
+        HostConfig.Apply(null);
         lastTallySignature = null;
     }
 

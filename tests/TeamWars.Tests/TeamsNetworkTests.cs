@@ -96,6 +96,19 @@ public class TeamsNetworkTests : HostTest
         StandInRoom.Close();
         Assert.Equal(7f, HostConfig.CartRadius);
         Assert.Equal(GateMode.Off, HostConfig.Gate);
+
+        // Its own room, joined by actor 6: it plays by what it sends (issue 17).
+        StandInRoom.Open(2, 2);
+        StandInRoom.Join(6);
+        Assert.Equal(7f, ((float[])((object[])LastSent(EventConfig))[0])[7]);
+        Assert.Equal(7f, HostConfig.CartRadius);
+
+        // Back in actor 1's room; the host leaves and actor 2 is the master.
+        StandInRoom.Open(2, 1);
+        StandInRoom.Deliver(1, EventConfig, config);
+        StandInRoom.Leave(1);
+        GameHost.Frames(1);
+        Assert.Equal(GateMode.Off, HostConfig.Gate);
     }
 
     [Fact]
