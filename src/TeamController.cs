@@ -171,6 +171,8 @@ internal class TeamController : MonoBehaviour
         // round reset clears the hauls.
         TeamHaul.Reset();
         TeamCarts.Forget();
+        // Guests never arm the round (TeamRound.Arm clears it on the host): the previous level's checks go here.
+        TeamRound.ForgetCheckPoints();
         TeamState.ResetRound();
 
         verboseScanned = false;

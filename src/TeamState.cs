@@ -137,14 +137,16 @@ internal static class TeamState
     }
 
     /// <summary>What a team can spend: earned before this level, plus this level's
-    /// contributions so far, less what it already spent.</summary>
+    /// contributions so far (on a guest, the host's published haul: only the host counts
+    /// them), less what it already spent.</summary>
     public static int ReviveFunds(int team)
     {
         if (team != Red && team != Blue)
         {
             return 0;
         }
-        return Earned[team] + TeamHaul.LevelContributions()[team] - Spent[team];
+        int level = TeamNetworking.IsMasterSession ? TeamHaul.LevelContributions()[team] : Haul[team];
+        return Earned[team] + level - Spent[team];
     }
 
     public static void AddPurchased(string name, int team, int count)

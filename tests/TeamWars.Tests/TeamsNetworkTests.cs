@@ -130,6 +130,8 @@ public class TeamsNetworkTests : HostTest
     {
         LoadPlugin("[Extraction]\nExclusiveChecks = true\n");
         OpenRoom(2, 3);
+        // A level just before: its checks must not stand in for this one's (the claims come 0.3 s in).
+        EnterLevel(2);
         var level = EnterLevel(2);
         int check = level.Checks[1].photonView.ViewID;
         int valuable = GameHost.AddValuable(new Vector3(0f, 0f, 20f), 500f).GetComponent<PhotonView>().ViewID;
@@ -141,11 +143,18 @@ public class TeamsNetworkTests : HostTest
         StandInRoom.Deliver(1, EventRoundClosed, new object[] { Blue, 1, 2, -1 });
 
         Assert.Equal(Blue, TeamExclusiveClaims.OwnerOf(level.Checks[1]));
+        GameHost.Frames(1);
+        Assert.Equal(new Color(0.2f, 0.45f, 1f), level.Checks[1].spotlight1.color);
         TeamCheckConfirm.HolderFlags(level.Checks[0], out bool red, out bool blue);
         Assert.True(red && !blue);
         Assert.True(TeamTruckHold.TryGetSolo(out int soloTeam, out int soloSecs) && soloTeam == Red && soloSecs == 42);
         Assert.Equal(Red, TeamOwnership.TeamOfByView(valuable));
         Assert.True(TeamState.RoundClosed && TeamState.LastWinner == Blue && TeamState.RoundsWon[Blue] == 2);
+
+        // The host's tally: Azul earned 1000 before, hauled 3000 in this level, spent 500.
+        int[] accounts = { 0, 1000, 0, 500, 0, 0, 0, 0, 0, 3000, 0, 0, 0, 0, 0, -1, 0, 0 };
+        StandInRoom.Deliver(1, EventTally, new object[] { new[] { 1, Red, 2, Blue, 3, Red }, accounts, new float[3], false, new int[0], new int[0] });
+        Assert.Equal(3500, TeamState.ReviveFunds(Blue));
 
         // Actor 3 is no host: its published state and its host-only requests change nothing here.
         StandInRoom.Deliver(3, EventClaims, new object[] { new[] { check, Red } });
