@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using HarmonyLib;
 using UnityEngine;
 
 namespace TeamWars;
@@ -89,8 +90,6 @@ internal class TeamController : MonoBehaviour
 
     private void Update()
     {
-        bool inLevel = InLevel(out int key);
-
         if (TeamGate.Disabled)
         {
             // Single player: no team rules run. A level tracked while team mode was on is still
@@ -102,6 +101,22 @@ internal class TeamController : MonoBehaviour
             return;
         }
 
+        FollowLevel();
+        if (levelKey != 0)
+        {
+            LevelFrame();
+        }
+        else if (RunManager.instance != null && (SemiFunc.RunIsShop() || SemiFunc.RunIsLobby()))
+        {
+            ShopFrame();
+        }
+    }
+
+    // Also run before the truck is populated (EnterBeforePopulatePatch): a level set up before this
+    // controller's first frame in it is entered first, so the reset does not wipe what its setup notes.
+    private void FollowLevel()
+    {
+        bool inLevel = InLevel(out int key);
         // Leaving: the scene is no longer a level, or another level replaced it.
         if (levelKey != 0 && (!inLevel || key != levelKey))
         {
@@ -111,14 +126,17 @@ internal class TeamController : MonoBehaviour
         {
             EnterLevel(key);
         }
+    }
 
-        if (levelKey != 0)
+    [HarmonyPatch(typeof(PunManager), nameof(PunManager.TruckPopulateItemVolumes))]
+    private static class EnterBeforePopulatePatch
+    {
+        private static void Prefix()
         {
-            LevelFrame();
-        }
-        else if (RunManager.instance != null && (SemiFunc.RunIsShop() || SemiFunc.RunIsLobby()))
-        {
-            ShopFrame();
+            if (!TeamGate.Disabled)
+            {
+                Instance?.FollowLevel();
+            }
         }
     }
 

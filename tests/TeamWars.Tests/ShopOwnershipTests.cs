@@ -180,7 +180,6 @@ public class ShopOwnershipTests : HostTest
             TeamState.AddPurchased("Item Drone", team, 1);
         }
         GameHost.LoadLevel();
-        GameHost.Frames(1);
         var floor = GameObject.CreatePrimitive(PrimitiveType.Cube);
         floor.transform.position = Vector3.down * 0.5f;
         floor.transform.localScale = new Vector3(20f, 1f, 20f);
