@@ -416,7 +416,8 @@ internal static class TeamOwnership
         var scan = new Dictionary<string, List<ItemAttributes>>();
         foreach (ItemAttributes item in Object.FindObjectsOfType<ItemAttributes>())
         {
-            if (item == null) continue;
+            // Stock still on the shop's shelves is nobody's purchase and is left out of the scan.
+            if (item == null || item.shopItem) continue;
             string name = GameInternals.ItemName(item);
             // Items with no name cannot be paired to a purchase record and are left out of the
             // scan.

@@ -140,6 +140,27 @@ public class ShopOwnershipTests : HostTest
         Assert.Single(Object.FindObjectsOfType<ItemAttributes>());
     }
 
+    // Job 14 rules: with DuplicateForTeams off, stock left on the shelf after a purchase stays free to both teams.
+    [Fact]
+    public void StockLeftAfterAPurchaseStaysFree()
+    {
+        var drone = GameHost.DefineItem("Item Drone", itemType.drone, itemVolume.small, 3);
+        var (red, blue) = OpenShop("[Shop]\nDuplicateForTeams = false\n", drone, drone);
+        TeamState.Earned[0] = 5000;
+        var bought = Object.FindObjectsOfType<ItemAttributes>()[0];
+        GameHost.Grab(red, bought.physGrabObject);
+        GameHost.Release(red);
+        GameHost.Place(bought, Vector3.zero);
+        GameHost.Frames(1);
+        GameHost.PressButton(ShopManager.ShopCheckPoint(), red);
+        GameHost.Frames(20);
+
+        Assert.Equal(new[] { 1, 0 }, TeamState.PurchasedByName["Item Drone"]);
+        var left = Object.FindObjectOfType<ItemAttributes>().physGrabObject;
+        Assert.Equal(-1, TeamOwnership.TeamOf(left));
+        Assert.True(GameHost.Grab(blue, left));
+    }
+
     // Job 14 rules: the cost screen splits the bill per team, each team's first walkie is free in the bulk buy, a reroll is the presser's.
     [Fact]
     public void CostScreenSplitsTheBillAndWalkiesAreFree()
