@@ -81,6 +81,9 @@ internal static class CheckCartGatePatch
             if (extracting != null)
             {
                 queuedExtractions[__instance] = Time.time;
+                // The held point's StateSuccess has just written its own surplus over the round's; the
+                // extracting point keeps the one it was let in with until its bag is paid (TaxReturn).
+                RoundDirector.instance.extractionPointSurplus = GameInternals.ExtractionStateName(extracting) == "Extracting" ? letInSurplus : 0;
                 string queued = "Extraction queue: " + __instance.name + " -> Extracting held, " + extracting.name + " is still extracting";
                 // Logged only when the message changes, because this prefix runs again every time
                 // the held point retries.
@@ -91,6 +94,7 @@ internal static class CheckCartGatePatch
                 }
                 return false;
             }
+            letInSurplus = GameInternals.ExtractionSurplus();
         }
         if (!GateOn())
         {
@@ -351,6 +355,7 @@ internal static class CheckCartGatePatch
     private static readonly Dictionary<ExtractionPoint, int> bellStuckStreak = new Dictionary<ExtractionPoint, int>();
     private static readonly HashSet<ExtractionPoint> bellReopened = new HashSet<ExtractionPoint>();
     private static string? lastRefusal = null;
+    private static int letInSurplus;
 
     // How long Active lasts before the bell tube is allowed to count as stuck at all.
     private const float BellGraceSeconds = 5f;
@@ -433,7 +438,7 @@ internal static class CheckCartGatePatch
     {
         foreach (ExtractionPoint? other in TeamRound.CheckPoints())
         {
-            if (other != null && other != point && GameInternals.ExtractionStateName(other) == "Extracting")
+            if (other != null && other != point && GameInternals.ExtractionStateName(other) is "Extracting" or "TaxReturn")
             {
                 return other;
             }

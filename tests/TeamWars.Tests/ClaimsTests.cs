@@ -95,14 +95,15 @@ public class ClaimsTests : HostTest
         Assert.Equal(1, TeamExclusiveClaims.OwnerOf(second));
     }
 
-    // Job 9 rules: the route leads to the own check; one extraction at a time, the other's loot parked; last checks pay currency.
+    // Job 9 rules: the route leads to the own check; one extraction at a time, the other's loot parked, each owner's own bag; the last check pays currency.
     [Fact]
     public void OneExtractionAtATimeWithTheOtherLootParkedAndTheRouteOnTheTeamsCheck()
     {
-        LoadPlugin(Exclusive);
+        LoadPlugin("[Goals]\nCheckIntakeMaxPercent = 0\n" + Exclusive);
         OpenRoom(1, 2);
-        var level = EnterLevel(2, 3000f, 3000f, 4000f, 4000f);
-        var (blue, red) = (level.Checks[0], level.Checks[1]);
+        var level = EnterLevel(3, 3000f, 4000f, 4000f, 4000f);
+        var (shared, blue, red) = (level.Checks[0], level.Checks[1], level.Checks[2]);
+        GameHost.PressButton(shared, level.Players[1]);
         GameHost.PressButton(red, level.Players[1]);
         GameHost.PressButton(blue, level.Players[2]);
         GameHost.Frames(1);
@@ -110,20 +111,21 @@ public class ClaimsTests : HostTest
 
         GameHost.Place(level.Valuables[0], red.transform.position);
         GameHost.Place(level.Valuables[1], blue.transform.position);
-        int surplusPay = (3000 - red.haulGoal) / 1000 + (3000 - blue.haulGoal) / 1000;
         bool overlap = false, lootKept = true;
         for (int i = 0; i < 200 && !(Done(red) && Done(blue)); i++)
         {
             GameHost.Frames(1);
             overlap |= Extracting(red) && Extracting(blue);
-            lootKept &= (Extracting(red) || Done(red) || level.Valuables[0] != null) && (Extracting(blue) || Done(blue) || level.Valuables[1] != null);
+            lootKept &= (red.tubeSlammed || level.Valuables[0] != null) && (blue.tubeSlammed || level.Valuables[1] != null);
         }
-        GameHost.Frames(1);
+        GameHost.Place(level.Valuables[2], shared.transform.position);
+        RunUntil(() => Done(shared));
         Assert.False(overlap);
         Assert.True(lootKept);
-        Assert.Equal(new[] { 3000, 3000 }, TeamState.Haul);
-        Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<ValuableObject>(), v => v.name.StartsWith("Surplus"));
-        Assert.Equal(6 + surplusPay, StatsManager.instance.runStats["currency"]);
+        Assert.Equal(new[] { 3000, 4000 }, TeamState.Haul);
+        var bags = UnityEngine.Object.FindObjectsOfType<ValuableObject>().Where(v => v.name.StartsWith("Surplus")).ToList();
+        Assert.Equal(new[] { 3000 - red.haulGoal, 4000 - blue.haulGoal }, bags.OrderBy(b => TeamHaul.PreviewTeam(b.gameObject)).Select(b => (int)b.dollarValueCurrent));
+        Assert.Equal(11 + (4000 - shared.haulGoal) / 1000, StatsManager.instance.runStats["currency"]);
     }
 
     // Job 10: the last hitter's team owns the orb of the kill and, being done, gets it counted in the rival's check.
