@@ -558,14 +558,27 @@ internal static class TeamHaul
         }
     }
 
-    /// <summary>A gone entry was extracted: its check is extracting or has just finished, unbooked.</summary>
+    /// <summary>
+    /// A gone entry was extracted: its check, or else the check whose extraction took it (the game
+    /// extracts the whole haul list), is extracting or has just finished, unbooked. The entry is
+    /// booked to that check.
+    /// </summary>
     private static bool Extracted(Tracked entry)
     {
-        if (entry.Point == null || awarded.Contains(entry.Point.GetInstanceID()))
+        if (!Extracting(entry.Point))
+        {
+            entry.Point = System.Array.Find(TeamRound.CheckPoints(), Extracting);
+        }
+        return entry.Point != null;
+    }
+
+    private static bool Extracting(ExtractionPoint point)
+    {
+        if (point == null || awarded.Contains(point.GetInstanceID()))
         {
             return false;
         }
-        string state = GameInternals.ExtractionStateName(entry.Point);
+        string state = GameInternals.ExtractionStateName(point);
         return state == "Extracting" || Finished(state);
     }
 

@@ -91,6 +91,24 @@ public class RoundHaulTests : HostTest
         Assert.Equal(new[] { 9000, 5000 }, TeamState.Earned);
     }
 
+    // Job 5: the extraction takes loot lying in another check too, so it counts for its team there.
+    [Fact]
+    public void Job5_LootInAnotherCheckCountsWithTheExtractionThatTakesIt()
+    {
+        LoadPlugin(GateOff);
+        OpenRoom(1, 2, 3, 4);
+        var level = EnterLevel(3, 4000f, 1000f, 12000f);
+        PlayerAvatar rojo = level.Players[1], azul = level.Players[2];
+        var box = GameHost.AddBox(new Vector3(-3f, 0f, 15f), 2000);
+
+        Deliver(rojo, level.Valuables[0], level.Checks[0]);
+        Deliver(azul, box, level.Checks[0]);
+        Deliver(azul, level.Valuables[1], level.Checks[1]);
+        Extract(level.Checks[0], rojo);
+        Assert.Equal(7000, StatsManager.instance.RunStat("totalHaul"));
+        Assert.Equal(new[] { 4000, 3000 }, TeamState.Haul);
+    }
+
     // Loot carried out and delivered again counts for the new carrier's team; loot nobody carried counts for no team.
     [Fact]
     public void LootCountsForItsLastDeliveryAndUnheldLootForNobody()
