@@ -221,8 +221,9 @@ internal static class TeamHaul
     // ---------------------------------------------------------------
 
     /// <summary>
-    /// Value of the team's items on the haul lists inside the check. Soul-owned orbs are left out,
-    /// as the intake cap leaves them out (TeamRound.CollectTeamIntake).
+    /// Value of the team's items on the haul lists inside the check, plus what they already gave to
+    /// the check's running extraction. Soul-owned orbs are left out, as the intake cap leaves them
+    /// out (TeamRound.CollectTeamIntake).
     /// </summary>
     public static int PendingForTeamInCheck(int team, ExtractionPoint point)
     {
@@ -263,6 +264,23 @@ internal static class TeamHaul
                 {
                     total += GameInternals.BoxCurrentValue(box);
                 }
+            }
+        }
+        return total + GivenForTeamInCheck(team, point);
+    }
+
+    /// <summary>
+    /// Value the team's items already gave to the check's running extraction: booked to it, or
+    /// gone since the last Track and about to be.
+    /// </summary>
+    public static int GivenForTeamInCheck(int team, ExtractionPoint point)
+    {
+        int total = delivered.TryGetValue(point.GetInstanceID(), out int[] sum) ? sum[team] : 0;
+        foreach (Tracked entry in tracked.Values)
+        {
+            if (entry.Object == null && entry.Team == team && Extracted(entry) && entry.Point == point)
+            {
+                total += entry.Value;
             }
         }
         return total;

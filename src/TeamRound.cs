@@ -321,7 +321,9 @@ namespace TeamWars
                     var values = new List<int>();
                     var objects = new List<GameObject>();
                     CollectTeamIntake(list, team, point, ids, values, objects);
-                    int total = 0;
+                    // What the side already gave to this check's running extraction counts against its cap.
+                    int given = TeamHaul.GivenForTeamInCheck(team, point);
+                    int total = given;
                     foreach (int value in values)
                         total += value;
                     // With no collected entries there is nothing to park, even when the totals
@@ -329,7 +331,7 @@ namespace TeamWars
                     if (total <= cap || ids.Count == 0) continue;
                     // Keep the highest-value subset that fits the cap, send the
                     // rest back to the tray.
-                    var keep = BestKeepSubset(values, cap);
+                    var keep = BestKeepSubset(values, Mathf.Max(0, cap - given));
                     int parked = 0, kept = 0;
                     for (int i = 0; i < ids.Count; i++)
                     {
@@ -369,6 +371,11 @@ namespace TeamWars
                 return true;
             int cap = CheckIntakeCap(team);
             if (cap <= 0) return true;
+            // What the side already gave to this check's running extraction counts against its
+            // cap: a newcomer that does not fit beside it is refused.
+            int given = TeamHaul.GivenForTeamInCheck(team, point);
+            if (given > 0 && given + entering > cap) return false;
+            cap -= given;
             RoundDirector director = RoundDirector.instance;
             var list = director != null ? director.dollarHaulList : null;
             if (list == null) return true;

@@ -139,7 +139,7 @@ public class RoundHaulTests : HostTest
             .Select(label => label.text).SingleOrDefault();
     }
 
-    // Job 6: best-fill admit trims back to the tray, a veto shows on the notice, refused loot counts once it fits, the last check is uncapped.
+    // Job 6: best-fill admit trims back to the tray, a veto shows on the notice, refused loot counts once it fits and stays out while the check extracts, the last check is uncapped.
     [Fact]
     public void Job6_ATeamsIntakeInOneCheckStopsAtItsCap()
     {
@@ -164,6 +164,7 @@ public class RoundHaulTests : HostTest
         GameHost.Place(level.Valuables[1], new Vector3(0f, 0f, 20f));
         GameHost.Frames(4);
         Assert.Equal(new[] { v[0], v[2] }.ToHashSet(), haul.ToHashSet());
+        Deliver(rojo, level.Valuables[1], check);
 
         level.Round.haulGoal = 2000;
         for (int i = 0; i < 200 && check.currentState != ExtractionPoint.State.Complete; i++)
@@ -175,6 +176,7 @@ public class RoundHaulTests : HostTest
             Deliver(rojo, level.Valuables[i], last);
         }
         Assert.Equal(new[] { v[1], v[3], v[4] }, haul);
+        Assert.Equal(new[] { 2000, 0 }, TeamState.Haul);
     }
 
     // Job 17: the save carries the level's contributions and rounds, a new run clears them, a load restores them.
