@@ -221,8 +221,9 @@ internal static class TeamHaul
     // ---------------------------------------------------------------
 
     /// <summary>
-    /// Value of the team's items on the haul lists inside the check. Soul-owned orbs are left out,
-    /// as the intake cap leaves them out (TeamRound.CollectTeamIntake).
+    /// Value of the team's items on the haul lists inside the check, plus what they already gave to
+    /// the check's running extraction. Soul-owned orbs are left out, as the intake cap leaves them
+    /// out (TeamRound.CollectTeamIntake).
     /// </summary>
     public static int PendingForTeamInCheck(int team, ExtractionPoint point)
     {
@@ -263,6 +264,23 @@ internal static class TeamHaul
                 {
                     total += GameInternals.BoxCurrentValue(box);
                 }
+            }
+        }
+        return total + GivenForTeamInCheck(team, point);
+    }
+
+    /// <summary>
+    /// Value the team's items already gave to the check's running extraction: booked to it, or
+    /// gone since the last Track and about to be.
+    /// </summary>
+    public static int GivenForTeamInCheck(int team, ExtractionPoint point)
+    {
+        int total = delivered.TryGetValue(point.GetInstanceID(), out int[] sum) ? sum[team] : 0;
+        foreach (Tracked entry in tracked.Values)
+        {
+            if (entry.Object == null && entry.Team == team && Extracted(entry) && entry.Point == point)
+            {
+                total += entry.Value;
             }
         }
         return total;
@@ -558,14 +576,27 @@ internal static class TeamHaul
         }
     }
 
-    /// <summary>A gone entry was extracted: its check is extracting or has just finished, unbooked.</summary>
+    /// <summary>
+    /// A gone entry was extracted: its check, or else the check whose extraction took it (the game
+    /// extracts the whole haul list), is extracting or has just finished, unbooked. The entry is
+    /// booked to that check.
+    /// </summary>
     private static bool Extracted(Tracked entry)
     {
-        if (entry.Point == null || awarded.Contains(entry.Point.GetInstanceID()))
+        if (!Extracting(entry.Point))
+        {
+            entry.Point = System.Array.Find(TeamRound.CheckPoints(), Extracting);
+        }
+        return entry.Point != null;
+    }
+
+    private static bool Extracting(ExtractionPoint point)
+    {
+        if (point == null || awarded.Contains(point.GetInstanceID()))
         {
             return false;
         }
-        string state = GameInternals.ExtractionStateName(entry.Point);
+        string state = GameInternals.ExtractionStateName(point);
         return state == "Extracting" || Finished(state);
     }
 

@@ -91,6 +91,24 @@ public class RoundHaulTests : HostTest
         Assert.Equal(new[] { 9000, 5000 }, TeamState.Earned);
     }
 
+    // Job 5: the extraction takes loot lying in another check too, so it counts for its team there.
+    [Fact]
+    public void Job5_LootInAnotherCheckCountsWithTheExtractionThatTakesIt()
+    {
+        LoadPlugin(GateOff);
+        OpenRoom(1, 2, 3, 4);
+        var level = EnterLevel(3, 4000f, 1000f, 12000f);
+        PlayerAvatar rojo = level.Players[1], azul = level.Players[2];
+        var box = GameHost.AddBox(new Vector3(-3f, 0f, 15f), 2000);
+
+        Deliver(rojo, level.Valuables[0], level.Checks[0]);
+        Deliver(azul, box, level.Checks[0]);
+        Deliver(azul, level.Valuables[1], level.Checks[1]);
+        Extract(level.Checks[0], rojo);
+        Assert.Equal(7000, StatsManager.instance.RunStat("totalHaul"));
+        Assert.Equal(new[] { 4000, 3000 }, TeamState.Haul);
+    }
+
     // Loot carried out and delivered again counts for the new carrier's team; loot nobody carried counts for no team.
     [Fact]
     public void LootCountsForItsLastDeliveryAndUnheldLootForNobody()
@@ -121,7 +139,7 @@ public class RoundHaulTests : HostTest
             .Select(label => label.text).SingleOrDefault();
     }
 
-    // Job 6: best-fill admit trims back to the tray, a veto shows on the notice, refused loot counts once it fits, the last check is uncapped.
+    // Job 6: best-fill admit trims back to the tray, a veto shows on the notice, refused loot counts once it fits and stays out while the check extracts, the last check is uncapped.
     [Fact]
     public void Job6_ATeamsIntakeInOneCheckStopsAtItsCap()
     {
@@ -146,6 +164,7 @@ public class RoundHaulTests : HostTest
         GameHost.Place(level.Valuables[1], new Vector3(0f, 0f, 20f));
         GameHost.Frames(4);
         Assert.Equal(new[] { v[0], v[2] }.ToHashSet(), haul.ToHashSet());
+        Deliver(rojo, level.Valuables[1], check);
 
         level.Round.haulGoal = 2000;
         for (int i = 0; i < 200 && check.currentState != ExtractionPoint.State.Complete; i++)
@@ -157,6 +176,7 @@ public class RoundHaulTests : HostTest
             Deliver(rojo, level.Valuables[i], last);
         }
         Assert.Equal(new[] { v[1], v[3], v[4] }, haul);
+        Assert.Equal(new[] { 2000, 0 }, TeamState.Haul);
     }
 
     // Job 17: the save carries the level's contributions and rounds, a new run clears them, a load restores them.
