@@ -83,7 +83,7 @@ internal static class CheckCartGatePatch
                 queuedExtractions[__instance] = Time.time;
                 // The held point's StateSuccess has just written its own surplus over the round's; the
                 // extracting point keeps the one it was let in with until its bag is paid (TaxReturn).
-                RoundDirector.instance.extractionPointSurplus = GameInternals.ExtractionStateName(extracting) == "Extracting" ? letInSurplus : 0;
+                GameInternals.SetExtractionSurplus(GameInternals.ExtractionStateName(extracting) == "Extracting" ? letInSurplus : 0);
                 string queued = "Extraction queue: " + __instance.name + " -> Extracting held, " + extracting.name + " is still extracting";
                 // Logged only when the message changes, because this prefix runs again every time
                 // the held point retries.

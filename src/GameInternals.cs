@@ -53,6 +53,16 @@ internal static class GameInternals
         }
     }
 
+    /// <summary>Puts back the pending surplus of the check that is extracting (a held check wrote its own over it).</summary>
+    public static void SetExtractionSurplus(int value)
+    {
+        RoundDirector director = RoundDirector.instance;
+        if (director != null)
+        {
+            director.extractionPointSurplus = value;
+        }
+    }
+
     /// <summary>The game's own count of checks in the level (0 before it has listed them).</summary>
     public static int ExtractionPointTotal()
     {
