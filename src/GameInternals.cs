@@ -46,11 +46,7 @@ internal static class GameInternals
     /// <summary>Zeroes the pending surplus once it was paid as team bags, so vanilla pays nothing twice.</summary>
     public static void ClearExtractionSurplus()
     {
-        RoundDirector director = RoundDirector.instance;
-        if (director != null)
-        {
-            director.extractionPointSurplus = 0;
-        }
+        SetExtractionSurplus(0);
     }
 
     /// <summary>Puts back the pending surplus of the check that is extracting (a held check wrote its own over it).</summary>
