@@ -200,7 +200,7 @@ namespace TeamWars {
 				List<KeyValuePair<ItemAttributes, int>> layout = TeamOwnership.PairPurchases(entry.Key, present, entry.Value);
 				foreach (KeyValuePair<ItemAttributes, int> claim in layout) {
 					ItemAttributes item = claim.Key;
-					if (!Already(item)) { placed[claim.Value].Add(item); }
+					placed[claim.Value].Add(item); // arranged items keep their slot; the loop below moves only the rest
 				}
 			}
 			// Spawned copies land at the end of each team's list, so they take the last slots
@@ -212,7 +212,7 @@ namespace TeamWars {
 			// stops after pass 1 and red keeps filling through pass 4.
 			for (int pass = 0; pass < passMax && remaining > 0; pass++) { // both teams in step
 				for (int team = 0; team < 2 && remaining > 0; team++) {
-					if (pass >= placed[team].Count) { continue; }
+					if (pass >= placed[team].Count || Already(placed[team][pass])) { continue; }
 					if (Place(placed[team][pass], team, pass, placed[team].Count, anchor, lateral, length, rotation)) {
 						remaining--;
 						if (team == 0) { red++; } else { blue++; }

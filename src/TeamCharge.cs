@@ -75,13 +75,14 @@ namespace TeamWars
                 lastEnergyPerCrystal = value;
             }
 
-            // A value of zero or less means the energy per crystal is unknown. Crystals are then
-            // kept as a count and turned into energy later by FlushPending.
-            if (value <= 0)
+            // A value of zero or less means the energy per crystal is unknown, and before the run's
+            // split the base pool is still to be set. Crystals are then kept as a count and turned
+            // into energy later by FlushPending.
+            if (value <= 0 || !runSplit)
             {
-                // station value not known yet — settle once it knows the value
+                // station value or split not known yet — settle once the station has both
                 pendingCrystals[team] += count;
-                Plugin.Log($"Charger credit: {count} crystal(s) -> {TeamLabel(team)} queued (station value unknown yet)");
+                Plugin.Log($"Charger credit: {count} crystal(s) -> {TeamLabel(team)} queued (station not ready yet)");
                 return;
             }
             // Queued crystals are settled before the new credit, so no queued crystal is left
@@ -110,12 +111,6 @@ namespace TeamWars
         {
             if (!TeamNetworking.IsMasterSession || station == null) return;
 
-            var value = GameInternals.StationEnergyPerCrystal(station);
-            if (value > 0)
-            {
-                lastEnergyPerCrystal = value;
-                FlushPending(value);
-            }
             // The warnings are cleared here so a new station can report blocked batteries again.
             blockedWarned.Clear();
 
@@ -131,6 +126,13 @@ namespace TeamWars
                 TeamState.Charge[0] = red;
                 TeamState.Charge[1] = total - red;
                 Plugin.Log($"Charger split: base pool {total} -> Rojo {red}, Azul {total - red}");
+            }
+            // Queued crystals are settled after the split, so the split can't overwrite them.
+            var value = GameInternals.StationEnergyPerCrystal(station);
+            if (value > 0)
+            {
+                lastEnergyPerCrystal = value;
+                FlushPending(value);
             }
             Mirror(station);
         }

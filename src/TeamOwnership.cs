@@ -332,8 +332,9 @@ internal static class TeamOwnership
             if (material == null) continue;
             // A renderer is recorded once; Cloned marks that its material instance was created
             // here and must be destroyed on restore.
-            if (record != null && !record.Exists(entry => entry.Renderer == renderer))
-                record.Add(new ShopTint { Renderer = renderer, Original = shared, Cloned = true });
+            ShopTint known = record?.Find(entry => entry.Renderer == renderer);
+            if (known != null) known.Cloned = true;
+            else record?.Add(new ShopTint { Renderer = renderer, Original = shared, Cloned = true });
             if (material.HasProperty("_Color")) material.color = color;
             if (material.HasProperty("_BaseColor")) material.SetColor("_BaseColor", color);
         }

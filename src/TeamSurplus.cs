@@ -79,6 +79,7 @@ internal static class TeamSurplus
         side.y = 0f;
         side = side.normalized;
 
+        int unpaid = 0;
         for (int team = 0; team <= 1; team++)
         {
             int share = shares[team];
@@ -92,6 +93,7 @@ internal static class TeamSurplus
             {
                 Plugin.Log($"Surplus split: no bag spawned for {TeamLabel(team)} " +
                            $"(share {share})");
+                unpaid += share;
                 continue;
             }
             GameInternals.SetValuableOverride(bag.GetComponent<ValuableObject>(), share);
@@ -103,10 +105,10 @@ internal static class TeamSurplus
             if (view != null) TeamOwnership.MarkPermanent(view.ViewID);
             Plugin.Log($"Surplus split: {TeamLabel(team)} gets {share} of {surplus}");
         }
-        // Cleared only after the split spawns, so the vanilla spawn cannot pay the surplus out a
-        // second time.
-        GameInternals.ClearExtractionSurplus();
-        return false;
+        // Set only after the split spawns, so the vanilla spawn cannot pay the surplus out a
+        // second time; a share whose bag failed is left to the vanilla bag, as on a claimed check.
+        GameInternals.SetExtractionSurplus(unpaid);
+        return unpaid > 0;
     }
 
     /// <summary>

@@ -21,7 +21,8 @@ public class ShopOwnershipTests : HostTest
         GameHost.Frames(1);
         Assert.Equal(new[] { 30f, 31f }, TeamState.Charge);
 
-        var crystal = Carried(level.Players[2], GameHost.DefineItem(TeamCharge.CrystalItemName, itemType.power_crystal, itemVolume.power_crystal, 1));
+        var crystalItem = GameHost.DefineItem(TeamCharge.CrystalItemName, itemType.power_crystal, itemVolume.power_crystal, 1);
+        var crystal = Carried(level.Players[2], crystalItem);
         var battery = Carried(level.Players[1], GameHost.DefineItem("Drone", itemType.drone, itemVolume.small, 2)).GetComponent<ItemBattery>();
         battery.batteryLife = 50f;
         GameHost.Frames(6);
@@ -31,6 +32,16 @@ public class ShopOwnershipTests : HostTest
         Assert.True(battery.batteryLife > 50f);
         Assert.Equal(30f - (battery.batteryLife - 50f) / 10f, TeamState.Charge[0], 3);
         Assert.Equal(Mathf.RoundToInt(TeamState.Charge[0] + TeamState.Charge[1]), station.chargeTotal);
+
+        // A new run: a crystal credited before the run's first station starts stays on top of that station's split.
+        StatsManager.instance.RunStartStats();
+        Carried(level.Players[2], crystalItem);
+        GameHost.Frames(6);
+        GameHost.LoadLevel();
+        StatsManager.instance.runStats["chargingStationCharge"] = 61;
+        GameHost.AddChargingStation(StationAt);
+        GameHost.Frames(1);
+        Assert.Equal(new[] { 30f, 41f }, TeamState.Charge);
     }
 
     // Job 12 rules: batteries of no team or of an empty team are not charged, and a second station does not split again.
