@@ -719,20 +719,20 @@ namespace TeamWars
                 }
                 // An unknown check reports both teams missing, so its gate stays shut until Ensure
                 // builds a button for it.
-                missing.Add(0);
-                missing.Add(1);
+                missing.Add(TeamState.Red);
+                missing.Add(TeamState.Blue);
                 return missing;
             }
             // The flag is re-armed once a button is found, so the next missing-button episode logs
             // again.
             noPointLogged = false;
-            if (!Holds(index, 0))
+            if (!Holds(index, TeamState.Red))
             {
-                missing.Add(0);
+                missing.Add(TeamState.Red);
             }
-            if (!Holds(index, 1))
+            if (!Holds(index, TeamState.Blue))
             {
-                missing.Add(1);
+                missing.Add(TeamState.Blue);
             }
             if (TeamExclusiveClaims.Enabled)
             {
@@ -748,11 +748,11 @@ namespace TeamWars
                 {
                     // A granted solo release removes the other team from the missing list. This
                     // runs after KeepOwner, so it can also drop a team that KeepOwner left in.
-                    missing.Remove(solo.SoloTeam == 0 ? 1 : 0);
+                    missing.Remove(solo.SoloTeam == TeamState.Red ? TeamState.Blue : TeamState.Red);
                 }
                 if (solo.GoalSoloBypass && solo.GoalSoloTeam != -1)
                 {
-                    missing.Remove(solo.GoalSoloTeam == 0 ? 1 : 0);
+                    missing.Remove(solo.GoalSoloTeam == TeamState.Red ? TeamState.Blue : TeamState.Red);
                 }
             }
             return missing;
@@ -771,11 +771,11 @@ namespace TeamWars
                 int owner = TeamExclusiveClaims.OwnerOf(point);
                 // An exclusive claim needs only the owner's hold; an owner of -1 (or any other
                 // value) falls through to the dual-hold rule.
-                if (owner == 0)
+                if (owner == TeamState.Red)
                 {
                     return button.Red;
                 }
-                if (owner == 1)
+                if (owner == TeamState.Blue)
                 {
                     return button.Blue;
                 }
@@ -815,8 +815,8 @@ namespace TeamWars
             {
                 return;
             }
-            bool red = Holds(index, 0);
-            bool blue = Holds(index, 1);
+            bool red = Holds(index, TeamState.Red);
+            bool blue = Holds(index, TeamState.Blue);
             Button button = buttons[index];
             bool unclaimed = !TeamExclusiveClaims.Enabled || TeamExclusiveClaims.OwnerOf(button.Point) == -1;
             // Solo streaks run only on unclaimed checks. On a claimed check both streaks and
@@ -833,11 +833,11 @@ namespace TeamWars
             // The missing side is filled in from a granted release: a blue solo release (team 1)
             // sets Red, so Red && Blue read as confirmed even though only one team holds. This
             // applies only while the check is unclaimed.
-            button.Red = red || (unclaimed && ((button.SoloBypass && button.SoloTeam == 1)
-                || (button.GoalSoloBypass && button.GoalSoloTeam == 1)));
+            button.Red = red || (unclaimed && ((button.SoloBypass && button.SoloTeam == TeamState.Blue)
+                || (button.GoalSoloBypass && button.GoalSoloTeam == TeamState.Blue)));
             // Mirror of the line above: a red solo release (team 0) stands in for the blue hold.
-            button.Blue = blue || (unclaimed && ((button.SoloBypass && button.SoloTeam == 0)
-                || (button.GoalSoloBypass && button.GoalSoloTeam == 0)));
+            button.Blue = blue || (unclaimed && ((button.SoloBypass && button.SoloTeam == TeamState.Red)
+                || (button.GoalSoloBypass && button.GoalSoloTeam == TeamState.Red)));
         }
 
         // a claimed check carries no solo streak or release
@@ -871,7 +871,7 @@ namespace TeamWars
             }
             Button button = buttons[index];
             int owner = TeamExclusiveClaims.OwnerOf(point);
-            string claim = owner == 0 ? "Rojo" : owner == 1 ? "Azul" : "shared";
+            string claim = owner == TeamState.Red ? "Rojo" : owner == TeamState.Blue ? "Azul" : "shared";
             return $"btn{index} haul {GameInternals.CheckHaul(point)}/"
                 + $"{GameInternals.CheckGoal(point)} {claim}"
                 + $" holds R={button.Red} B={button.Blue} bypass solo={button.SoloBypass} goals={button.GoalSoloBypass}";
@@ -914,7 +914,7 @@ namespace TeamWars
             }
             // redHold and blueHold differ here, so exactly one team holds: 0 when red holds, 1
             // when blue holds.
-            int team = !redHold ? 1 : 0;
+            int team = !redHold ? TeamState.Blue : TeamState.Red;
             bool red = redHold;
             TeamState.LivingCounts(out int redAlive, out int blueAlive);
             // Checks the opposing team's living count. A solo streak against a wiped team never
@@ -934,13 +934,13 @@ namespace TeamWars
                 button.SoloTeam = team;
                 button.SoloSince = Time.time;
                 button.SoloBypass = false;
-                Plugin.Log($"Confirm button {index}: solo hold by {(team == 0 ? "Rojo" : "Azul")} "
+                Plugin.Log($"Confirm button {index}: solo hold by {(team == TeamState.Red ? "Rojo" : "Azul")} "
                     + $"({minutes:F1} min to release)");
             }
             else if (!button.SoloBypass && Time.time - button.SoloSince >= minutes * 60f)
             {
                 button.SoloBypass = true;
-                Plugin.Log($"Confirm button {index}: RELEASED (solo {(team == 0 ? "Rojo" : "Azul")} "
+                Plugin.Log($"Confirm button {index}: RELEASED (solo {(team == TeamState.Red ? "Rojo" : "Azul")} "
                     + $"hold {minutes:F1} min)");
             }
         }
@@ -1020,7 +1020,7 @@ namespace TeamWars
             // Any single-team hold closes an open gap, so the grace period restarts from zero on
             // the next drop.
             button.GoalSoloGapSince = 0f; // a single hold is the current truth
-            int team = !redHold ? 1 : 0;
+            int team = !redHold ? TeamState.Blue : TeamState.Red;
             bool red = redHold;
             TeamState.LivingCounts(out int redAlive, out int blueAlive);
             if ((red ? blueAlive : redAlive) == 0)
@@ -1040,14 +1040,14 @@ namespace TeamWars
             {
                 // The streak may only start once both teams have met their goals. Until then the
                 // start time stays at 0, and the check repeats every tick.
-                if (!TeamRound.GoalMet(0) || !TeamRound.GoalMet(1))
+                if (!TeamRound.GoalMet(TeamState.Red) || !TeamRound.GoalMet(TeamState.Blue))
                 {
                     if (!button.GoalSoloDenied)
                     {
                         // Set once per denial so the log line is not repeated every tick. It is
                         // cleared when a streak starts or is reset.
                         button.GoalSoloDenied = true; // one log per denial, not per tick
-                        Plugin.Log($"Confirm button {index}: solo hold by {(team == 0 ? "Rojo" : "Azul")} "
+                        Plugin.Log($"Confirm button {index}: solo hold by {(team == TeamState.Red ? "Rojo" : "Azul")} "
                             + $"without both goals (Rojo {TeamState.Haul[0]}/{TeamState.Goal[0]} "
                             + $"Azul {TeamState.Haul[1]}/{TeamState.Goal[1]}): streak waits for the goals");
                     }
@@ -1061,7 +1061,7 @@ namespace TeamWars
                 button.GoalSoloBypass = false;
                 button.GoalSoloDenied = false;
                 Plugin.Log($"Confirm button {index}: both-goals solo hold "
-                    + $"by {(team == 0 ? "Rojo" : "Azul")} ({minutes:F1} min to release)");
+                    + $"by {(team == TeamState.Red ? "Rojo" : "Azul")} ({minutes:F1} min to release)");
             }
             else
             {
@@ -1073,7 +1073,7 @@ namespace TeamWars
                 if (!button.GoalSoloBypass && Time.time - button.GoalSoloSince >= minutes * 60f)
                 {
                     button.GoalSoloBypass = true;
-                    Plugin.Log($"Confirm button {index}: RELEASED (both-goals solo {(team == 0 ? "Rojo" : "Azul")} "
+                    Plugin.Log($"Confirm button {index}: RELEASED (both-goals solo {(team == TeamState.Red ? "Rojo" : "Azul")} "
                         + $"hold {minutes:F1} min)");
                 }
             }
