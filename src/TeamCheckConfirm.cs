@@ -34,9 +34,9 @@ namespace TeamWars
             public bool GoalSoloBypass;
             public float GoalSoloGapSince;
             public bool GoalSoloDenied;
-            public int SoloTeam = -1;  // team holding solo, -1 none
-            public int GoalSoloTeam = -1;
-            public int SoloSyncedTeam = -1;
+            public int SoloTeam = TeamApi.TeamNone;  // team holding solo, -1 none
+            public int GoalSoloTeam = TeamApi.TeamNone;
+            public int SoloSyncedTeam = TeamApi.TeamNone;
             public int SoloSyncedSecs = -1;
             public int SentSoloTeam = int.MinValue;
             public int SentSoloSecs = int.MinValue;
@@ -744,13 +744,13 @@ namespace TeamWars
             if (index >= 0 && index < buttons.Count)
             {
                 Button solo = buttons[index];
-                if (solo.SoloBypass && solo.SoloTeam != -1)
+                if (solo.SoloBypass && solo.SoloTeam != TeamApi.TeamNone)
                 {
                     // A granted solo release removes the other team from the missing list. This
                     // runs after KeepOwner, so it can also drop a team that KeepOwner left in.
                     missing.Remove(solo.SoloTeam == TeamState.Red ? TeamState.Blue : TeamState.Red);
                 }
-                if (solo.GoalSoloBypass && solo.GoalSoloTeam != -1)
+                if (solo.GoalSoloBypass && solo.GoalSoloTeam != TeamApi.TeamNone)
                 {
                     missing.Remove(solo.GoalSoloTeam == TeamState.Red ? TeamState.Blue : TeamState.Red);
                 }
@@ -818,7 +818,7 @@ namespace TeamWars
             bool red = Holds(index, TeamState.Red);
             bool blue = Holds(index, TeamState.Blue);
             Button button = buttons[index];
-            bool unclaimed = !TeamExclusiveClaims.Enabled || TeamExclusiveClaims.OwnerOf(button.Point) == -1;
+            bool unclaimed = !TeamExclusiveClaims.Enabled || TeamExclusiveClaims.OwnerOf(button.Point) == TeamApi.TeamNone;
             // Solo streaks run only on unclaimed checks. On a claimed check both streaks and
             // releases are wiped every refresh, so claiming a check mid-streak cancels it.
             if (unclaimed)
@@ -844,18 +844,18 @@ namespace TeamWars
         private static void ResetClaimedSolo(int index)
         {
             var button = buttons[index];
-            if (button.SoloTeam != -1 || button.SoloBypass)
+            if (button.SoloTeam != TeamApi.TeamNone || button.SoloBypass)
             {
                 Plugin.Log($"Confirm button {index}: solo streak cleared (check claimed)");
             }
-            button.SoloTeam = -1;
+            button.SoloTeam = TeamApi.TeamNone;
             button.SoloSince = 0f;
             button.SoloBypass = false;
-            if (button.GoalSoloTeam != -1 || button.GoalSoloBypass)
+            if (button.GoalSoloTeam != TeamApi.TeamNone || button.GoalSoloBypass)
             {
                 Plugin.Log($"Confirm button {index}: both-goals solo streak cleared (check claimed)");
             }
-            button.GoalSoloTeam = -1;
+            button.GoalSoloTeam = TeamApi.TeamNone;
             button.GoalSoloSince = 0f;
             button.GoalSoloBypass = false;
             button.GoalSoloGapSince = 0f;
@@ -894,7 +894,7 @@ namespace TeamWars
             // already granted, so turning the setting off closes an open gate.
             if (minutes <= 0f)
             {
-                button.SoloTeam = -1;
+                button.SoloTeam = TeamApi.TeamNone;
                 button.SoloSince = 0f;   // off toggle takes effect on the next check
                 button.SoloBypass = false;
                 return;
@@ -907,7 +907,7 @@ namespace TeamWars
                 {
                     Plugin.Log($"Confirm button {index}: solo release lost (hold dropped)");
                 }
-                button.SoloTeam = -1;
+                button.SoloTeam = TeamApi.TeamNone;
                 button.SoloSince = 0f;
                 button.SoloBypass = false;
                 return;
@@ -921,7 +921,7 @@ namespace TeamWars
             // starts, and a running one is dropped.
             if ((red ? blueAlive : redAlive) == 0)
             {
-                button.SoloTeam = -1; // the other team has nobody alive
+                button.SoloTeam = TeamApi.TeamNone; // the other team has nobody alive
                 button.SoloSince = 0f;
                 button.SoloBypass = false;
                 return;
@@ -959,7 +959,7 @@ namespace TeamWars
             float minutes = GoalSoloMinutes();
             if (minutes <= 0f)
             {
-                button.GoalSoloTeam = -1;
+                button.GoalSoloTeam = TeamApi.TeamNone;
                 button.GoalSoloSince = 0f; // off toggle takes effect on the next check
                 button.GoalSoloBypass = false;
                 button.GoalSoloGapSince = 0f;
@@ -974,7 +974,7 @@ namespace TeamWars
                 {
                     Plugin.Log($"Confirm button {index}: both-goals solo release lost (dual hold)");
                 }
-                button.GoalSoloTeam = -1;
+                button.GoalSoloTeam = TeamApi.TeamNone;
                 button.GoalSoloSince = 0f;
                 button.GoalSoloBypass = false;
                 button.GoalSoloGapSince = 0f;
@@ -990,13 +990,13 @@ namespace TeamWars
                 if (button.GoalSoloBypass)
                 {
                     Plugin.Log($"Confirm button {index}: both-goals solo release lost (hold dropped)");
-                    button.GoalSoloTeam = -1;
+                    button.GoalSoloTeam = TeamApi.TeamNone;
                     button.GoalSoloSince = 0f;
                     button.GoalSoloBypass = false;
                     button.GoalSoloGapSince = 0f;
                     button.GoalSoloDenied = false;
                 }
-                else if (button.GoalSoloTeam == -1 || button.GoalSoloSince == 0f)
+                else if (button.GoalSoloTeam == TeamApi.TeamNone || button.GoalSoloSince == 0f)
                 {
                     // no streak running: nothing to keep
                 }
@@ -1010,7 +1010,7 @@ namespace TeamWars
                 {
                     Plugin.Log($"Confirm button {index}: both-goals solo streak reset "
                         + $"(hold gap {Time.time - button.GoalSoloGapSince:F1}s)");
-                    button.GoalSoloTeam = -1;
+                    button.GoalSoloTeam = TeamApi.TeamNone;
                     button.GoalSoloSince = 0f;
                     button.GoalSoloGapSince = 0f;
                     button.GoalSoloDenied = false;
@@ -1025,12 +1025,12 @@ namespace TeamWars
             TeamState.LivingCounts(out int redAlive, out int blueAlive);
             if ((red ? blueAlive : redAlive) == 0)
             {
-                if (button.GoalSoloTeam != -1)
+                if (button.GoalSoloTeam != TeamApi.TeamNone)
                 {
                     Plugin.Log($"Confirm button {index}: both-goals solo streak reset "
                         + $"(other team wiped: Rojo {redAlive} Azul {blueAlive} vivos)");
                 }
-                button.GoalSoloTeam = -1; // nobody to hold against: nothing to guard
+                button.GoalSoloTeam = TeamApi.TeamNone; // nobody to hold against: nothing to guard
                 button.GoalSoloSince = 0f;
                 button.GoalSoloBypass = false;
                 button.GoalSoloDenied = false;
@@ -1051,7 +1051,7 @@ namespace TeamWars
                             + $"without both goals (Rojo {TeamState.Haul[0]}/{TeamState.Goal[0]} "
                             + $"Azul {TeamState.Haul[1]}/{TeamState.Goal[1]}): streak waits for the goals");
                     }
-                    button.GoalSoloTeam = -1;
+                    button.GoalSoloTeam = TeamApi.TeamNone;
                     button.GoalSoloSince = 0f;
                     button.GoalSoloBypass = false;
                     return;
@@ -1083,23 +1083,23 @@ namespace TeamWars
         // seconds left (rounded up); -1/-1 when none runs or the check is claimed.
         private static void SoloLive(int index, out int team, out int secs)
         {
-            team = -1;
+            team = TeamApi.TeamNone;
             secs = -1;
             if (index < 0 || index >= buttons.Count)
             {
                 return;
             }
             Button button = buttons[index];
-            if (TeamExclusiveClaims.Enabled && TeamExclusiveClaims.OwnerOf(button.Point) != -1)
+            if (TeamExclusiveClaims.Enabled && TeamExclusiveClaims.OwnerOf(button.Point) != TeamApi.TeamNone)
             {
                 return;
             }
-            int bestTeam = -1;
+            int bestTeam = TeamApi.TeamNone;
             float bestRemaining = float.MaxValue;
             float minutes = SoloMinutes();
             // Only streaks still counting down take part; a granted release or an idle streak
             // gives no countdown.
-            if (minutes > 0f && !button.SoloBypass && button.SoloTeam != -1 && button.SoloSince != 0f)
+            if (minutes > 0f && !button.SoloBypass && button.SoloTeam != TeamApi.TeamNone && button.SoloSince != 0f)
             {
                 float remaining = minutes * 60f - (Time.time - button.SoloSince);
                 if (remaining < bestRemaining)
@@ -1109,7 +1109,7 @@ namespace TeamWars
                 }
             }
             float goalMinutes = GoalSoloMinutes();
-            if (goalMinutes > 0f && !button.GoalSoloBypass && button.GoalSoloTeam != -1 && button.GoalSoloSince != 0f)
+            if (goalMinutes > 0f && !button.GoalSoloBypass && button.GoalSoloTeam != TeamApi.TeamNone && button.GoalSoloSince != 0f)
             {
                 float remaining = goalMinutes * 60f - (Time.time - button.GoalSoloSince);
                 // When both rules are counting, the one nearer to release wins; on equal time the
@@ -1120,7 +1120,7 @@ namespace TeamWars
                     bestTeam = button.GoalSoloTeam;
                 }
             }
-            if (bestTeam == -1)
+            if (bestTeam == TeamApi.TeamNone)
             {
                 return;
             }
@@ -1152,7 +1152,7 @@ namespace TeamWars
             int index = IndexOf(point);
             if (index < 0 || index >= buttons.Count)
             {
-                return -1;
+                return TeamApi.TeamNone;
             }
             if (TeamNetworking.IsMasterSession)
             {
@@ -1165,7 +1165,7 @@ namespace TeamWars
         // First release countdown in play (smallest remaining) — team + seconds.
         public static bool TryGetSolo(out int team, out int secs)
         {
-            team = -1;
+            team = TeamApi.TeamNone;
             secs = -1;
             for (int i = 0; i < buttons.Count; i++)
             {
@@ -1179,7 +1179,7 @@ namespace TeamWars
                     t = buttons[i].SoloSyncedTeam;
                     s = buttons[i].SoloSyncedSecs;
                 }
-                if (t == -1 || s < 0)
+                if (t == TeamApi.TeamNone || s < 0)
                 {
                     continue;
                 }
@@ -1189,7 +1189,7 @@ namespace TeamWars
                     secs = s;
                 }
             }
-            return team != -1 && secs >= 0;
+            return team != TeamApi.TeamNone && secs >= 0;
         }
 
         public static void BroadcastAll()
@@ -1218,7 +1218,7 @@ namespace TeamWars
 
         // Client side of the confirmation state; the release transition is played and
         // logged in both directions.
-        public static void ApplyConfirm(int index, bool confirmed, bool red, bool blue, int soloTeam = -1, int soloSecs = -1)
+        public static void ApplyConfirm(int index, bool confirmed, bool red, bool blue, int soloTeam = TeamApi.TeamNone, int soloSecs = -1)
         {
             if (index < 0 || index >= buttons.Count)
             {
