@@ -462,13 +462,11 @@ namespace TeamWars
                     return -1;
                 }
                 Type avatarType = local.GetType();
-                var disabled = avatarType.GetField("isDisabled", flags)?.GetValue(local);
-                if (disabled is bool isDisabled && isDisabled)
+                if (avatarType.GetField("isDisabled", flags)?.GetValue(local) is bool isDisabled && isDisabled)
                 {
                     return -1;
                 }
-                var down = avatarType.GetField("deadSet", flags)?.GetValue(local);
-                if (down is bool isDown && isDown)
+                if (avatarType.GetField("deadSet", flags)?.GetValue(local) is bool isDown && isDown)
                 {
                     return -1;
                 }
@@ -490,9 +488,8 @@ namespace TeamWars
                 {
                     aimRangeField = grabberType.GetField("grabRange", flags);
                 }
-                var rangeValue = aimRangeField?.GetValue(grabber);
                 // Uses 3 m when the grab range cannot be read.
-                float range = rangeValue is float v ? v : 3f;
+                float range = aimRangeField?.GetValue(grabber) is float v ? v : 3f;
                 if (!AimRay(out Ray ray))
                 {
                     return -1;
@@ -915,11 +912,10 @@ namespace TeamWars
             // redHold and blueHold differ here, so exactly one team holds: 0 when red holds, 1
             // when blue holds.
             int team = !redHold ? TeamState.Blue : TeamState.Red;
-            bool red = redHold;
             TeamState.LivingCounts(out int redAlive, out int blueAlive);
             // Checks the opposing team's living count. A solo streak against a wiped team never
             // starts, and a running one is dropped.
-            if ((red ? blueAlive : redAlive) == 0)
+            if ((redHold ? blueAlive : redAlive) == 0)
             {
                 button.SoloTeam = TeamApi.TeamNone; // the other team has nobody alive
                 button.SoloSince = 0f;
@@ -1021,9 +1017,8 @@ namespace TeamWars
             // the next drop.
             button.GoalSoloGapSince = 0f; // a single hold is the current truth
             int team = !redHold ? TeamState.Blue : TeamState.Red;
-            bool red = redHold;
             TeamState.LivingCounts(out int redAlive, out int blueAlive);
-            if ((red ? blueAlive : redAlive) == 0)
+            if ((redHold ? blueAlive : redAlive) == 0)
             {
                 if (button.GoalSoloTeam != TeamApi.TeamNone)
                 {
