@@ -77,8 +77,8 @@ namespace TeamWars
             HashSet<ExtractionPoint> seen = seenScratch;
             seen.Clear();
             bool dualGrab = HostConfig.Gate == GateMode.DualGrab;
-            int rojoCap = TeamRound.CheckIntakeCap(0);
-            int azulCap = TeamRound.CheckIntakeCap(1);
+            int rojoCap = TeamRound.CheckIntakeCap(TeamState.Red);
+            int azulCap = TeamRound.CheckIntakeCap(TeamState.Blue);
             foreach (ExtractionPoint point in TeamRound.CheckPoints())
             {
                 if (point == null)
@@ -123,20 +123,20 @@ namespace TeamWars
                 // through missingSig 0 it hides the whole label.
                 int checkTotal = GameInternals.IsLiveExtractionState(point)
                     ? GameInternals.CheckHaul(point) : 0;
-                int rojoPend = checkTotal > 0 ? TeamHaul.PendingForTeamInCheck(0, point) : 0;
-                int azulPend = checkTotal > 0 ? TeamHaul.PendingForTeamInCheck(1, point) : 0;
+                int rojoPend = checkTotal > 0 ? TeamHaul.PendingForTeamInCheck(TeamState.Red, point) : 0;
+                int azulPend = checkTotal > 0 ? TeamHaul.PendingForTeamInCheck(TeamState.Blue, point) : 0;
                 bool rojoFull = rojoCap > 0 && rojoPend >= rojoCap;
                 bool azulFull = azulCap > 0 && azulPend >= azulCap;
                 // Excedente por encima del tope, por equipo y por punto.
                 int rojoUnc = checkTotal > 0 && rojoCap > 0
-                    ? TeamHaul.UncountedForTeamInCheck(0, point) : 0;
+                    ? TeamHaul.UncountedForTeamInCheck(TeamState.Red, point) : 0;
                 int azulUnc = checkTotal > 0 && azulCap > 0
-                    ? TeamHaul.UncountedForTeamInCheck(1, point) : 0;
+                    ? TeamHaul.UncountedForTeamInCheck(TeamState.Blue, point) : 0;
                 bool checkFull = checkTotal > 0 && (rojoFull || azulFull);
                 string rojoTop = checkTotal > 0
-                    ? TopLine(0, rojoFull, rojoPend, rojoCap, rojoUnc) : null;
+                    ? TopLine(TeamState.Red, rojoFull, rojoPend, rojoCap, rojoUnc) : null;
                 string azulTop = checkTotal > 0
-                    ? TopLine(1, azulFull, azulPend, azulCap, azulUnc) : null;
+                    ? TopLine(TeamState.Blue, azulFull, azulPend, azulCap, azulUnc) : null;
                 string noticeText = rojoTop != null && azulTop != null
                     ? rojoTop + "\n" + azulTop
                     : rojoTop ?? azulTop;
@@ -190,7 +190,7 @@ namespace TeamWars
                     lastMissingSig[point] = missingSig;
                     string csv = string.Join(" Y ", missing.ConvertAll(delegate(int team)
                     {
-                        return team == 0 ? "ROJO" : "AZUL";
+                        return team == TeamState.Red ? "ROJO" : "AZUL";
                     }).ToArray());
                     string text = noticeText
                         ?? (dualGrab
@@ -254,11 +254,11 @@ namespace TeamWars
             if (!rojoHolding)
             {
                 // A team counts as missing when it is not holding at this point.
-                missing.Add(0);
+                missing.Add(TeamState.Red);
             }
             if (!azulHolding)
             {
-                missing.Add(1);
+                missing.Add(TeamState.Blue);
             }
 
             if (TeamExclusiveClaims.Enabled)
@@ -326,8 +326,8 @@ namespace TeamWars
             }
 
             string status = full
-                ? (team == 0 ? "LLENO ROJO" : "LLENO AZUL")
-                : (team == 0 ? "ROJO" : "AZUL");
+                ? (team == TeamState.Red ? "LLENO ROJO" : "LLENO AZUL")
+                : (team == TeamState.Red ? "ROJO" : "AZUL");
 
             string overflow = excess > 0 ? " +" + FormatK(excess) : "";
             // For example, pending 3, cap 5 and excess 2 give "ROJO 3/5 +2". A full quota of 5000
