@@ -184,18 +184,18 @@ namespace TeamWars
                 // Comparamos la SIGNATURA de lo calculado, no el string pintado: el
                 // texto acaba añadiendo el contador hasta la asignación y habría que
                 // recomponerlo igual aunque lo calculado al frente fuera el mismo.
-                if (!lastMissingSig.TryGetValue(point, out int prevSig2) || prevSig2 != missingSig
+                if (!lastMissingSig.TryGetValue(point, out int prevMissingSig) || prevMissingSig != missingSig
                     || grabSeconds != null || noticeText != null)
                 {
                     lastMissingSig[point] = missingSig;
-                    string csv = string.Join(" Y ", missing.ConvertAll(delegate(int team)
+                    string teamNames = string.Join(" Y ", missing.ConvertAll(delegate(int team)
                     {
                         return team == TeamState.Red ? "ROJO" : "AZUL";
                     }).ToArray());
                     string text = noticeText
                         ?? (dualGrab
-                            ? (missing.Count > 1 ? "FALTAN " + csv : "FALTA " + csv)
-                            : (missing.Count > 1 ? "FALTAN CARROS " + csv : "FALTA CARRO " + csv));
+                            ? (missing.Count > 1 ? "FALTAN " + teamNames : "FALTA " + teamNames)
+                            : (missing.Count > 1 ? "FALTAN CARROS " + teamNames : "FALTA CARRO " + teamNames));
                     if (grabSeconds != null)
                     {
                         // The countdown rounds up, so it reads 0:01 until the time is really gone.
