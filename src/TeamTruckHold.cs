@@ -26,7 +26,7 @@ namespace TeamWars
         /// </summary>
         private const float HoldExpirySeconds = 3.5f;
         // Team holding the truck screen alone. -1 = nobody holding alone.
-        private static int soloTeam = -1;
+        private static int soloTeam = TeamApi.TeamNone;
         private static float soloSince;
         // Set once the solo hold has lasted long enough to be released.
         private static bool soloBypass;
@@ -43,7 +43,7 @@ namespace TeamWars
         // Master's published state — mirrored by clients for the HUD.
         private static bool effRed;
         private static bool effBlue;
-        private static int syncedSoloTeam = -1;
+        private static int syncedSoloTeam = TeamApi.TeamNone;
         private static int syncedSoloSecs = -1;
 
         // Local holder change tracking.
@@ -85,10 +85,10 @@ namespace TeamWars
             holds.Clear();
             effRed = false;
             effBlue = false;
-            soloTeam = -1;
+            soloTeam = TeamApi.TeamNone;
             soloSince = 0;
             soloBypass = false;
-            syncedSoloTeam = -1;
+            syncedSoloTeam = TeamApi.TeamNone;
             syncedSoloSecs = -1;
             sentRed = false;
             sentBlue = false;
@@ -181,8 +181,8 @@ namespace TeamWars
             var missing = new List<string>();
             // A wiped team counts as confirmed, so a team with nobody left cannot block the end of
             // the level.
-            if (!effRed && !TeamRound.WipedFilter(0)) missing.Add("ROJO");
-            if (!effBlue && !TeamRound.WipedFilter(1)) missing.Add("AZUL");
+            if (!effRed && !TeamRound.WipedFilter(TeamState.Red)) missing.Add("ROJO");
+            if (!effBlue && !TeamRound.WipedFilter(TeamState.Blue)) missing.Add("AZUL");
             if (missing.Count == 0) return true;
             reason = "falta " + string.Join(" y ", missing.ToArray()) + " en la pantalla";
             return false;
@@ -223,13 +223,13 @@ namespace TeamWars
         // alone (hold disabled, both/no holders, or already released).
         public static bool TryGetSolo(out int team, out int secs)
         {
-            team = -1;
+            team = TeamApi.TeamNone;
             secs = -1;
             if (!GateActive()) return false;
             // Only the host has the live timer. Clients show the last state the host published.
             if (TeamNetworking.IsMasterSession) SoloLive(out team, out secs);
             else { team = syncedSoloTeam; secs = syncedSoloSecs; }
-            return team != -1 && secs >= 0;
+            return team != TeamApi.TeamNone && secs >= 0;
         }
 
         private static void Expire()
@@ -255,12 +255,12 @@ namespace TeamWars
         private static void Refresh()
         {
             if (!TeamNetworking.IsMasterSession) return;
-            bool redHold = Holds(0), blueHold = Holds(1);
+            bool redHold = Holds(TeamState.Red), blueHold = Holds(TeamState.Blue);
             UpdateSolo(redHold, blueHold);
             // Once a solo hold is released, the idle team is confirmed in its place. A Blue solo
             // hold (soloTeam 1) makes effRed true even though Red is not holding.
-            effRed = redHold || (soloBypass && soloTeam == 1);
-            effBlue = blueHold || (soloBypass && soloTeam == 0);
+            effRed = redHold || (soloBypass && soloTeam == TeamState.Blue);
+            effBlue = blueHold || (soloBypass && soloTeam == TeamState.Red);
         }
 
         // Single solo-hold delay in minutes, or 0 when disabled: the quicker of
@@ -285,16 +285,16 @@ namespace TeamWars
         private static void UpdateSolo(bool redHold, bool blueHold)
         {
             float mins = SoloMinutes();
-            if (mins <= 0f) { soloTeam = -1; soloSince = 0; soloBypass = false; return; }
+            if (mins <= 0f) { soloTeam = TeamApi.TeamNone; soloSince = 0; soloBypass = false; return; }
             // With both teams or neither team holding there is no solo hold, so the timer and any
             // earlier release are cleared; the next solo hold starts counting from zero.
-            if (redHold == blueHold) { soloTeam = -1; soloSince = 0; soloBypass = false; return; } // both or neither holding
-            int t = redHold ? 0 : 1;
+            if (redHold == blueHold) { soloTeam = TeamApi.TeamNone; soloSince = 0; soloBypass = false; return; } // both or neither holding
+            int t = redHold ? TeamState.Red : TeamState.Blue;
             TeamState.LivingCounts(out int aliveRed, out int aliveBlue);
             int aliveT = redHold ? aliveBlue : aliveRed;
             // A team holding while the other side has nobody alive is not a solo hold. This also
             // drops a release that was already granted.
-            if (aliveT == 0) { soloTeam = -1; soloSince = 0; soloBypass = false; return; }
+            if (aliveT == 0) { soloTeam = TeamApi.TeamNone; soloSince = 0; soloBypass = false; return; }
             // The timer restarts when the holding team changes or when no start time has been
             // recorded yet. A soloSince of zero marks "not started", so that value is never
             // treated as a real start time.
@@ -304,7 +304,7 @@ namespace TeamWars
                 soloSince = Time.time;
                 soloBypass = false;
                 Plugin.Log("Truck screen: solo hold by "
-                           + (t == 0 ? "Rojo" : "Azul")
+                           + (t == TeamState.Red ? "Rojo" : "Azul")
                            + " (" + mins.ToString("F1") + " min to release)");
                 return;
             }
@@ -314,19 +314,19 @@ namespace TeamWars
             {
                 soloBypass = true;
                 Plugin.Log("Truck screen: RELEASED (solo "
-                           + (t == 0 ? "Rojo" : "Azul") + " hold " + mins.ToString("F1") + " min)");
+                           + (t == TeamState.Red ? "Rojo" : "Azul") + " hold " + mins.ToString("F1") + " min)");
             }
         }
 
         // Whole seconds remaining on the solo hold; nothing once it is released.
         private static void SoloLive(out int team, out int secs)
         {
-            team = -1;
+            team = TeamApi.TeamNone;
             secs = -1;
             float mins = SoloMinutes();
             // After the release, or when the timer has not started, no countdown is published.
             // Clients then see team -1 and secs -1, and TryGetSolo returns false.
-            if (mins <= 0f || soloBypass || soloTeam == -1 || soloSince == 0) return;
+            if (mins <= 0f || soloBypass || soloTeam == TeamApi.TeamNone || soloSince == 0) return;
             team = soloTeam;
             // Seconds are rounded up and never go below zero. With a 1.5-minute delay and 30.2 s
             // elapsed, this gives ceil(59.8) = 60.
