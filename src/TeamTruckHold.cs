@@ -123,16 +123,16 @@ namespace TeamWars
             {
                 Expire();
                 Refresh();
-                SoloLive(out int ti, out int sr);
+                SoloLive(out int team, out int secs);
                 // The host broadcasts only when a published value changes. The countdown moves in
                 // whole seconds, so a running solo hold sends about one message per second.
-                if (effRed != sentRed || effBlue != sentBlue || ti != sentSoloTeam || sr != sentSoloSecs)
+                if (effRed != sentRed || effBlue != sentBlue || team != sentSoloTeam || secs != sentSoloSecs)
                 {
                     sentRed = effRed;
                     sentBlue = effBlue;
-                    sentSoloTeam = ti;
-                    sentSoloSecs = sr;
-                    TeamNetworking.Instance?.SendTruckConfirm(effRed, effBlue, ti, sr);
+                    sentSoloTeam = team;
+                    sentSoloSecs = secs;
+                    TeamNetworking.Instance?.SendTruckConfirm(effRed, effBlue, team, secs);
                 }
             }
         }
@@ -163,12 +163,12 @@ namespace TeamWars
             if (!TeamNetworking.IsMasterSession || !GateActive()) return;
             Expire();
             Refresh();
-            SoloLive(out int ti, out int sr);
+            SoloLive(out int team, out int secs);
             sentRed = effRed;
             sentBlue = effBlue;
-            sentSoloTeam = ti;
-            sentSoloSecs = sr;
-            TeamNetworking.Instance?.SendTruckConfirm(effRed, effBlue, ti, sr);
+            sentSoloTeam = team;
+            sentSoloSecs = secs;
+            TeamNetworking.Instance?.SendTruckConfirm(effRed, effBlue, team, secs);
         }
 
         // Both teams confirmed (live or wiped), or gate off.
@@ -291,10 +291,9 @@ namespace TeamWars
             if (redHold == blueHold) { soloTeam = TeamApi.TeamNone; soloSince = 0; soloBypass = false; return; } // both or neither holding
             int t = redHold ? TeamState.Red : TeamState.Blue;
             TeamState.LivingCounts(out int aliveRed, out int aliveBlue);
-            int aliveT = redHold ? aliveBlue : aliveRed;
             // A team holding while the other side has nobody alive is not a solo hold. This also
             // drops a release that was already granted.
-            if (aliveT == 0) { soloTeam = TeamApi.TeamNone; soloSince = 0; soloBypass = false; return; }
+            if ((redHold ? aliveBlue : aliveRed) == 0) { soloTeam = TeamApi.TeamNone; soloSince = 0; soloBypass = false; return; }
             // The timer restarts when the holding team changes or when no start time has been
             // recorded yet. A soloSince of zero marks "not started", so that value is never
             // treated as a real start time.
