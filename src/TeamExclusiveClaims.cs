@@ -518,8 +518,7 @@ internal static class TeamExclusiveClaims
         {
             // The cancel sound is read by reflection; any failure is logged and does not stop the
             // deny.
-            cancelSoundField ??= typeof(ExtractionPoint).GetField("soundCancel",
-                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            cancelSoundField ??= typeof(ExtractionPoint).GetField("soundCancel", AnyField);
             if (cancelSoundField?.GetValue(point) is Sound sound)
             {
                 sound.Play(point.transform.position, 1f, 1f, 1f, 1f);
@@ -987,13 +986,13 @@ internal static class TeamExclusiveClaims
         {
             return;
         }
-        buttonField = typeof(ExtractionPoint).GetField("button", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        spotlight1Field = typeof(ExtractionPoint).GetField("spotlight1", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        spotlight2Field = typeof(ExtractionPoint).GetField("spotlight2", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        spotColorField = typeof(ExtractionPoint).GetField("spotLightColor", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        mapActiveField = typeof(ExtractionPoint).GetField("mapActive", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        mapUsedField = typeof(ExtractionPoint).GetField("mapUsed", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        mapObjectField = typeof(DirtFinderMapFloor).GetField("MapObject", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        buttonField = typeof(ExtractionPoint).GetField("button", AnyField);
+        spotlight1Field = typeof(ExtractionPoint).GetField("spotlight1", AnyField);
+        spotlight2Field = typeof(ExtractionPoint).GetField("spotlight2", AnyField);
+        spotColorField = typeof(ExtractionPoint).GetField("spotLightColor", AnyField);
+        mapActiveField = typeof(ExtractionPoint).GetField("mapActive", AnyField);
+        mapUsedField = typeof(ExtractionPoint).GetField("mapUsed", AnyField);
+        mapObjectField = typeof(DirtFinderMapFloor).GetField("MapObject", AnyField);
     }
 
     private static bool IsModelRenderer(Renderer renderer)
@@ -1232,8 +1231,7 @@ internal static class TeamExclusiveClaims
         }
         try
         {
-            currentPointField ??= typeof(RoundDirector).GetField("extractionPointCurrent",
-                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            currentPointField ??= typeof(RoundDirector).GetField("extractionPointCurrent", AnyField);
             return currentPointField?.GetValue(RoundDirector.instance) as ExtractionPoint;
         }
         catch (System.Exception ex)
@@ -1260,10 +1258,8 @@ internal static class TeamExclusiveClaims
         }
         try
         {
-            reviveTargetField ??= typeof(ItemReviveItem).GetField("playerTarget",
-                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            reviveHeadField ??= typeof(PlayerAvatar).GetField("playerDeathHead",
-                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            reviveTargetField ??= typeof(ItemReviveItem).GetField("playerTarget", AnyField);
+            reviveHeadField ??= typeof(PlayerAvatar).GetField("playerDeathHead", AnyField);
             var target = reviveTargetField?.GetValue(item) as PlayerAvatar;
             var head = target != null ? reviveHeadField?.GetValue(target) as PlayerDeathHead : null;
             if (head == null || head.transform == null)
@@ -1288,8 +1284,7 @@ internal static class TeamExclusiveClaims
         }
         try
         {
-            reviveHeadField ??= typeof(PlayerAvatar).GetField("playerDeathHead",
-                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            reviveHeadField ??= typeof(PlayerAvatar).GetField("playerDeathHead", AnyField);
             var head = avatar != null ? reviveHeadField?.GetValue(avatar) as PlayerDeathHead : null;
             if (head == null || head.transform == null)
             {
