@@ -87,18 +87,18 @@ internal static class TeamExclusiveClaims
         // A point without a PhotonView (ID 0) can never hold a claim, so it reads as unowned.
         if (!Enabled || point == null)
         {
-            return -1;
+            return TeamApi.TeamNone;
         }
         var view = point.GetComponent<PhotonView>();
         var viewId = view != null ? view.ViewID : 0;
         if (viewId == 0 || !claims.TryGetValue(viewId, out var owner))
         {
-            return -1;
+            return TeamApi.TeamNone;
         }
         // Shared claims return -1 here, so callers treat shared points as having no team owner.
         if (owner != TeamState.Red && owner != TeamState.Blue)
         {
-            return -1;
+            return TeamApi.TeamNone;
         }
         return owner;
     }
@@ -243,7 +243,7 @@ internal static class TeamExclusiveClaims
     {
         if (!Enabled)
         {
-            return -1;
+            return TeamApi.TeamNone;
         }
         return OwnerOf(NearestPoint(position));
     }
@@ -257,7 +257,7 @@ internal static class TeamExclusiveClaims
         }
         var point = NearestPoint(position);
         // Shared points count as unclaimed here, because OwnerOf returns -1 for them.
-        return OwnerOf(point) == -1 ? null : point;
+        return OwnerOf(point) == TeamApi.TeamNone ? null : point;
     }
 
     public static bool OwnerDelivered(ExtractionPoint point)
@@ -702,7 +702,7 @@ internal static class TeamExclusiveClaims
             return NearestUsableAny(origin);
         }
         return ClaimedPoint(
-            -1, shared: true, includeExtracting: false, origin: origin);
+            TeamApi.TeamNone, shared: true, includeExtracting: false, origin: origin);
     }
 
     // Nearest usable point, claimed or not: the route for a team that has
@@ -736,7 +736,7 @@ internal static class TeamExclusiveClaims
     // Shared claimed point, nearest to the local player.
     public static ExtractionPoint SharedPoint(bool includeExtracting)
     {
-        return ClaimedPoint(-1, true, includeExtracting, LocalPosition());
+        return ClaimedPoint(TeamApi.TeamNone, true, includeExtracting, LocalPosition());
     }
 
     // Every uncompleted claimed check with its owner, followed by unclaimed
@@ -788,7 +788,7 @@ internal static class TeamExclusiveClaims
         });
         foreach (var point in unmarked)
         {
-            result.Add((point, -1));
+            result.Add((point, TeamApi.TeamNone));
         }
         return result;
     }
