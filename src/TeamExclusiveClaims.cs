@@ -1051,11 +1051,11 @@ internal static class TeamExclusiveClaims
             {
                 continue;
             }
-            if (mapObjectField.GetValue(floor) is not MapObject obj || obj == null)
+            if (mapObjectField.GetValue(floor) is not MapObject mapObject || mapObject == null)
             {
                 continue;
             }
-            foreach (var renderer in obj.GetComponentsInChildren<Renderer>(true))
+            foreach (var renderer in mapObject.GetComponentsInChildren<Renderer>(true))
             {
                 TintRenderer(renderer, color);
             }
@@ -1133,11 +1133,11 @@ internal static class TeamExclusiveClaims
             {
                 continue;
             }
-            if (mapObjectField.GetValue(floor) is not MapObject obj || obj == null)
+            if (mapObjectField.GetValue(floor) is not MapObject mapObject || mapObject == null)
             {
                 continue;
             }
-            foreach (var renderer in obj.GetComponentsInChildren<Renderer>(true))
+            foreach (var renderer in mapObject.GetComponentsInChildren<Renderer>(true))
             {
                 ClearRenderer(renderer);
             }
