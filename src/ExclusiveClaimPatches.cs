@@ -67,7 +67,7 @@ namespace TeamWars
         private static bool IsRivalClaimedButton(PhysGrabber grabber)
         {
             int team = TeamState.LocalTeam;
-            if (team != 0 && team != 1) return false;
+            if (team != TeamState.Red && team != TeamState.Blue) return false;
 
             StaticGrabObject staticObject = GameInternals.LookingAtStatic(grabber);
             ExtractionPoint point = staticObject != null ? staticObject.GetComponentInParent<ExtractionPoint>() : null;
@@ -75,7 +75,7 @@ namespace TeamWars
 
             int owner = TeamExclusiveClaims.OwnerOf(point);
             // Owners other than 0 or 1 count as unclaimed and stay usable by everyone.
-            return (owner == 0 || owner == 1) && owner != team;
+            return (owner == TeamState.Red || owner == TeamState.Blue) && owner != team;
         }
     }
 
