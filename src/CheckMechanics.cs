@@ -80,7 +80,7 @@ internal static class EnemyHurtSoulPatch
         {
             int team = AttackerTeam(__instance);
             // Only teams 0 and 1 are recorded; -1 or any other value means no attacker team.
-            if (team == 0 || team == 1)
+            if (team == TeamState.Red || team == TeamState.Blue)
             {
                 TeamSouls.NoteHit(_enemy.GetInstanceID(), team);
             }
@@ -105,7 +105,7 @@ internal static class EnemyHurtSoulPatch
         PlayerAvatar? causing = causingOverrideField?.GetValue(collider) as PlayerAvatar
             ?? causingField?.GetValue(collider) as PlayerAvatar;
         int team = AvatarTeam(causing);
-        if (team == 0 || team == 1)
+        if (team == TeamState.Red || team == TeamState.Blue)
         {
             return team;
         }
@@ -118,7 +118,7 @@ internal static class EnemyHurtSoulPatch
         // its owner's actor number.
         if (avatar == null || avatar.photonView == null)
         {
-            return -1;
+            return TeamApi.TeamNone;
         }
         return TeamState.GetTeam(avatar.photonView.OwnerActorNr);
     }
