@@ -120,7 +120,7 @@ internal static class CheckCartGatePatch
             return true;
         }
         // Team 0 is shown as Rojo and every other value as Azul.
-        string who = string.Join(" y ", missing.ConvertAll(team => team == 0 ? "Rojo" : "Azul").ToArray());
+        string who = string.Join(" y ", missing.ConvertAll(team => team == TeamState.Red ? "Rojo" : "Azul").ToArray());
         string line = $"{__instance.name} -> {newState} refused: {who} {GateNoun()} missing ({TeamCheckConfirm.GateDebug(__instance)})";
         // Remember the intended edge so a delayed release completes this extraction itself
         // instead of leaving it parked for good.
@@ -454,7 +454,7 @@ internal static class CheckCartGatePatch
     {
         if (HostConfig.Gate == GateMode.Carts
             && TeamExclusiveClaims.Enabled
-            && TeamExclusiveClaims.OwnerOf(point) != -1)
+            && TeamExclusiveClaims.OwnerOf(point) != TeamApi.TeamNone)
         {
             return;
         }
