@@ -178,7 +178,7 @@ internal static class CheckTray
             }
             // With dropSurplus, a directly following "+ extractionPointSurplus" (ldsfld instance,
             // ldfld surplus, add) is turned into nops, so the haul is read without the surplus.
-            if (i + 2 >= code.Count || code[i + 1].opcode != OpCodes.Ldsfld || code[i + 2].operand is not FieldInfo fld2 || fld2.DeclaringType != typeof(RoundDirector) || fld2.Name != "extractionPointSurplus")
+            if (i + 2 >= code.Count || code[i + 1].opcode != OpCodes.Ldsfld || code[i + 2].operand is not FieldInfo surplusField || surplusField.DeclaringType != typeof(RoundDirector) || surplusField.Name != "extractionPointSurplus")
             {
                 continue;
             }
