@@ -87,18 +87,18 @@ internal static class TeamExclusiveClaims
         // A point without a PhotonView (ID 0) can never hold a claim, so it reads as unowned.
         if (!Enabled || point == null)
         {
-            return -1;
+            return TeamApi.TeamNone;
         }
         var view = point.GetComponent<PhotonView>();
         var viewId = view != null ? view.ViewID : 0;
         if (viewId == 0 || !claims.TryGetValue(viewId, out var owner))
         {
-            return -1;
+            return TeamApi.TeamNone;
         }
         // Shared claims return -1 here, so callers treat shared points as having no team owner.
         if (owner != TeamState.Red && owner != TeamState.Blue)
         {
-            return -1;
+            return TeamApi.TeamNone;
         }
         return owner;
     }
@@ -243,7 +243,7 @@ internal static class TeamExclusiveClaims
     {
         if (!Enabled)
         {
-            return -1;
+            return TeamApi.TeamNone;
         }
         return OwnerOf(NearestPoint(position));
     }
@@ -257,7 +257,7 @@ internal static class TeamExclusiveClaims
         }
         var point = NearestPoint(position);
         // Shared points count as unclaimed here, because OwnerOf returns -1 for them.
-        return OwnerOf(point) == -1 ? null : point;
+        return OwnerOf(point) == TeamApi.TeamNone ? null : point;
     }
 
     public static bool OwnerDelivered(ExtractionPoint point)
@@ -518,8 +518,7 @@ internal static class TeamExclusiveClaims
         {
             // The cancel sound is read by reflection; any failure is logged and does not stop the
             // deny.
-            cancelSoundField ??= typeof(ExtractionPoint).GetField("soundCancel",
-                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            cancelSoundField ??= typeof(ExtractionPoint).GetField("soundCancel", AnyField);
             if (cancelSoundField?.GetValue(point) is Sound sound)
             {
                 sound.Play(point.transform.position, 1f, 1f, 1f, 1f);
@@ -703,7 +702,7 @@ internal static class TeamExclusiveClaims
             return NearestUsableAny(origin);
         }
         return ClaimedPoint(
-            -1, shared: true, includeExtracting: false, origin: origin);
+            TeamApi.TeamNone, shared: true, includeExtracting: false, origin: origin);
     }
 
     // Nearest usable point, claimed or not: the route for a team that has
@@ -737,7 +736,7 @@ internal static class TeamExclusiveClaims
     // Shared claimed point, nearest to the local player.
     public static ExtractionPoint SharedPoint(bool includeExtracting)
     {
-        return ClaimedPoint(-1, true, includeExtracting, LocalPosition());
+        return ClaimedPoint(TeamApi.TeamNone, true, includeExtracting, LocalPosition());
     }
 
     // Every uncompleted claimed check with its owner, followed by unclaimed
@@ -789,7 +788,7 @@ internal static class TeamExclusiveClaims
         });
         foreach (var point in unmarked)
         {
-            result.Add((point, -1));
+            result.Add((point, TeamApi.TeamNone));
         }
         return result;
     }
@@ -987,13 +986,13 @@ internal static class TeamExclusiveClaims
         {
             return;
         }
-        buttonField = typeof(ExtractionPoint).GetField("button", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        spotlight1Field = typeof(ExtractionPoint).GetField("spotlight1", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        spotlight2Field = typeof(ExtractionPoint).GetField("spotlight2", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        spotColorField = typeof(ExtractionPoint).GetField("spotLightColor", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        mapActiveField = typeof(ExtractionPoint).GetField("mapActive", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        mapUsedField = typeof(ExtractionPoint).GetField("mapUsed", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        mapObjectField = typeof(DirtFinderMapFloor).GetField("MapObject", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        buttonField = typeof(ExtractionPoint).GetField("button", AnyField);
+        spotlight1Field = typeof(ExtractionPoint).GetField("spotlight1", AnyField);
+        spotlight2Field = typeof(ExtractionPoint).GetField("spotlight2", AnyField);
+        spotColorField = typeof(ExtractionPoint).GetField("spotLightColor", AnyField);
+        mapActiveField = typeof(ExtractionPoint).GetField("mapActive", AnyField);
+        mapUsedField = typeof(ExtractionPoint).GetField("mapUsed", AnyField);
+        mapObjectField = typeof(DirtFinderMapFloor).GetField("MapObject", AnyField);
     }
 
     private static bool IsModelRenderer(Renderer renderer)
@@ -1052,11 +1051,11 @@ internal static class TeamExclusiveClaims
             {
                 continue;
             }
-            if (mapObjectField.GetValue(floor) is not MapObject obj || obj == null)
+            if (mapObjectField.GetValue(floor) is not MapObject mapObject || mapObject == null)
             {
                 continue;
             }
-            foreach (var renderer in obj.GetComponentsInChildren<Renderer>(true))
+            foreach (var renderer in mapObject.GetComponentsInChildren<Renderer>(true))
             {
                 TintRenderer(renderer, color);
             }
@@ -1134,11 +1133,11 @@ internal static class TeamExclusiveClaims
             {
                 continue;
             }
-            if (mapObjectField.GetValue(floor) is not MapObject obj || obj == null)
+            if (mapObjectField.GetValue(floor) is not MapObject mapObject || mapObject == null)
             {
                 continue;
             }
-            foreach (var renderer in obj.GetComponentsInChildren<Renderer>(true))
+            foreach (var renderer in mapObject.GetComponentsInChildren<Renderer>(true))
             {
                 ClearRenderer(renderer);
             }
@@ -1232,8 +1231,7 @@ internal static class TeamExclusiveClaims
         }
         try
         {
-            currentPointField ??= typeof(RoundDirector).GetField("extractionPointCurrent",
-                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            currentPointField ??= typeof(RoundDirector).GetField("extractionPointCurrent", AnyField);
             return currentPointField?.GetValue(RoundDirector.instance) as ExtractionPoint;
         }
         catch (System.Exception ex)
@@ -1260,10 +1258,8 @@ internal static class TeamExclusiveClaims
         }
         try
         {
-            reviveTargetField ??= typeof(ItemReviveItem).GetField("playerTarget",
-                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            reviveHeadField ??= typeof(PlayerAvatar).GetField("playerDeathHead",
-                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            reviveTargetField ??= typeof(ItemReviveItem).GetField("playerTarget", AnyField);
+            reviveHeadField ??= typeof(PlayerAvatar).GetField("playerDeathHead", AnyField);
             var target = reviveTargetField?.GetValue(item) as PlayerAvatar;
             var head = target != null ? reviveHeadField?.GetValue(target) as PlayerDeathHead : null;
             if (head == null || head.transform == null)
@@ -1288,8 +1284,7 @@ internal static class TeamExclusiveClaims
         }
         try
         {
-            reviveHeadField ??= typeof(PlayerAvatar).GetField("playerDeathHead",
-                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            reviveHeadField ??= typeof(PlayerAvatar).GetField("playerDeathHead", AnyField);
             var head = avatar != null ? reviveHeadField?.GetValue(avatar) as PlayerDeathHead : null;
             if (head == null || head.transform == null)
             {
