@@ -163,13 +163,13 @@ namespace TeamWars
             // other fraction is negative.
             float fracRed = goalRed > 0 ? (float)deltaRed / goalRed : 0f;
             float fracBlue = goalBlue > 0 ? (float)deltaBlue / goalBlue : 0f;
-            int point = fracRed == fracBlue ? -1 : (fracRed > fracBlue ? 0 : 1);
-            if (point == 0 || point == 1)
+            int scorer = fracRed == fracBlue ? -1 : (fracRed > fracBlue ? 0 : 1);
+            if (scorer == 0 || scorer == 1)
             {
-                TeamState.Points[point]++;
+                TeamState.Points[scorer]++;
                 Plugin.Log(string.Format(
                     "Check point: {0} (Rojo {1}/{2}={3:P0}  Azul {4}/{5}={6:P0})",
-                    point == 0 ? "Rojo" : "Azul",
+                    scorer == 0 ? "Rojo" : "Azul",
                     deltaRed, goalRed, fracRed, deltaBlue, goalBlue, fracBlue));
             }
             else
@@ -242,24 +242,24 @@ namespace TeamWars
 
             // The base percentage of the level total, divided by the spawn
             // divisor, scaled by the goal multiplier and spread over the checks.
-            float checkpointMult = Mathf.Max(0f, HostConfig.TeamGoalMultiplier);
-            int teamCheckpoints = Mathf.Max(1, CheckTotal());
+            float goalMultiplier = Mathf.Max(0f, HostConfig.TeamGoalMultiplier);
+            int checkCount = Mathf.Max(1, CheckTotal());
             // Worked example: base 50%, level total 20000, divisor 1, multiplier 1, 4 checks gives
             // a fraction of 2500. In a 2 v 2 each side's goal is then 2 x 2500 x 2/4 = 2500.
             float fraction = HostConfig.TeamGoalBasePercent / 100f
                              * TeamState.LevelTotal / SpawnDivisor()
-                             * checkpointMult / teamCheckpoints;
+                             * goalMultiplier / checkCount;
             // Value not yet hauled by either side. Adding back a side's own haul means its goal
             // never drops below what it already holds because the other side emptied the map.
             int useful = TeamState.LevelTotal - TeamState.Haul[0] - TeamState.Haul[1];
-            int count = CheckCountCeiling();
+            int ceiling = CheckCountCeiling();
 
             // The outer Max(0, ...) guards against a negative useful value when the hauls exceed
             // the recorded level total.
             TeamState.Goal[0] = Mathf.Max(0, Mathf.Min(Mathf.Min(
-                (int)(2f * fraction * red / denominator), useful + TeamState.Haul[0]), count));
+                (int)(2f * fraction * red / denominator), useful + TeamState.Haul[0]), ceiling));
             TeamState.Goal[1] = Mathf.Max(0, Mathf.Min(Mathf.Min(
-                (int)(2f * fraction * blue / denominator), useful + TeamState.Haul[1]), count));
+                (int)(2f * fraction * blue / denominator), useful + TeamState.Haul[1]), ceiling));
 
             // Re-announce to the consoles in case the goal changed.
             ApplyCheckGoal(Mathf.Max(TeamState.Goal[0], TeamState.Goal[1]));
@@ -268,8 +268,7 @@ namespace TeamWars
         // The divisor applied to the level's value, never below 1.
         public static float SpawnDivisor()
         {
-            float valuable = HostConfig.ValuableMultiplier;
-            return Mathf.Max(1f, valuable);
+            return Mathf.Max(1f, HostConfig.ValuableMultiplier);
         }
 
         // Largest intake a side may hold in one check; 0 means no cap. The last
@@ -398,8 +397,8 @@ namespace TeamWars
             }
             // Instance id 0 stands for a null check, so every null-point query shares one cache
             // slot per team and newcomer.
-            int check = point != null ? ((UnityEngine.Object)point).GetInstanceID() : 0;
-            var cacheKey = (team, check, newcomerId);
+            int checkId = point != null ? ((UnityEngine.Object)point).GetInstanceID() : 0;
+            var cacheKey = (team, checkId, newcomerId);
             if (intakeCache.TryGetValue(cacheKey, out var cached)
                 && cached.Item1 == digest && cached.Item2 == entering)
                 return cached.Item3;
