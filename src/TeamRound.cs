@@ -74,7 +74,7 @@ namespace TeamWars
                 return true;
             }
             // Nothing to judge: no side is ahead on points.
-            if (Winner() == -1)
+            if (Winner() == TeamApi.TeamNone)
             {
                 reason = null;
                 return true;
@@ -134,8 +134,8 @@ namespace TeamWars
         {
             // A tie, including 0-0, returns -1, so Close awards no round.
             if (TeamState.Points[0] == TeamState.Points[1])
-                return -1;
-            return TeamState.Points[0] > TeamState.Points[1] ? 0 : 1;
+                return TeamApi.TeamNone;
+            return TeamState.Points[0] > TeamState.Points[1] ? TeamState.Red : TeamState.Blue;
         }
 
         // True once the team has collected its percentage of the level's value.
@@ -163,13 +163,13 @@ namespace TeamWars
             // other fraction is negative.
             float fracRed = goalRed > 0 ? (float)deltaRed / goalRed : 0f;
             float fracBlue = goalBlue > 0 ? (float)deltaBlue / goalBlue : 0f;
-            int scorer = fracRed == fracBlue ? -1 : (fracRed > fracBlue ? 0 : 1);
-            if (scorer == 0 || scorer == 1)
+            int scorer = fracRed == fracBlue ? TeamApi.TeamNone : (fracRed > fracBlue ? TeamState.Red : TeamState.Blue);
+            if (scorer == TeamState.Red || scorer == TeamState.Blue)
             {
                 TeamState.Points[scorer]++;
                 Plugin.Log(string.Format(
                     "Check point: {0} (Rojo {1}/{2}={3:P0}  Azul {4}/{5}={6:P0})",
-                    scorer == 0 ? "Rojo" : "Azul",
+                    scorer == TeamState.Red ? "Rojo" : "Azul",
                     deltaRed, goalRed, fracRed, deltaBlue, goalBlue, fracBlue));
             }
             else
@@ -203,7 +203,7 @@ namespace TeamWars
         public static int LivingCount(int team)
         {
             TeamState.LivingCounts(out int red, out int blue);
-            return team == 0 ? red : team == 1 ? blue : 0;
+            return team == TeamState.Red ? red : team == TeamState.Blue ? blue : 0;
         }
 
         // Wiped flags read by the haul filter.
@@ -215,7 +215,7 @@ namespace TeamWars
         }
 
         public static bool WipedFilter(int team)
-            => team == 0 ? wipedRedCache : wipedBlueCache;
+            => team == TeamState.Red ? wipedRedCache : wipedBlueCache;
 
 
         // ---------------------------------------------------------------
@@ -277,7 +277,7 @@ namespace TeamWars
         {
             if (IsLastCheck() || TeamState.LevelTotal <= 0)
                 return 0;
-            if (team != 0 && team != 1)
+            if (team != TeamState.Red && team != TeamState.Blue)
                 return 0;
             // A side that is the last one still able to deliver under exclusive claims is not
             // capped, so it can finish the level.
@@ -307,7 +307,7 @@ namespace TeamWars
             var list = director != null ? director.dollarHaulList : null;
             if (list == null)
                 return;
-            for (int team = 0; team <= 1; team++)
+            for (int team = TeamState.Red; team <= TeamState.Blue; team++)
             {
                 int cap = CheckIntakeCap(team);
                 if (cap <= 0)
@@ -356,7 +356,7 @@ namespace TeamWars
                         }
                     }
                     if (parked > 0)
-                        Plugin.Log($"Check trim: {(team == 0 ? "Rojo" : "Azul")} over {total}/{cap} in {((UnityEngine.Object)point).name}, kept {kept}, left {parked} in the tray");
+                        Plugin.Log($"Check trim: {(team == TeamState.Red ? "Rojo" : "Azul")} over {total}/{cap} in {((UnityEngine.Object)point).name}, kept {kept}, left {parked} in the tray");
                 }
             }
         }
@@ -366,7 +366,7 @@ namespace TeamWars
         internal static bool AdmitsNewcomer(int team, ExtractionPoint point,
                                             int newcomerId, int entering)
         {
-            if (team != 0 && team != 1)
+            if (team != TeamState.Red && team != TeamState.Blue)
                 return true;
             int cap = CheckIntakeCap(team);
             if (cap <= 0) return true;
@@ -443,7 +443,7 @@ namespace TeamWars
                 // Items stamped with a team owner (0 or 1) are skipped here and are not counted
                 // against either side's cap.
                 int owner = TeamSouls.OwnerOf(entry);
-                if (owner == 0 || owner == 1)
+                if (owner == TeamState.Red || owner == TeamState.Blue)
                     continue;
                 if (TeamHaul.PreviewTeam(entry) != team)
                     continue;
@@ -603,7 +603,7 @@ namespace TeamWars
 
             int winner = Winner();
             TeamState.LastWinner = winner;
-            if (winner != -1)
+            if (winner != TeamApi.TeamNone)
             {
                 TeamState.RoundsWon[winner]++;
                 // The overlay shows for 4 seconds of game time only when a side actually won.
@@ -611,8 +611,8 @@ namespace TeamWars
                 CheckSeriesWinner();
             }
 
-            string label = winner == -1 ? "sin ganador"
-                          : winner == 0 ? "Rojo" : "Azul";
+            string label = winner == TeamApi.TeamNone ? "sin ganador"
+                          : winner == TeamState.Red ? "Rojo" : "Azul";
             Plugin.Log($"Round closed: {label} (puntos Rojo {TeamState.Points[0]} - Azul {TeamState.Points[1]}, "
                        + $"haul Rojo {TeamState.Haul[0]}/{TeamState.Goal[0]}, Azul {TeamState.Haul[1]}/{TeamState.Goal[1]})");
             TeamNetworking.Instance?.BroadcastRoundClosed(winner,
@@ -624,7 +624,7 @@ namespace TeamWars
         {
             // Once a champion is set, round wins keep counting but never
             // retrigger the crowning.
-            if (TeamState.SeriesWinner == 0 || TeamState.SeriesWinner == 1)
+            if (TeamState.SeriesWinner == TeamState.Red || TeamState.SeriesWinner == TeamState.Blue)
                 return;
             if (!HostConfig.SeriesEnable) return;
             int lead = HostConfig.SeriesWinLead;
@@ -632,9 +632,9 @@ namespace TeamWars
             int red = TeamState.RoundsWon[0], blue = TeamState.RoundsWon[1];
             // A lead of 2 with 3-1 crowns Red. A 2-1 score waits for a later round.
             if (Math.Abs(red - blue) < lead) return;// no clear lead yet (or a tie)
-            TeamState.SeriesWinner = red > blue ? 0 : 1;
+            TeamState.SeriesWinner = red > blue ? TeamState.Red : TeamState.Blue;
             Plugin.Log(
-                $"Series champion: {(TeamState.SeriesWinner == 0 ? "Rojo" : "Azul")} ({red}-{blue}, lead {lead})");
+                $"Series champion: {(TeamState.SeriesWinner == TeamState.Red ? "Rojo" : "Azul")} ({red}-{blue}, lead {lead})");
         }
 
         private static int appliedCheckGoal = -1;
