@@ -258,9 +258,9 @@ internal static class TeamOwnership
             return HostConfig.AllowGrabHeldByRival;
         }
         if (!HostConfig.BlockRivalTouch) return true;
-        int owner2 = TeamOf(grabObject);
-        if (owner2 == -1 || grabberTeam == -1) return true; // map/neutral item
-        return grabberTeam == owner2;
+        int ownerTeam = TeamOf(grabObject);
+        if (ownerTeam == -1 || grabberTeam == -1) return true; // map/neutral item
+        return grabberTeam == ownerTeam;
     }
 
     private static bool HeldByRival(PhysGrabObject grabObject, PhysGrabber grabber, int grabberTeam)
@@ -464,12 +464,13 @@ internal static class TeamOwnership
         var ordered = new List<ItemAttributes>(items);
         ordered.Sort((left, right) =>
         {
-            int cmp = ViewIdCache(left).CompareTo(ViewIdCache(right));
+            int cmp = CachedViewId(left).CompareTo(CachedViewId(right));
             return cmp != 0 ? cmp : left.GetInstanceID().CompareTo(right.GetInstanceID());
         });
-        // r and b are the remaining Rojo and Azul buy counts; missing entries count as zero.
-        int r = counts != null && counts.Length > 0 ? counts[0] : 0;
-        int b = counts != null && counts.Length > 1 ? counts[1] : 0;
+        // redLeft and blueLeft are the remaining Rojo and Azul buy counts; missing entries count as
+        // zero.
+        int redLeft = counts != null && counts.Length > 0 ? counts[0] : 0;
+        int blueLeft = counts != null && counts.Length > 1 ? counts[1] : 0;
 
         var held = new Dictionary<ItemAttributes, int>();
         var free = new List<ItemAttributes>();
@@ -491,8 +492,8 @@ internal static class TeamOwnership
             int use;
             // A holder's own team is charged first; if it has no buys left the other team's buy is
             // used, and with neither the holder still keeps it uncharged.
-            if ((claim == 0 ? r : b) > 0) use = claim;
-            else if ((other == 0 ? r : b) > 0)
+            if ((claim == 0 ? redLeft : blueLeft) > 0) use = claim;
+            else if ((other == 0 ? redLeft : blueLeft) > 0)
             {
                 use = other; // claimant spent: the other wallet paid
                 Plugin.Log($"Item ownership: {GameInternals.ItemName(item)} held by {TeamLabel(claim)} covers {TeamLabel(other)}'s short buy");
@@ -504,21 +505,21 @@ internal static class TeamOwnership
                 Plugin.Log($"Item ownership: {GameInternals.ItemName(item)} {(hasEquipped ? "pocketed" : "held")} by {TeamLabel(claim)} beyond its buys; holder keeps it");
             }
             held[item] = use;
-            if (use == 0 && r > 0) r--;
-            else if (use == 1 && b > 0) b--;
+            if (use == 0 && redLeft > 0) redLeft--;
+            else if (use == 1 && blueLeft > 0) blueLeft--;
         }
         List<int> sequence = TeamState.PurchaseSequence(itemName, counts ?? new int[2]);
-        // left0 and left1 are how many buys the held items consumed, e.g. counts [3,1] with r left
-        // at 1 means two Rojo slots are struck from the sequence.
-        int left0 = (counts != null && counts.Length > 0 ? counts[0] : 0) - r;
-        int left1 = (counts != null && counts.Length > 1 ? counts[1] : 0) - b;
+        // heldRed and heldBlue are how many buys the held items consumed, e.g. counts [3,1] with
+        // redLeft at 1 means two Rojo slots are struck from the sequence.
+        int heldRed = (counts != null && counts.Length > 0 ? counts[0] : 0) - redLeft;
+        int heldBlue = (counts != null && counts.Length > 1 ? counts[1] : 0) - blueLeft;
         var rest = new List<int>(sequence.Count);
         // Removes the consumed buys from the purchase sequence in order; the remaining entries go
         // to unheld items by viewID order.
         foreach (int t in sequence)
         {
-            if (t == 0 && left0 > 0) left0--;
-            else if (t == 1 && left1 > 0) left1--;
+            if (t == 0 && heldRed > 0) heldRed--;
+            else if (t == 1 && heldBlue > 0) heldBlue--;
             else rest.Add(t);
         }
         var pairs = new List<KeyValuePair<ItemAttributes, int>>(ordered.Count);
@@ -537,7 +538,7 @@ internal static class TeamOwnership
         return team == 1 ? "Azul" : team == 0 ? "Rojo" : "sin equipo";
     }
 
-    private static int ViewIdCache(ItemAttributes item)
+    private static int CachedViewId(ItemAttributes item)
     {
         if (item == null) return 0;
         if (!viewIdCache.TryGetValue(item, out int id))
@@ -564,9 +565,9 @@ internal static class TeamOwnership
 
     internal static void Claim(ItemAttributes item, int team)
     {
-        PhysGrabObject poip = item.GetComponentInParent<PhysGrabObject>();
+        PhysGrabObject grabObject = item.GetComponentInParent<PhysGrabObject>();
         PhotonView view = item.GetComponentInParent<PhotonView>();
-        int current = TeamOf(poip);
+        int current = TeamOf(grabObject);
         // Same team again is a no-op, including neutral to neutral.
         if (current == team) return;
         if (view == null) return;
@@ -577,7 +578,7 @@ internal static class TeamOwnership
             if (GameInternals.EquippedOwnerTeam(item) != team) return;
             Plugin.Log($"Item ownership: {item.name} reclaimed by its pocket owner -> {(team == 0 ? "Rojo" : "Azul")}");
         }
-        Tint(poip != null ? poip.gameObject : item.gameObject, team);
+        Tint(grabObject != null ? grabObject.gameObject : item.gameObject, team);
         Set(view.ViewID, team); // the PhysGrabObject viewID the grab checks read
         // Set ignores viewID 0, so nothing is marked, recorded or broadcast for it.
         if (view.ViewID == 0) return;
