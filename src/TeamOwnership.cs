@@ -88,7 +88,7 @@ internal static class TeamOwnership
     {
         // viewId 0 means "no PhotonView" throughout this class and is never stored, so it always
         // reads as neutral.
-        return viewId != 0 && TeamByViewId.TryGetValue(viewId, out var t) ? t : -1;
+        return viewId != 0 && TeamByViewId.TryGetValue(viewId, out var t) ? t : TeamApi.TeamNone;
     }
 
     public static int ViewIdOf(PhysGrabObject grabObject)
@@ -148,7 +148,7 @@ internal static class TeamOwnership
             }
             // Entries already set to -1 (or any non-team value) stay in the map but stop being
             // timed.
-            if (!TeamByViewId.TryGetValue(viewId, out int owner) || (owner != 0 && owner != 1))
+            if (!TeamByViewId.TryGetValue(viewId, out int owner) || (owner != TeamState.Red && owner != TeamState.Blue))
             {
                 pendingOutsideSince.Remove(viewId);
                 continue;
@@ -196,7 +196,7 @@ internal static class TeamOwnership
                 PhysGrabObject cartObj = cart != null ? cart.GetComponent<PhysGrabObject>() : null;
                 // Only a cart that belongs to some team shelters its contents; a neutral cart does
                 // not.
-                if (cartObj != null && TeamOf(cartObj) != -1)
+                if (cartObj != null && TeamOf(cartObj) != TeamApi.TeamNone)
                 {
                     if (pendingOutsideSince.Remove(viewId))
                         Plugin.LogVerbose($"Ownership grace cancelled: {go.name} back in a team cart");
@@ -224,9 +224,9 @@ internal static class TeamOwnership
             RestoreShopTint(viewId);
             // Kept as -1 rather than removed so snapshots and the broadcast carry the neutral
             // state to every client.
-            TeamByViewId[viewId] = -1;
+            TeamByViewId[viewId] = TeamApi.TeamNone;
             TeamHaul.ClearCredit(go);
-            TeamNetworking.Instance?.BroadcastOwnership(new[] { viewId, -1 }, 2);
+            TeamNetworking.Instance?.BroadcastOwnership(new[] { viewId, TeamApi.TeamNone }, TeamNetworking.OwnershipNeutralised);
             Plugin.Log($"Ownership grace expired: {go.name} neutralized after {grace:F0}s outside cart/check");
         }
     }
@@ -234,7 +234,7 @@ internal static class TeamOwnership
     /// <summary>Blocks grabbing objects owned by the rival team.</summary>
     public static bool AllowsGrab(PhysGrabObject grabObject, PhysGrabber grabber)
     {
-        int grabberTeam = -1;
+        int grabberTeam = TeamApi.TeamNone;
         if (grabber != null && grabber.playerAvatar != null && grabber.playerAvatar.photonView != null)
         {
             // A grabber with no avatar or view counts as teamless (-1), which passes every team
@@ -247,11 +247,11 @@ internal static class TeamOwnership
         {
             int owner = TeamOf(grabObject);
             // Shop stock bypasses the held-by-rival and BlockRivalTouch rules entirely.
-            return owner == -1 || grabberTeam == owner;
+            return owner == TeamApi.TeamNone || grabberTeam == owner;
         }
         // Ownership follows the hand, not the body: a pick-up attempt on an
         // object held by an enemy would hijack it from their grab.
-        if (grabberTeam != -1 && HeldByRival(grabObject, grabber, grabberTeam))
+        if (grabberTeam != TeamApi.TeamNone && HeldByRival(grabObject, grabber, grabberTeam))
         {
             // The held-by-rival check runs before BlockRivalTouch, so it applies even when rival
             // touch blocking is off.
@@ -259,7 +259,7 @@ internal static class TeamOwnership
         }
         if (!HostConfig.BlockRivalTouch) return true;
         int ownerTeam = TeamOf(grabObject);
-        if (ownerTeam == -1 || grabberTeam == -1) return true; // map/neutral item
+        if (ownerTeam == TeamApi.TeamNone || grabberTeam == TeamApi.TeamNone) return true; // map/neutral item
         return grabberTeam == ownerTeam;
     }
 
@@ -272,7 +272,7 @@ internal static class TeamOwnership
             // is never blocked.
             if (grabber != null && avatar == grabber.playerAvatar) continue;
             int otherTeam = TeamState.GetTeam(avatar.photonView.OwnerActorNr);
-            if (otherTeam != -1 && otherTeam != grabberTeam) return true;
+            if (otherTeam != TeamApi.TeamNone && otherTeam != grabberTeam) return true;
         }
         return false;
     }
@@ -288,12 +288,12 @@ internal static class TeamOwnership
         if (!HostConfig.BlockRivalTouch) return true;
         var body = detector.GetComponentInParent<PhysGrabObject>();
         int bodyTeam = TeamOf(body);
-        if (bodyTeam == -1) return true; // neutral game object (cart, valuable, prop)
+        if (bodyTeam == TeamApi.TeamNone) return true; // neutral game object (cart, valuable, prop)
         PlayerAvatar deliverer = GameInternals.Deliverer(body);
         // With no known deliverer the hit is allowed; only a known rival team blocks it.
         if (deliverer == null || deliverer.photonView == null) return true;
         int delivererTeam = TeamState.GetTeam(deliverer.photonView.OwnerActorNr);
-        if (delivererTeam == -1 || delivererTeam == bodyTeam) return true;
+        if (delivererTeam == TeamApi.TeamNone || delivererTeam == bodyTeam) return true;
         Plugin.LogVerbose($"Rival damage blocked: {body.name} ({GameInternals.PlayerName(deliverer)})");
         return false;
     }
@@ -309,7 +309,7 @@ internal static class TeamOwnership
 
     private static Color TeamColor(int team)
     {
-        return team == 0 ? new Color(0.7f, 0.1f, 0.1f) : new Color(0.1f, 0.35f, 0.9f);
+        return team == TeamState.Red ? new Color(0.7f, 0.1f, 0.1f) : new Color(0.1f, 0.35f, 0.9f);
     }
 
     private static void TintInner(GameObject target, int team, List<ShopTint> record)
@@ -346,7 +346,7 @@ internal static class TeamOwnership
     {
         // Only teams 0 and 1 with a real viewID are tinted; the first call snapshots each
         // renderer's shared material before anything is cloned.
-        if (target == null || viewId == 0 || (team != 0 && team != 1)) return;
+        if (target == null || viewId == 0 || (team != TeamState.Red && team != TeamState.Blue)) return;
         if (!shopTints.TryGetValue(viewId, out List<ShopTint> record))
         {
             record = new List<ShopTint>();
@@ -480,20 +480,20 @@ internal static class TeamOwnership
             // The equipped owner's team decides first, the body's delivery
             // team only seeds items nobody has equipped.
             int equipped = GameInternals.EquippedOwnerTeam(item);
-            bool hasEquipped = equipped == 0 || equipped == 1;
+            bool hasEquipped = equipped == TeamState.Red || equipped == TeamState.Blue;
             int holder = GameInternals.DelivererTeam(item.GetComponentInParent<PhysGrabObject>());
             int claim = hasEquipped ? equipped : holder;
-            if (claim != 0 && claim != 1)
+            if (claim != TeamState.Red && claim != TeamState.Blue)
             {
                 free.Add(item);
                 continue;
             }
-            int other = claim == 0 ? 1 : 0;
+            int other = claim == TeamState.Red ? TeamState.Blue : TeamState.Red;
             int use;
             // A holder's own team is charged first; if it has no buys left the other team's buy is
             // used, and with neither the holder still keeps it uncharged.
-            if ((claim == 0 ? redLeft : blueLeft) > 0) use = claim;
-            else if ((other == 0 ? redLeft : blueLeft) > 0)
+            if ((claim == TeamState.Red ? redLeft : blueLeft) > 0) use = claim;
+            else if ((other == TeamState.Red ? redLeft : blueLeft) > 0)
             {
                 use = other; // claimant spent: the other wallet paid
                 Plugin.Log($"Item ownership: {GameInternals.ItemName(item)} held by {TeamLabel(claim)} covers {TeamLabel(other)}'s short buy");
@@ -505,10 +505,10 @@ internal static class TeamOwnership
                 Plugin.Log($"Item ownership: {GameInternals.ItemName(item)} {(hasEquipped ? "pocketed" : "held")} by {TeamLabel(claim)} beyond its buys; holder keeps it");
             }
             held[item] = use;
-            if (use == 0 && redLeft > 0) redLeft--;
-            else if (use == 1 && blueLeft > 0) blueLeft--;
+            if (use == TeamState.Red && redLeft > 0) redLeft--;
+            else if (use == TeamState.Blue && blueLeft > 0) blueLeft--;
         }
-        List<int> sequence = TeamState.PurchaseSequence(itemName, counts ?? new int[2]);
+        List<int> sequence = TeamState.PurchaseSequence(itemName, counts ?? new int[TeamState.TeamSlots]);
         // heldRed and heldBlue are how many buys the held items consumed, e.g. counts [3,1] with
         // redLeft at 1 means two Rojo slots are struck from the sequence.
         int heldRed = (counts != null && counts.Length > 0 ? counts[0] : 0) - redLeft;
@@ -518,8 +518,8 @@ internal static class TeamOwnership
         // to unheld items by viewID order.
         foreach (int t in sequence)
         {
-            if (t == 0 && heldRed > 0) heldRed--;
-            else if (t == 1 && heldBlue > 0) heldBlue--;
+            if (t == TeamState.Red && heldRed > 0) heldRed--;
+            else if (t == TeamState.Blue && heldBlue > 0) heldBlue--;
             else rest.Add(t);
         }
         var pairs = new List<KeyValuePair<ItemAttributes, int>>(ordered.Count);
@@ -535,7 +535,7 @@ internal static class TeamOwnership
 
     private static string TeamLabel(int team)
     {
-        return team == 1 ? "Azul" : team == 0 ? "Rojo" : "sin equipo";
+        return team == TeamState.Blue ? "Azul" : team == TeamState.Red ? "Rojo" : "sin equipo";
     }
 
     private static int CachedViewId(ItemAttributes item)
@@ -556,7 +556,7 @@ internal static class TeamOwnership
         foreach (int id in purchaseViewIds)
         {
             int team = TeamOfByView(id);
-            if (team != 0 && team != 1) continue;
+            if (team != TeamState.Red && team != TeamState.Blue) continue;
             entries.Add(id);
             entries.Add(team);
         }
@@ -571,12 +571,12 @@ internal static class TeamOwnership
         // Same team again is a no-op, including neutral to neutral.
         if (current == team) return;
         if (view == null) return;
-        if (current != -1)
+        if (current != TeamApi.TeamNone)
         {
             // Flipping an owned item needs proof that the new team's player
             // has it equipped NOW.
             if (GameInternals.EquippedOwnerTeam(item) != team) return;
-            Plugin.Log($"Item ownership: {item.name} reclaimed by its pocket owner -> {(team == 0 ? "Rojo" : "Azul")}");
+            Plugin.Log($"Item ownership: {item.name} reclaimed by its pocket owner -> {(team == TeamState.Red ? "Rojo" : "Azul")}");
         }
         Tint(grabObject != null ? grabObject.gameObject : item.gameObject, team);
         Set(view.ViewID, team); // the PhysGrabObject viewID the grab checks read
@@ -586,8 +586,8 @@ internal static class TeamOwnership
         // snapshot.
         MarkPermanent(view.ViewID); // purchases never neutralize
         purchaseViewIds.Add(view.ViewID);
-        Plugin.LogVerbose($"Item ownership: {item.name} -> {(team == 0 ? "Rojo" : "Azul")}");
-        TeamNetworking.Instance?.BroadcastOwnership(new[] { view.ViewID, team }, 3);
+        Plugin.LogVerbose($"Item ownership: {item.name} -> {(team == TeamState.Red ? "Rojo" : "Azul")}");
+        TeamNetworking.Instance?.BroadcastOwnership(new[] { view.ViewID, team }, TeamNetworking.OwnershipPurchase);
     }
 
     private static int ViewIdOf(ItemAttributes item)
