@@ -141,18 +141,18 @@ namespace TeamWars
             label.raycastTarget = false;
 
             // Vanilla sounds, borrowed from an extraction point.
-            var ep = Object.FindObjectOfType<ExtractionPoint>();
-            if (ep != null)
+            var point = Object.FindObjectOfType<ExtractionPoint>();
+            if (point != null)
             {
-                var f = BindingFlags.Instance | BindingFlags.NonPublic
-                        | BindingFlags.Public;
+                var flags = BindingFlags.Instance | BindingFlags.NonPublic
+                            | BindingFlags.Public;
                 // The sounds are read by reflection from the extraction point. A missing field or
                 // missing extraction point leaves the sound null, and every Play call uses ?. so
                 // it stays silent.
-                soundSuccess = typeof(ExtractionPoint).GetField("soundSuccess", f)
-                    ?.GetValue(ep) as Sound;
-                soundError = typeof(ExtractionPoint).GetField("soundCancel", f)
-                    ?.GetValue(ep) as Sound;
+                soundSuccess = typeof(ExtractionPoint).GetField("soundSuccess", flags)
+                    ?.GetValue(point) as Sound;
+                soundError = typeof(ExtractionPoint).GetField("soundCancel", flags)
+                    ?.GetValue(point) as Sound;
                 Plugin.LogVerbose("Revive terminal sounds: success="
                                  + (soundSuccess != null ? "ok" : "MISSING")
                                  + " error="
@@ -226,53 +226,53 @@ namespace TeamWars
                 var avatar = PlayerAvatar.instance;
                 if (avatar == null)
                     return;
-                var f = BindingFlags.Instance | BindingFlags.NonPublic
-                        | BindingFlags.Public;
+                var flags = BindingFlags.Instance | BindingFlags.NonPublic
+                            | BindingFlags.Public;
                 if (avatarGrabberField == null)
                     avatarGrabberField = typeof(PlayerAvatar)
-                        .GetField("physGrabber", f);
+                        .GetField("physGrabber", flags);
                 var grabber = avatarGrabberField?.GetValue(avatar);
                 if (grabber == null)
                     return;
                 if (grabStateField == null)
-                    grabStateField = grabber.GetType().GetField("grabState", f);
+                    grabStateField = grabber.GetType().GetField("grabState", flags);
                 if (grabberStaticField == null)
                     grabberStaticField = grabber.GetType()
-                        .GetField("grabbedStaticGrabObject", f);
-                int st = grabStateField?.GetValue(grabber) is int sIdx
-                             ? sIdx : -99;
+                        .GetField("grabbedStaticGrabObject", flags);
+                int state = grabStateField?.GetValue(grabber) is int stateValue
+                                ? stateValue : -99;
                 var grabbed = grabberStaticField?.GetValue(grabber);
                 bool ours = grabbed == grabHandle;
                 // A log line is written only on the first call or when hold, grab state or
                 // ownership changes; -99 marks an unreadable state.
                 if (!dbgInit || held != lastDbgHeld
-                    || st != lastDbgState || ours != lastDbgOurs)
+                    || state != lastDbgState || ours != lastDbgOurs)
                 {
                     dbgInit = true;
                     lastDbgHeld = held;
-                    lastDbgState = st;
+                    lastDbgState = state;
                     lastDbgOurs = ours;
-                    string gn = grabbed != null ? grabbed.GetType().Name
-                                                : "null";
-                    string hs = "no-handle";
+                    string grabbedName = grabbed != null ? grabbed.GetType().Name
+                                                         : "null";
+                    string handleState = "no-handle";
                     if (grabHandle != null)
                     {
                         if (staticDeadField == null)
                             staticDeadField = typeof(StaticGrabObject)
-                                .GetField("dead", f);
+                                .GetField("dead", flags);
                         if (staticPhotonField == null)
                             staticPhotonField = typeof(StaticGrabObject)
-                                .GetField("photonView", f);
+                                .GetField("photonView", flags);
                         var dead = staticDeadField?.GetValue(grabHandle);
-                        int? vid = (staticPhotonField?.GetValue(grabHandle)
-                                        as PhotonView)?.ViewID;
-                        hs = string.Format("en={0} active={1} dead={2} view={3}",
+                        int? viewId = (staticPhotonField?.GetValue(grabHandle)
+                                           as PhotonView)?.ViewID;
+                        handleState = string.Format("en={0} active={1} dead={2} view={3}",
                             grabHandle.enabled, grabHandle.isActiveAndEnabled,
-                            dead, vid);
+                            dead, viewId);
                     }
                     Plugin.Log(string.Format(
                         "totem grab: held={0} ours={1}({2}) state={3} handle[{4}]",
-                        held, ours, gn, st, hs));
+                        held, ours, grabbedName, state, handleState));
                 }
             }
             catch { }
@@ -296,17 +296,17 @@ namespace TeamWars
                 var avatar = PlayerAvatar.instance;
                 if (avatar == null)
                     return false;
-                var f = BindingFlags.Instance | BindingFlags.NonPublic
-                        | BindingFlags.Public;
+                var flags = BindingFlags.Instance | BindingFlags.NonPublic
+                            | BindingFlags.Public;
                 if (avatarGrabberField == null)
                     avatarGrabberField = typeof(PlayerAvatar)
-                        .GetField("physGrabber", f);
+                        .GetField("physGrabber", flags);
                 var grabber = avatarGrabberField?.GetValue(avatar);
                 if (grabber == null)
                     return false;
                 if (grabberStaticField == null)
                     grabberStaticField = grabber.GetType()
-                        .GetField("grabbedStaticGrabObject", f);
+                        .GetField("grabbedStaticGrabObject", flags);
                 // This is a reference comparison with our handle. If the field is missing, null is
                 // compared with a non-null handle and the result is false.
                 return grabberStaticField?.GetValue(grabber) == grabHandle;
@@ -326,7 +326,7 @@ namespace TeamWars
         static FieldInfo grabStateField;
         static FieldInfo staticDeadField;
         static FieldInfo staticPhotonField;
-        static FieldInfo totemPhysField;
+        static FieldInfo grabberPhysField;
 
         // A player with no hands (disabled) holds nothing.
         bool AimedGrabFallback()
@@ -339,19 +339,19 @@ namespace TeamWars
                 var avatar = PlayerAvatar.instance;
                 if (avatar == null || GameInternals.IsPlayerDisabled(avatar))
                     return false;
-                var f = BindingFlags.Instance | BindingFlags.NonPublic
-                        | BindingFlags.Public;
+                var flags = BindingFlags.Instance | BindingFlags.NonPublic
+                            | BindingFlags.Public;
                 if (avatarGrabberField == null)
                     avatarGrabberField = typeof(PlayerAvatar)
-                        .GetField("physGrabber", f);
+                        .GetField("physGrabber", flags);
                 var grabber = avatarGrabberField?.GetValue(avatar);
                 if (grabber == null)
                     return false;
-                if (totemPhysField == null)
-                    totemPhysField = grabber.GetType()
-                        .GetField("grabbedPhysGrabObject", f);
+                if (grabberPhysField == null)
+                    grabberPhysField = grabber.GetType()
+                        .GetField("grabbedPhysGrabObject", flags);
                 // Holding anything physical means the hands are taken.
-                if (totemPhysField?.GetValue(grabber) != null)
+                if (grabberPhysField?.GetValue(grabber) != null)
                     return false;
                 return SemiFunc.InputHold(InputKey.Grab);
             }
@@ -537,11 +537,11 @@ namespace TeamWars
             // Only teams 0 and 1 can revive. Any other value, such as a player without a team,
             // leaves the terminal inert.
             int team = TeamState.LocalTeam;
-            if (team != 0 && team != 1)
+            if (team != TeamState.Red && team != TeamState.Blue)
                 return;
 
-            bool e = SemiFunc.InputDown(InputKey.Interact);
-            if (e)
+            bool pressed = SemiFunc.InputDown(InputKey.Interact);
+            if (pressed)
                 Plugin.LogVerbose(
                     $"totem E: aimed={aimed} held={held} dist={Vector3.Distance(avatar.transform.position, transform.position):F2}");
             // Runs before the aim and hold checks so that pressing interact while aimed, with no
@@ -550,7 +550,7 @@ namespace TeamWars
             // number.
             if (!TeamRevive.TryFirstDead(team, out var downed) || downed.photonView == null)
             {
-                if (e && aimed)
+                if (pressed && aimed)
                     PlayErrorBuzz();
                 return;
             }
@@ -561,14 +561,14 @@ namespace TeamWars
                 return;
             if (!held)
             {
-                if (e)
+                if (pressed)
                     PlayErrorBuzz();
                 return;
             }
             // The request fires only on the frame interact goes down, so holding the key sends one
             // request, not one per frame. Funds are not checked here; the label greys out without
             // funds, but the request is still sent.
-            if (!e)
+            if (!pressed)
                 return;
             Plugin.Log($"Revive requested from totem: target actor {downed.photonView.OwnerActorNr}");
             TeamNetworking.Instance?.RequestRevive(downed.photonView.OwnerActorNr);
