@@ -36,7 +36,7 @@ internal static class TeamRevive
     public static List<PlayerAvatar> DeadTeammates(int team)
     {
         var dead = new List<PlayerAvatar>();
-        if (team != 0 && team != 1) return dead;
+        if (team != TeamState.Red && team != TeamState.Blue) return dead;
         var list = SemiFunc.PlayerGetList();
         if (list == null) return dead;
         foreach (var avatar in list)
@@ -48,7 +48,7 @@ internal static class TeamRevive
 
     public static int DeadCount(int team)
     {
-        if (team != 0 && team != 1) return 0;
+        if (team != TeamState.Red && team != TeamState.Blue) return 0;
         int count = 0;
         var list = SemiFunc.PlayerGetList();
         if (list == null) return 0;
@@ -63,7 +63,7 @@ internal static class TeamRevive
     public static bool TryFirstDead(int team, out PlayerAvatar avatar)
     {
         avatar = null;
-        if (team != 0 && team != 1) return false;
+        if (team != TeamState.Red && team != TeamState.Blue) return false;
         var list = SemiFunc.PlayerGetList();
         if (list == null) return false;
         foreach (var candidate in list)
@@ -105,13 +105,13 @@ internal static class TeamRevive
         // Only the master session changes funds, and only during a running level.
         if (!TeamNetworking.IsMasterSession || RunManager.instance == null || !SemiFunc.RunIsLevel())
             return false;
-        var gd = GameDirector.instance;
+        var director = GameDirector.instance;
         // No revives while the level is loading, ending or lost.
-        if (gd != null && (gd.currentState == GameDirector.gameState.Load
-            || gd.currentState == GameDirector.gameState.Outro
-            || gd.currentState == GameDirector.gameState.End
-            || gd.currentState == GameDirector.gameState.EndWait
-            || gd.currentState == GameDirector.gameState.Death))
+        if (director != null && (director.currentState == GameDirector.gameState.Load
+            || director.currentState == GameDirector.gameState.Outro
+            || director.currentState == GameDirector.gameState.End
+            || director.currentState == GameDirector.gameState.EndWait
+            || director.currentState == GameDirector.gameState.Death))
             return false;
         PlayerAvatar avatar = AvatarOf(targetActor);
         if (avatar == null || avatar.photonView == null || !GameInternals.IsPlayerDisabled(avatar))
@@ -122,7 +122,7 @@ internal static class TeamRevive
             return false;
         }
         int team = TeamState.GetTeam(targetActor);
-        if (team != 0 && team != 1) return false;
+        if (team != TeamState.Red && team != TeamState.Blue) return false;
         PlayerAvatar requester = AvatarOf(requesterActor);
         if (requester == null || GameInternals.IsPlayerDisabled(requester)
             || TeamState.GetTeam(requesterActor) != team)
@@ -134,7 +134,7 @@ internal static class TeamRevive
         // from earlier uses.
         if (TeamState.ReviveFunds(team) < cost)
         {
-            Plugin.Log($"Revive refused: {(team == 0 ? "Rojo" : "Azul")} funds {TeamState.ReviveFunds(team)} < {cost}");
+            Plugin.Log($"Revive refused: {(team == TeamState.Red ? "Rojo" : "Azul")} funds {TeamState.ReviveFunds(team)} < {cost}");
             return false;
         }
         // The debit happens before Revive so a throw can be undone by the refund below, leaving
@@ -150,7 +150,7 @@ internal static class TeamRevive
             Plugin.Log($"Revive failed for actor {targetActor}, refunded: {e.Message}");
             return false;
         }
-        string teamLabel = team == 0 ? "Rojo" : "Azul";
+        string teamLabel = team == TeamState.Red ? "Rojo" : "Azul";
         // ReviveUses rises only after a successful revive, so a failed one never raises the next
         // price.
         Plugin.Log($"Revive: actor {targetActor} ({teamLabel}) bought back for {cost} (use #{TeamState.ReviveUses + 1})");
