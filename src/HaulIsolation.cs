@@ -65,7 +65,7 @@ internal static class HaulIsolation
             return;
         }
 
-        int others = 0;
+        int extracting = 0;
         List<GameObject> parkObjects = new List<GameObject>();
         foreach (GameObject gameObject in haul)
         {
@@ -78,7 +78,7 @@ internal static class HaulIsolation
             // ValuableObject is parked too.
             if (valuable != null && GameInternals.IsInCheck(point, valuable))
             {
-                others++;
+                extracting++;
             }
             else
             {
@@ -98,7 +98,7 @@ internal static class HaulIsolation
                 }
                 if (GameInternals.IsBoxInCheck(point, box))
                 {
-                    others++;
+                    extracting++;
                 }
                 else
                 {
@@ -134,7 +134,7 @@ internal static class HaulIsolation
         }
         parked[point] = set;
         // The kept count covers loose valuables only; parked boxes are not included in it.
-        Plugin.Log($"Check isolation: {point.name} extracts {others} item(s), keeps {parkObjects.Count} parked for the other check(s)");
+        Plugin.Log($"Check isolation: {point.name} extracts {extracting} item(s), keeps {parkObjects.Count} parked for the other check(s)");
     }
 
     /// <summary>Give the point's parked stash back to the haul lists.</summary>
