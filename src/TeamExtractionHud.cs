@@ -67,7 +67,7 @@ namespace TeamWars
             foreach ((ExtractionPoint point, int owner) in TeamExclusiveClaims.HudChecks())
             {
                 // Any owner other than 0 or 1 means a shared check, drawn in the default colour.
-                string color = owner == 0 ? "red" : owner == 1 ? "#4d9bff" : null;
+                string color = owner == TeamState.Red ? "red" : owner == TeamState.Blue ? "#4d9bff" : null;
                 lines.Add(FormatLine(point, color, owner, dimNext));
                 string detail = DetailLine(point, owner);
                 if (!string.IsNullOrEmpty(detail)) { lines.Add(detail); dimNext = true; }
@@ -93,13 +93,13 @@ namespace TeamWars
         private static string DetailLine(ExtractionPoint point, int owner)
         {
             if (point == null) return null;
-            int redCap = TeamRound.CheckIntakeCap(0);
-            int blueCap = TeamRound.CheckIntakeCap(1);
+            int redCap = TeamRound.CheckIntakeCap(TeamState.Red);
+            int blueCap = TeamRound.CheckIntakeCap(TeamState.Blue);
             GetFigures(point, out int countedRed, out int countedBlue, out int overRed, out int overBlue);
             List<string> segments = new List<string>(2);
             // Shared checks list each team's counted value and overflow separately. Owned checks
             // show only their owner's overflow.
-            if (owner != 0 && owner != 1)
+            if (owner != TeamState.Red && owner != TeamState.Blue)
             {
                 List<string> red = new List<string>(2);
                 if (countedRed > 0) red.Add("<color=red>R$" + SemiFunc.DollarGetString(countedRed) + "</color>");
@@ -112,9 +112,8 @@ namespace TeamWars
             }
             else
             {
-                bool red = owner == 0;
-                int cap = owner == 0 ? redCap : blueCap;
-                int over = red ? overRed : overBlue;
+                int cap = owner == TeamState.Red ? redCap : blueCap;
+                int over = owner == TeamState.Red ? overRed : overBlue;
                 if (cap > 0 && over > 0)
                     segments.Add("<size=12><color=#FFD54F>+$" + SemiFunc.DollarGetString(over) + "</color></size>");
             }
@@ -123,11 +122,11 @@ namespace TeamWars
 
         private static string MaxPart(int owner)
         {
-            int redCap = TeamRound.CheckIntakeCap(0);
-            int blueCap = TeamRound.CheckIntakeCap(1);
-            if (owner == 0 || owner == 1)
+            int redCap = TeamRound.CheckIntakeCap(TeamState.Red);
+            int blueCap = TeamRound.CheckIntakeCap(TeamState.Blue);
+            if (owner == TeamState.Red || owner == TeamState.Blue)
             {
-                int cap = owner == 0 ? redCap : blueCap;
+                int cap = owner == TeamState.Red ? redCap : blueCap;
                 return cap <= 0 ? "" : "<color=#616161> <size=30>/</size> </color><color=#558B2F>$</color>" + FormatK(cap);
             }
             if (redCap > 0 && blueCap > 0)
@@ -206,8 +205,8 @@ namespace TeamWars
                     ValuableObject valuable = body.GetComponent<ValuableObject>();
                     if (valuable == null || !GameInternals.IsInExtraction(valuable) || !GameInternals.IsInCheck(point, valuable)) continue;
                     int owner = TeamHaul.PreviewTeam(body);
-                    if (owner == 0) red += Mathf.Max(0, (int)GameInternals.ValuableCurrentValue(valuable));
-                    else if (owner == 1) blue += Mathf.Max(0, (int)GameInternals.ValuableCurrentValue(valuable));
+                    if (owner == TeamState.Red) red += Mathf.Max(0, (int)GameInternals.ValuableCurrentValue(valuable));
+                    else if (owner == TeamState.Blue) blue += Mathf.Max(0, (int)GameInternals.ValuableCurrentValue(valuable));
                 }
             }
             // Boxes are not ValuableObjects, so they are added from their own haul list.
@@ -218,8 +217,8 @@ namespace TeamWars
                 {
                     if (box == null || !GameInternals.IsBoxInExtraction(box) || !GameInternals.IsBoxInCheck(point, box)) continue;
                     int owner = TeamHaul.PreviewTeam(box.gameObject);
-                    if (owner == 0) red += GameInternals.BoxCurrentValue(box);
-                    else if (owner == 1) blue += GameInternals.BoxCurrentValue(box);
+                    if (owner == TeamState.Red) red += GameInternals.BoxCurrentValue(box);
+                    else if (owner == TeamState.Blue) blue += GameInternals.BoxCurrentValue(box);
                 }
             }
         }
@@ -232,13 +231,13 @@ namespace TeamWars
             {
                 if (valuable == null || !GameInternals.IsInExtraction(valuable)) continue;
                 int owner = TeamHaul.PreviewTeam(valuable.gameObject);
-                if (owner != 0 && owner != 1) continue;
+                if (owner != TeamState.Red && owner != TeamState.Blue) continue;
                 ExtractionPoint point = TeamRound.CheckContaining(valuable);
                 if (point == null) continue;
                 int key = point.GetInstanceID();
-                int mass = Mathf.Max(0, (int)GameInternals.ValuableCurrentValue(valuable));
-                if (owner == 0) zoneRedCache[key] = zoneRedCache.TryGetValue(key, out int old) ? old + mass : mass;
-                else zoneBlueCache[key] = zoneBlueCache.TryGetValue(key, out int old) ? old + mass : mass;
+                int value = Mathf.Max(0, (int)GameInternals.ValuableCurrentValue(valuable));
+                if (owner == TeamState.Red) zoneRedCache[key] = zoneRedCache.TryGetValue(key, out int old) ? old + value : value;
+                else zoneBlueCache[key] = zoneBlueCache.TryGetValue(key, out int old) ? old + value : value;
             }
             List<ItemValuableBox> boxes = GameInternals.BoxHaulList();
             if (boxes == null) return;
@@ -246,7 +245,7 @@ namespace TeamWars
             {
                 if (box == null || !GameInternals.IsBoxInExtraction(box)) continue;
                 int owner = TeamHaul.PreviewTeam(box.gameObject);
-                if (owner != 0 && owner != 1) continue;
+                if (owner != TeamState.Red && owner != TeamState.Blue) continue;
                 ExtractionPoint point = null;
                 // A box counts toward the first check that contains it.
                 foreach (ExtractionPoint candidate in TeamRound.CheckPoints())
@@ -255,9 +254,9 @@ namespace TeamWars
                 }
                 if (point == null) continue;
                 int key = point.GetInstanceID();
-                int mass = GameInternals.BoxCurrentValue(box);
-                if (owner == 0) zoneRedCache[key] = zoneRedCache.TryGetValue(key, out int old) ? old + mass : mass;
-                else zoneBlueCache[key] = zoneBlueCache.TryGetValue(key, out int old) ? old + mass : mass;
+                int value = GameInternals.BoxCurrentValue(box);
+                if (owner == TeamState.Red) zoneRedCache[key] = zoneRedCache.TryGetValue(key, out int old) ? old + value : value;
+                else zoneBlueCache[key] = zoneBlueCache.TryGetValue(key, out int old) ? old + value : value;
             }
         }
     }
