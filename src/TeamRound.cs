@@ -74,7 +74,7 @@ namespace TeamWars
                 return true;
             }
             // Nothing to judge: no side is ahead on points.
-            if (Winner() == -1)
+            if (Winner() == TeamApi.TeamNone)
             {
                 reason = null;
                 return true;
@@ -134,8 +134,8 @@ namespace TeamWars
         {
             // A tie, including 0-0, returns -1, so Close awards no round.
             if (TeamState.Points[0] == TeamState.Points[1])
-                return -1;
-            return TeamState.Points[0] > TeamState.Points[1] ? 0 : 1;
+                return TeamApi.TeamNone;
+            return TeamState.Points[0] > TeamState.Points[1] ? TeamState.Red : TeamState.Blue;
         }
 
         // True once the team has collected its percentage of the level's value.
@@ -163,13 +163,13 @@ namespace TeamWars
             // other fraction is negative.
             float fracRed = goalRed > 0 ? (float)deltaRed / goalRed : 0f;
             float fracBlue = goalBlue > 0 ? (float)deltaBlue / goalBlue : 0f;
-            int point = fracRed == fracBlue ? -1 : (fracRed > fracBlue ? 0 : 1);
-            if (point == 0 || point == 1)
+            int scorer = fracRed == fracBlue ? TeamApi.TeamNone : (fracRed > fracBlue ? TeamState.Red : TeamState.Blue);
+            if (scorer == TeamState.Red || scorer == TeamState.Blue)
             {
-                TeamState.Points[point]++;
+                TeamState.Points[scorer]++;
                 Plugin.Log(string.Format(
                     "Check point: {0} (Rojo {1}/{2}={3:P0}  Azul {4}/{5}={6:P0})",
-                    point == 0 ? "Rojo" : "Azul",
+                    scorer == TeamState.Red ? "Rojo" : "Azul",
                     deltaRed, goalRed, fracRed, deltaBlue, goalBlue, fracBlue));
             }
             else
@@ -203,7 +203,7 @@ namespace TeamWars
         public static int LivingCount(int team)
         {
             TeamState.LivingCounts(out int red, out int blue);
-            return team == 0 ? red : team == 1 ? blue : 0;
+            return team == TeamState.Red ? red : team == TeamState.Blue ? blue : 0;
         }
 
         // Wiped flags read by the haul filter.
@@ -215,7 +215,7 @@ namespace TeamWars
         }
 
         public static bool WipedFilter(int team)
-            => team == 0 ? wipedRedCache : wipedBlueCache;
+            => team == TeamState.Red ? wipedRedCache : wipedBlueCache;
 
 
         // ---------------------------------------------------------------
@@ -242,24 +242,24 @@ namespace TeamWars
 
             // The base percentage of the level total, divided by the spawn
             // divisor, scaled by the goal multiplier and spread over the checks.
-            float checkpointMult = Mathf.Max(0f, HostConfig.TeamGoalMultiplier);
-            int teamCheckpoints = Mathf.Max(1, CheckTotal());
+            float goalMultiplier = Mathf.Max(0f, HostConfig.TeamGoalMultiplier);
+            int checkCount = Mathf.Max(1, CheckTotal());
             // Worked example: base 50%, level total 20000, divisor 1, multiplier 1, 4 checks gives
             // a fraction of 2500. In a 2 v 2 each side's goal is then 2 x 2500 x 2/4 = 2500.
             float fraction = HostConfig.TeamGoalBasePercent / 100f
                              * TeamState.LevelTotal / SpawnDivisor()
-                             * checkpointMult / teamCheckpoints;
+                             * goalMultiplier / checkCount;
             // Value not yet hauled by either side. Adding back a side's own haul means its goal
             // never drops below what it already holds because the other side emptied the map.
             int useful = TeamState.LevelTotal - TeamState.Haul[0] - TeamState.Haul[1];
-            int count = CheckCountCeiling();
+            int ceiling = CheckCountCeiling();
 
             // The outer Max(0, ...) guards against a negative useful value when the hauls exceed
             // the recorded level total.
             TeamState.Goal[0] = Mathf.Max(0, Mathf.Min(Mathf.Min(
-                (int)(2f * fraction * red / denominator), useful + TeamState.Haul[0]), count));
+                (int)(2f * fraction * red / denominator), useful + TeamState.Haul[0]), ceiling));
             TeamState.Goal[1] = Mathf.Max(0, Mathf.Min(Mathf.Min(
-                (int)(2f * fraction * blue / denominator), useful + TeamState.Haul[1]), count));
+                (int)(2f * fraction * blue / denominator), useful + TeamState.Haul[1]), ceiling));
 
             // Re-announce to the consoles in case the goal changed.
             ApplyCheckGoal(Mathf.Max(TeamState.Goal[0], TeamState.Goal[1]));
@@ -268,8 +268,7 @@ namespace TeamWars
         // The divisor applied to the level's value, never below 1.
         public static float SpawnDivisor()
         {
-            float valuable = HostConfig.ValuableMultiplier;
-            return Mathf.Max(1f, valuable);
+            return Mathf.Max(1f, HostConfig.ValuableMultiplier);
         }
 
         // Largest intake a side may hold in one check; 0 means no cap. The last
@@ -278,7 +277,7 @@ namespace TeamWars
         {
             if (IsLastCheck() || TeamState.LevelTotal <= 0)
                 return 0;
-            if (team != 0 && team != 1)
+            if (team != TeamState.Red && team != TeamState.Blue)
                 return 0;
             // A side that is the last one still able to deliver under exclusive claims is not
             // capped, so it can finish the level.
@@ -308,7 +307,7 @@ namespace TeamWars
             var list = director != null ? director.dollarHaulList : null;
             if (list == null)
                 return;
-            for (int team = 0; team <= 1; team++)
+            for (int team = TeamState.Red; team <= TeamState.Blue; team++)
             {
                 int cap = CheckIntakeCap(team);
                 if (cap <= 0)
@@ -357,7 +356,7 @@ namespace TeamWars
                         }
                     }
                     if (parked > 0)
-                        Plugin.Log($"Check trim: {(team == 0 ? "Rojo" : "Azul")} over {total}/{cap} in {((UnityEngine.Object)point).name}, kept {kept}, left {parked} in the tray");
+                        Plugin.Log($"Check trim: {(team == TeamState.Red ? "Rojo" : "Azul")} over {total}/{cap} in {((UnityEngine.Object)point).name}, kept {kept}, left {parked} in the tray");
                 }
             }
         }
@@ -367,7 +366,7 @@ namespace TeamWars
         internal static bool AdmitsNewcomer(int team, ExtractionPoint point,
                                             int newcomerId, int entering)
         {
-            if (team != 0 && team != 1)
+            if (team != TeamState.Red && team != TeamState.Blue)
                 return true;
             int cap = CheckIntakeCap(team);
             if (cap <= 0) return true;
@@ -398,8 +397,8 @@ namespace TeamWars
             }
             // Instance id 0 stands for a null check, so every null-point query shares one cache
             // slot per team and newcomer.
-            int check = point != null ? ((UnityEngine.Object)point).GetInstanceID() : 0;
-            var cacheKey = (team, check, newcomerId);
+            int checkId = point != null ? ((UnityEngine.Object)point).GetInstanceID() : 0;
+            var cacheKey = (team, checkId, newcomerId);
             if (intakeCache.TryGetValue(cacheKey, out var cached)
                 && cached.Item1 == digest && cached.Item2 == entering)
                 return cached.Item3;
@@ -444,7 +443,7 @@ namespace TeamWars
                 // Items stamped with a team owner (0 or 1) are skipped here and are not counted
                 // against either side's cap.
                 int owner = TeamSouls.OwnerOf(entry);
-                if (owner == 0 || owner == 1)
+                if (owner == TeamState.Red || owner == TeamState.Blue)
                     continue;
                 if (TeamHaul.PreviewTeam(entry) != team)
                     continue;
@@ -604,7 +603,7 @@ namespace TeamWars
 
             int winner = Winner();
             TeamState.LastWinner = winner;
-            if (winner != -1)
+            if (winner != TeamApi.TeamNone)
             {
                 TeamState.RoundsWon[winner]++;
                 // The overlay shows for 4 seconds of game time only when a side actually won.
@@ -612,8 +611,8 @@ namespace TeamWars
                 CheckSeriesWinner();
             }
 
-            string label = winner == -1 ? "sin ganador"
-                          : winner == 0 ? "Rojo" : "Azul";
+            string label = winner == TeamApi.TeamNone ? "sin ganador"
+                          : winner == TeamState.Red ? "Rojo" : "Azul";
             Plugin.Log($"Round closed: {label} (puntos Rojo {TeamState.Points[0]} - Azul {TeamState.Points[1]}, "
                        + $"haul Rojo {TeamState.Haul[0]}/{TeamState.Goal[0]}, Azul {TeamState.Haul[1]}/{TeamState.Goal[1]})");
             TeamNetworking.Instance?.BroadcastRoundClosed(winner,
@@ -625,7 +624,7 @@ namespace TeamWars
         {
             // Once a champion is set, round wins keep counting but never
             // retrigger the crowning.
-            if (TeamState.SeriesWinner == 0 || TeamState.SeriesWinner == 1)
+            if (TeamState.SeriesWinner == TeamState.Red || TeamState.SeriesWinner == TeamState.Blue)
                 return;
             if (!HostConfig.SeriesEnable) return;
             int lead = HostConfig.SeriesWinLead;
@@ -633,9 +632,9 @@ namespace TeamWars
             int red = TeamState.RoundsWon[0], blue = TeamState.RoundsWon[1];
             // A lead of 2 with 3-1 crowns Red. A 2-1 score waits for a later round.
             if (Math.Abs(red - blue) < lead) return;// no clear lead yet (or a tie)
-            TeamState.SeriesWinner = red > blue ? 0 : 1;
+            TeamState.SeriesWinner = red > blue ? TeamState.Red : TeamState.Blue;
             Plugin.Log(
-                $"Series champion: {(TeamState.SeriesWinner == 0 ? "Rojo" : "Azul")} ({red}-{blue}, lead {lead})");
+                $"Series champion: {(TeamState.SeriesWinner == TeamState.Red ? "Rojo" : "Azul")} ({red}-{blue}, lead {lead})");
         }
 
         private static int appliedCheckGoal = -1;
