@@ -167,7 +167,7 @@ namespace TeamWars {
 			if (Time.time < nextArrangeTime) { return; }
 			// This throttle is set before the settle and window checks, so a poll that returns
 			// early still waits a full second.
-			nextArrangeTime = Time.time + 1f; // everything below touches every item: never more than once a second
+			nextArrangeTime = Time.time + IdleGap; // everything below touches every item: never more than once a second
 			Dictionary<string, List<ItemAttributes>> scan = TeamOwnership.ScanByName();
 			TeamOwnership.ReconcilePurchases(scan); // before layout, so the slots follow the reconciled claims
 			// In a level, boxes are only moved while the layout window opened by NotePopulate lasts.
@@ -192,15 +192,14 @@ namespace TeamWars {
 				}
 				// Split by who bought what: each team's boxes for this item end up on its own side, in team order.
 				List<KeyValuePair<ItemAttributes, int>> assigned = TeamOwnership.PairPurchases(entry.Key, existing, entry.Value);
-				int[] availableTeams = new int[] { 0, 0 };
-				foreach (KeyValuePair<ItemAttributes, int> claim in assigned) { availableTeams[claim.Value]++; }
-				covered[entry.Key] = availableTeams;
+				int[] copiesPerTeam = new int[] { 0, 0 };
+				foreach (KeyValuePair<ItemAttributes, int> claim in assigned) { copiesPerTeam[claim.Value]++; }
+				covered[entry.Key] = copiesPerTeam;
 				// Pairing uses the filtered list, so cart-borne copies keep their claim but get no
 				// slot.
 				List<KeyValuePair<ItemAttributes, int>> layout = TeamOwnership.PairPurchases(entry.Key, present, entry.Value);
 				foreach (KeyValuePair<ItemAttributes, int> claim in layout) {
-					ItemAttributes item = claim.Key;
-					placed[claim.Value].Add(item); // arranged items keep their slot; the loop below moves only the rest
+					placed[claim.Value].Add(claim.Key); // arranged items keep their slot; the loop below moves only the rest
 				}
 			}
 			// Spawned copies land at the end of each team's list, so they take the last slots
@@ -211,18 +210,18 @@ namespace TeamWars {
 			// Passes alternate red and blue at the same slot index. With red 5 and blue 2, blue
 			// stops after pass 1 and red keeps filling through pass 4.
 			for (int pass = 0; pass < passMax && remaining > 0; pass++) { // both teams in step
-				for (int team = 0; team < 2 && remaining > 0; team++) {
-					if (pass >= placed[team].Count || Already(placed[team][pass])) { continue; }
+				for (int team = 0; team < TeamState.TeamSlots && remaining > 0; team++) {
+					if (pass >= placed[team].Count || AlreadyArranged(placed[team][pass])) { continue; }
 					if (Place(placed[team][pass], team, pass, placed[team].Count, anchor, lateral, length, rotation)) {
 						remaining--;
-						if (team == 0) { red++; } else { blue++; }
+						if (team == TeamState.Red) { red++; } else { blue++; }
 					}
 				}
 			}
 			// After anything moved or spawned, the next poll waits 1.5 s instead of the 1 s set
 			// above. This gives fresh spawns time to appear in the scan before the shortfall is
 			// counted again.
-			if (red + blue > 0 || spawned > 0) { nextArrangeTime = Time.time + 1.5f; Plugin.Log("Shop layout: " + red + " item(s) to the red side, " + blue + " to the blue side of the truck" + (spawned > 0 ? ", " + spawned + " spawned to cover shortfalls" : "")); }
+			if (red + blue > 0 || spawned > 0) { nextArrangeTime = Time.time + PlaceGap; Plugin.Log("Shop layout: " + red + " item(s) to the red side, " + blue + " to the blue side of the truck" + (spawned > 0 ? ", " + spawned + " spawned to cover shortfalls" : "")); }
 		}
 
 		// Outside a level the window is always open; in a level it lasts LayoutWindowSeconds after NotePopulate.
@@ -242,15 +241,15 @@ namespace TeamWars {
 				if (!PurchaseSpawnAllowance(entry.Key, out def, out cap)) { continue; }
 				int[] teams;
 				if (!covered.TryGetValue(entry.Key, out teams)) { continue; }
-				for (int team = 0; team < 2; team++) {
+				for (int team = 0; team < TeamState.TeamSlots; team++) {
 					// Per-team need is min(bought, cap) minus the copies already counted. A
 					// negative or zero result spawns nothing. A failed spawn breaks out for this
 					// team only, and the next poll tries again.
 					int need = Mathf.Min(entry.Value[team], cap) - teams[team];
 					for (int i = 0; i < need; i++) {
-						ItemAttributes spawned0 = SpawnPurchaseInstance(def, entry.Key, team, anchor);
-						if (spawned0 == null) { break; }
-						teams[team]++; placed[team].Add(spawned0); spawned++;
+						ItemAttributes copy = SpawnPurchaseInstance(def, entry.Key, team, anchor);
+						if (copy == null) { break; }
+						teams[team]++; placed[team].Add(copy); spawned++;
 					}
 				}
 			}
@@ -264,7 +263,7 @@ namespace TeamWars {
 				if (string.IsNullOrEmpty(path)) { Plugin.Log("Shop layout: " + itemName + " has no resource path, cannot cover the shortfall"); return null; }
 				// Red drops on world +x and blue on world -x, not along the truck's lateral axis.
 				// Place moves the copy into its slot later.
-				float side = team == 0 ? 1f : -1f; // off the truck to either side
+				float side = team == TeamState.Red ? 1f : -1f; // off the truck to either side
 				Vector3 drop = anchor + Vector3.up * PlaceGap + Vector3.right * side;
 				// As a room object it belongs to the room rather than to the host player, so it
 				// stays if the host leaves.
@@ -281,7 +280,7 @@ namespace TeamWars {
 			ItemAttributes item = go.GetComponentInParent<ItemAttributes>() ?? go.GetComponent<ItemAttributes>();
 			if (item == null) { return null; }
 			TeamOwnership.Claim(item, team);
-			Plugin.Log("Shop layout: spawned +1 " + itemName + " for " + (team == 0 ? "Rojo" : "Azul") + " to cover the shortfall");
+			Plugin.Log("Shop layout: spawned +1 " + itemName + " for " + (team == TeamState.Red ? "Rojo" : "Azul") + " to cover the shortfall");
 			return item;
 		}
 
@@ -309,7 +308,7 @@ namespace TeamWars {
 			return view != null ? view.ViewID : 0;
 		}
 
-		private static bool Already(ItemAttributes item) {
+		private static bool AlreadyArranged(ItemAttributes item) {
 			if (item == null) { return true; }
 			PhysGrabObject physGrabObject = item.GetComponentInParent<PhysGrabObject>();
 			int view = TeamOwnership.ViewIdOf(physGrabObject);
@@ -333,7 +332,7 @@ namespace TeamWars {
 			if (GameInternals.CurrentHolders(physGrabObject).Count > 0 || GameInternals.Deliverer(physGrabObject) != null) { return false; }
 			if (GameInternals.IsEquippedItem(item)) { return false; } // safety net: never strip a player's equipped item or park it as floor.
 			Transform body = physGrabObject != null ? physGrabObject.transform : item.transform;
-			float side = team == 0 ? 1f : -1f;
+			float side = team == TeamState.Red ? 1f : -1f;
 			int row = slot / PerRow;
 			int slotInRow = slot % PerRow;
 			// A last row that is not full is centred on its own count. Example: 6 items make row 1
@@ -347,22 +346,22 @@ namespace TeamWars {
 			float wallOffset = Mathf.Max(SideOffset - row * RowGap, 0.3f); // later rows sit closer to the middle line
 			Vector3 spot = anchor + lateral * (side * wallOffset) + length * (LengthOffset + alongOffset);
 			float ground;
-			if (!GroundY(spot, body, out ground)) { Plugin.Log("Shop layout: no ground under the " + (team == 0 ? "red" : "blue") + " slot, leaving " + item.name + " where it is"); return false; }
+			if (!GroundY(spot, body, out ground)) { Plugin.Log("Shop layout: no ground under the " + (team == TeamState.Red ? "red" : "blue") + " slot, leaving " + item.name + " where it is"); return false; }
 			// The box is lifted 0.12 m above the hit point so it does not start inside the floor.
 			Vector3 target = new Vector3(spot.x, ground + 0.12f, spot.z);
 			// Flat distances ignore height, so a deep ramp under the truck does not trip the
 			// limit.
 			if (FlatDistance(target, anchor) > MaxSlotRadius || FlatDistance(body.position, target) > MaxMoveDistance) {
-				Plugin.Log("Shop layout: " + (team == 0 ? "red" : "blue") + " slot too far from the truck, leaving " + item.name + " where it is"); return false;
+				Plugin.Log("Shop layout: " + (team == TeamState.Red ? "red" : "blue") + " slot too far from the truck, leaving " + item.name + " where it is"); return false;
 			}
 			body.position = target;
 			// Blue is turned half a circle so both sides face the same way relative to their own
 			// lane.
-			body.rotation = team == 1 ? rotation * Quaternion.Euler(0f, 180f, 0f) : rotation;
-			Rigidbody body2 = body.GetComponent<Rigidbody>();
-			if (body2 != null) {
-				body2.velocity = Vector3.zero; body2.angularVelocity = Vector3.zero;
-				body2.isKinematic = true; // stays put until someone grabs or delivers it (PollUnfreeze)
+			body.rotation = team == TeamState.Blue ? rotation * Quaternion.Euler(0f, 180f, 0f) : rotation;
+			Rigidbody physicsBody = body.GetComponent<Rigidbody>();
+			if (physicsBody != null) {
+				physicsBody.velocity = Vector3.zero; physicsBody.angularVelocity = Vector3.zero;
+				physicsBody.isKinematic = true; // stays put until someone grabs or delivers it (PollUnfreeze)
 			}
 			// The item is marked only after a successful move, so an item refused for distance or
 			// ground is tried again on later polls.
