@@ -9,7 +9,7 @@ namespace TeamWars {
 		public static void Forget() { hits.Clear(); owners.Clear(); }
 
 		public static void NoteHit(int enemyId, int team) {
-			if (enemyId == 0 || (team != 0 && team != 1)) { return; }
+			if (enemyId == 0 || (team != TeamState.Red && team != TeamState.Blue)) { return; }
 			// The dictionary is pruned only once it grows past 512. If more than 512 entries are
 			// still fresh, it is cleared outright and those enemies lose their last hitter.
 			if (hits.Count > 512) { PruneHits(); }
@@ -20,9 +20,9 @@ namespace TeamWars {
 
 		public static int KillerOf(int enemyId) {
 			HitRec rec;
-			if (enemyId == 0 || !hits.TryGetValue(enemyId, out rec)) { return -1; }
+			if (enemyId == 0 || !hits.TryGetValue(enemyId, out rec)) { return TeamApi.TeamNone; }
 			// Stale entries are removed when they are read, as well as in PruneHits.
-			if (Time.time - rec.Time > HitMemorySeconds) { hits.Remove(enemyId); return -1; }
+			if (Time.time - rec.Time > HitMemorySeconds) { hits.Remove(enemyId); return TeamApi.TeamNone; }
 			return rec.Team;
 		}
 
@@ -43,29 +43,28 @@ namespace TeamWars {
 		// Records the killer's team as the orb's owner. If that team is already done, the orb is claimed for it at once.
 		public static void PinSoul(GameObject soul, int killerTeam) {
 			if (soul == null || !IsSoulOrb(soul)) { return; }
-			if (killerTeam != 0 && killerTeam != 1) { return; }
+			if (killerTeam != TeamState.Red && killerTeam != TeamState.Blue) { return; }
 			// Instance ids belong to this process, so each client keeps its own owners map.
-			int id = soul.GetInstanceID();
-			owners[id] = killerTeam;
+			owners[soul.GetInstanceID()] = killerTeam;
 			// An orb pinned while its team is not done stays in owners. OwnerOf reports it once
 			// that team becomes done, but Claim is not called for it then.
 			if (TeamExclusiveClaims.TeamDone(killerTeam)) {
 				TeamHaul.Claim(soul, killerTeam, true);
-				Plugin.Log("Soul orb: " + soul.name + " owned by " + (killerTeam == 0 ? "Rojo" : "Azul") + " (killer's team done, counts anywhere)");
+				Plugin.Log("Soul orb: " + soul.name + " owned by " + (killerTeam == TeamState.Red ? "Rojo" : "Azul") + " (killer's team done, counts anywhere)");
 			} else {
-				Plugin.LogVerbose("Soul orb: " + soul.name + " killed by " + (killerTeam == 0 ? "Rojo" : "Azul") + " (team not done yet, normal credit)");
+				Plugin.LogVerbose("Soul orb: " + soul.name + " killed by " + (killerTeam == TeamState.Red ? "Rojo" : "Azul") + " (team not done yet, normal credit)");
 			}
 		}
 
 		// The team that owns this orb, or -1: only with exclusive claims enabled, and only while the owning team is done.
 		public static int OwnerOf(GameObject target) {
-			if (target == null || !TeamExclusiveClaims.Enabled || !IsSoulOrb(target)) { return -1; }
+			if (target == null || !TeamExclusiveClaims.Enabled || !IsSoulOrb(target)) { return TeamApi.TeamNone; }
 			int owner;
-			if (!owners.TryGetValue(target.GetInstanceID(), out owner)) { return -1; }
+			if (!owners.TryGetValue(target.GetInstanceID(), out owner)) { return TeamApi.TeamNone; }
 			// A recorded owner is reported only while that team is done. If the team stops being
 			// done, the orb becomes unowned again and its entry is kept.
-			if ((owner == 0 || owner == 1) && TeamExclusiveClaims.TeamDone(owner)) { return owner; }
-			return -1;
+			if ((owner == TeamState.Red || owner == TeamState.Blue) && TeamExclusiveClaims.TeamDone(owner)) { return owner; }
+			return TeamApi.TeamNone;
 		}
 
 		public static void Drop(GameObject target) {
