@@ -111,8 +111,8 @@ namespace TeamWars
                     }
                     GameObject copy = UnityEngine.Object.Instantiate(prefab, pos + right * gap, rot);
                     PhysGrabObject po = original.GetComponentInParent<PhysGrabObject>();
-                    if (po != null) TeamOwnership.Tint(po.gameObject, 0);
-                    TeamOwnership.Tint(copy, 1);
+                    if (po != null) TeamOwnership.Tint(po.gameObject, TeamState.Red);
+                    TeamOwnership.Tint(copy, TeamState.Blue);
                     return;
                 }
 
@@ -130,32 +130,32 @@ namespace TeamWars
                 }
                 ZeroVel(twin.transform);
 
-                PhysGrabObject p1 = original.GetComponentInParent<PhysGrabObject>();
-                PhysGrabObject p2 = twin.GetComponent<PhysGrabObject>() ?? twin.GetComponentInChildren<PhysGrabObject>();
-                int id1 = TeamOwnership.ViewIdOf(p1);
-                int id2 = TeamOwnership.ViewIdOf(p2);
+                PhysGrabObject originalGrab = original.GetComponentInParent<PhysGrabObject>();
+                PhysGrabObject twinGrab = twin.GetComponent<PhysGrabObject>() ?? twin.GetComponentInChildren<PhysGrabObject>();
+                int originalView = TeamOwnership.ViewIdOf(originalGrab);
+                int twinView = TeamOwnership.ViewIdOf(twinGrab);
 
                 // A view id of 0 means no PhysGrabObject or view was found, so that copy is left
                 // without a team; the other copy is still assigned.
-                if (id1 != 0)
+                if (originalView != 0)
                 {
-                    TeamOwnership.Set(id1, 0);
-                    TeamOwnership.MarkPermanent(id1);
-                    TeamOwnership.MarkShopStock(id1);
-                    if (p1 != null) TeamOwnership.Tint(p1.gameObject, 0);
-                    // Each copy's id and team go out to the other players as a pair, e.g. {id1, 0}
-                    // for the first team.
-                    TeamNetworking.Instance?.BroadcastOwnership(new int[]{ id1, 0 }, 1);
+                    TeamOwnership.Set(originalView, TeamState.Red);
+                    TeamOwnership.MarkPermanent(originalView);
+                    TeamOwnership.MarkShopStock(originalView);
+                    if (originalGrab != null) TeamOwnership.Tint(originalGrab.gameObject, TeamState.Red);
+                    // Each copy's id and team go out to the other players as a pair, e.g.
+                    // {originalView, 0} for the first team.
+                    TeamNetworking.Instance?.BroadcastOwnership(new int[]{ originalView, TeamState.Red }, 1);
                 }
-                if (id2 != 0)
+                if (twinView != 0)
                 {
-                    TeamOwnership.Set(id2, 1);
-                    TeamOwnership.MarkPermanent(id2);
-                    TeamOwnership.MarkShopStock(id2);
-                    if (p2 != null) TeamOwnership.Tint(p2.gameObject, 1);
-                    TeamNetworking.Instance?.BroadcastOwnership(new int[]{ id2, 1 }, 1);
+                    TeamOwnership.Set(twinView, TeamState.Blue);
+                    TeamOwnership.MarkPermanent(twinView);
+                    TeamOwnership.MarkShopStock(twinView);
+                    if (twinGrab != null) TeamOwnership.Tint(twinGrab.gameObject, TeamState.Blue);
+                    TeamNetworking.Instance?.BroadcastOwnership(new int[]{ twinView, TeamState.Blue }, 1);
                 }
-                Plugin.LogVerbose(string.Format("Shop stock: {0} duplicated Rojo {1} / Azul {2}", GameInternals.ItemName(original), id1, id2));
+                Plugin.LogVerbose(string.Format("Shop stock: {0} duplicated Rojo {1} / Azul {2}", GameInternals.ItemName(original), originalView, twinView));
             }
             finally
             {
@@ -235,8 +235,7 @@ namespace TeamWars
                 // with side (0.6, 0, 0.8) give 0.12 + 0.4 = 0.52, plus 0.30 = 0.82, which lies
                 // inside the clamp.
                 float along = e.x * Mathf.Abs(side.x) + e.z * Mathf.Abs(side.z);
-                float gap = along + 0.30f;
-                return Mathf.Clamp(gap, TwinGap, CartTwinGap);
+                return Mathf.Clamp(along + 0.30f, TwinGap, CartTwinGap);
             }
             catch (Exception)
             {
@@ -251,8 +250,7 @@ namespace TeamWars
         private static void ZeroVel(Transform root)
         {
             if (root == null) return;
-            Rigidbody[] bodies = root.GetComponentsInChildren<Rigidbody>();
-            foreach (Rigidbody rb in bodies)
+            foreach (Rigidbody rb in root.GetComponentsInChildren<Rigidbody>())
             {
                 if (rb == null) continue;
                 rb.velocity = Vector3.zero;
