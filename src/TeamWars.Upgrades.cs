@@ -16,16 +16,16 @@ namespace TeamWars
         private static FieldInfo togglePhotonField;
         private static FieldInfo upgradeDoneField;
         private static string pendingName;
-        private static int pendingOwner = -1;
-        private static int pendingUser = -1;
+        private static int pendingOwner = TeamApi.TeamNone;
+        private static int pendingUser = TeamApi.TeamNone;
 
         private static void Prefix(ItemUpgrade __instance)
         {
             // Pending state is reset on every call, so the Postfix never uses data left over from
             // an earlier upgrade.
             pendingName = null;
-            pendingOwner = -1;
-            pendingUser = -1;
+            pendingOwner = TeamApi.TeamNone;
+            pendingUser = TeamApi.TeamNone;
             if (TeamGate.Disabled || !TeamNetworking.IsMasterSession || __instance == null) { return; }
             if (itemAttributesField == null)
             {
@@ -47,7 +47,7 @@ namespace TeamWars
                 if (string.IsNullOrEmpty(name) || !TeamState.PurchasedByName.ContainsKey(name)) { return; }
                 pendingName = name;
                 PhysGrabObject grab = physGrabField?.GetValue(__instance) as PhysGrabObject;
-                pendingOwner = grab != null ? TeamOwnership.TeamOf(grab) : -1;
+                pendingOwner = grab != null ? TeamOwnership.TeamOf(grab) : TeamApi.TeamNone;
                 // -1 stands for an unknown owner or user, and is passed on to OnConsumed
                 // unchanged.
                 pendingUser = ConsumerTeam(__instance);
@@ -66,8 +66,8 @@ namespace TeamWars
             int owner = pendingOwner;
             int user = pendingUser;
             pendingName = null;
-            pendingOwner = -1;
-            pendingUser = -1;
+            pendingOwner = TeamApi.TeamNone;
+            pendingUser = TeamApi.TeamNone;
             if (string.IsNullOrEmpty(name) || TeamGate.Disabled || !TeamNetworking.IsMasterSession || __instance == null) { return; }
             try
             {
@@ -95,12 +95,12 @@ namespace TeamWars
                     int photonId = toggle != null && togglePhotonField != null ? (int)togglePhotonField.GetValue(toggle) : 0;
                     if (photonId != 0) { avatar = SemiFunc.PlayerAvatarGetFromPhotonID(photonId); }
                 }
-                if (avatar == null || avatar.photonView == null) { return -1; }
+                if (avatar == null || avatar.photonView == null) { return TeamApi.TeamNone; }
                 return TeamState.GetTeam(avatar.photonView.OwnerActorNr);
             }
             catch (Exception)
             {
-                return -1;
+                return TeamApi.TeamNone;
             }
         }
     }
