@@ -12,14 +12,14 @@ namespace TeamWars
 
         // Host pool for crystals already credited while the station's energy per crystal is still
         // unknown; settled as soon as the value becomes available.
-        private static readonly int[] pendingCrystals = new int[2];
+        private static readonly int[] pendingCrystals = new int[TeamState.TeamSlots];
 
         // Last known station energy per crystal, kept host-side so credits stay instant even when the
         // station instance is momentarily absent.
         private static int lastEnergyPerCrystal;
 
         // Last-drain deltas + blocked-charge dedupe
-        private static readonly int[] drawShare = new int[2];
+        private static readonly int[] drawShare = new int[TeamState.TeamSlots];
         private static readonly HashSet<int> blockedWarned = new HashSet<int>();
         private static bool runSplit;
 
