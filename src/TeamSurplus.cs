@@ -28,10 +28,10 @@ internal static class TeamSurplus
 
         // A claimed point: the whole surplus goes to its owner as one bag.
         int owner = TeamExclusiveClaims.Enabled
-            ? TeamExclusiveClaims.OwnerOf(point) : -1;
+            ? TeamExclusiveClaims.OwnerOf(point) : TeamApi.TeamNone;
         // OwnerOf may return -1 or another value for an unclaimed point, and the proportional
         // split then handles it.
-        if (owner == 0 || owner == 1)
+        if (owner == TeamState.Red || owner == TeamState.Blue)
         {
             GameInternals.SurplusLights(point);
             var ownedBag = SpawnBag(GameInternals.SurplusPrefab(surplus),
@@ -65,7 +65,7 @@ internal static class TeamSurplus
         if (total <= 0) return true;
 
         GameInternals.SurplusLights(point);
-        var shares = new int[2];
+        var shares = new int[TeamState.TeamSlots];
         for (int t = 0; t <= 1; t++)
             shares[t] = (int)((long)surplus * contribs[t] / total);
         int lost = surplus - shares[0] - shares[1];
@@ -87,7 +87,7 @@ internal static class TeamSurplus
             if (share <= 0) continue;
             // The bags sit 0.6 units to either side of the anchor so the two teams' bags do not
             // spawn inside each other.
-            Vector3 at = pos + side * (team == 0 ? -0.6f : 0.6f);
+            Vector3 at = pos + side * (team == TeamState.Red ? -0.6f : 0.6f);
             var bag = SpawnBag(GameInternals.SurplusPrefab(share), at, team);
             if (bag == null)
             {
@@ -129,5 +129,5 @@ internal static class TeamSurplus
         return UnityEngine.Object.Instantiate(prefab, position, Quaternion.identity);
     }
 
-    private static string TeamLabel(int team) => team == 0 ? "Rojo" : "Azul";
+    private static string TeamLabel(int team) => team == TeamState.Red ? "Rojo" : "Azul";
 }
