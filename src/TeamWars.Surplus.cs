@@ -74,8 +74,8 @@ namespace TeamWars
                 TeamCheckConfirm.HolderFlags(point, out bool red, out bool blue);
                 // Team indexes are 0 for red and 1 for blue; a team that holds no confirmation
                 // counts as missing.
-                if (!red) { missing.Add(0); }
-                if (!blue) { missing.Add(1); }
+                if (!red) { missing.Add(TeamState.Red); }
+                if (!blue) { missing.Add(TeamState.Blue); }
             }
             // Wiped teams are dropped, so a team with no players left cannot hold the gate back.
             missing.RemoveAll(TeamRound.WipedFilter);
