@@ -69,15 +69,13 @@ namespace TeamWars
                         // An avatar with no PhotonView is looked up as actor -1. Any team other
                         // than 0 (red) or 1 (blue) gets no crown.
                         int team = TeamState.GetTeam(view != null ? view.OwnerActorNr : -1);
-                        if (team != 0 && team != 1)
+                        if (team != TeamState.Red && team != TeamState.Blue)
                         {
                             RemoveMarker(avatar);
                             continue;
                         }
 
-                        bool disabled = GameInternals.IsPlayerDisabled(avatar);
-
-                        if (disabled)
+                        if (GameInternals.IsPlayerDisabled(avatar))
                         {
                             RemoveMarker(avatar);
                             continue;
@@ -281,7 +279,7 @@ namespace TeamWars
         private static Material TeamMaterial(int team)
         {
             // Any team other than 0 gets blue. Poll only ever passes 0 or 1.
-            if (team == 0)
+            if (team == TeamState.Red)
             {
                 if (redMaterial == null)
                     redMaterial = BuildMaterial(new Color(0.85f, 0.12f, 0.12f));
