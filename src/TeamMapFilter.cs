@@ -77,11 +77,11 @@ namespace TeamWars
             int local = TeamState.LocalTeam;
             // Only teams 0 and 1 have a rival. Any other value hides nothing, though the poll
             // timer has still advanced.
-            if (local != 0 && local != 1)
+            if (local != TeamState.Red && local != TeamState.Blue)
             {
                 return;
             }
-            int rival = local == 0 ? 1 : 0;
+            int rival = local == TeamState.Red ? TeamState.Blue : TeamState.Red;
             // Rescan runs before the hide passes so that carts and dots found this tick are hidden
             // in the same poll.
             if (Time.time >= nextRescan)
@@ -146,7 +146,7 @@ namespace TeamWars
                     // each valuable and dot pair is logged once per scan.
                     if (hiddenLogged.Add(valuable.gameObject.GetInstanceID() * 31 + component.GetInstanceID()))
                     {
-                        Plugin.LogVerbose("Map filter: rival " + (rival == 0 ? "Rojo" : "Azul") + " valuable dot hidden (" + valuable.name + ")");
+                        Plugin.LogVerbose("Map filter: rival " + (rival == TeamState.Red ? "Rojo" : "Azul") + " valuable dot hidden (" + valuable.name + ")");
                     }
                 }
             }
@@ -225,7 +225,7 @@ namespace TeamWars
             // clears the set.
             if (!any && hiddenLogged.Add(-rival - 1000))
             {
-                Plugin.LogVerbose("Map filter: no rival " + (rival == 0 ? "Rojo" : "Azul") + " cart resolved yet, nothing hidden");
+                Plugin.LogVerbose("Map filter: no rival " + (rival == TeamState.Red ? "Rojo" : "Azul") + " cart resolved yet, nothing hidden");
             }
         }
 
@@ -279,7 +279,7 @@ namespace TeamWars
                 hide.Invoke(dot, null);
                 if (hiddenLogged.Add(cartId))
                 {
-                    Plugin.LogVerbose("Map filter: rival " + (rival == 0 ? "Rojo" : "Azul") + " cart dot hidden");
+                    Plugin.LogVerbose("Map filter: rival " + (rival == TeamState.Red ? "Rojo" : "Azul") + " cart dot hidden");
                 }
                 return true;
             }
@@ -364,8 +364,7 @@ namespace TeamWars
                         continue;
                     }
                     List<string> parameters = new List<string>();
-                    ParameterInfo[] algo = method.GetParameters();
-                    foreach (ParameterInfo parameter in algo)
+                    foreach (ParameterInfo parameter in method.GetParameters())
                     {
                         parameters.Add(parameter.ParameterType.Name);
                     }
@@ -373,8 +372,7 @@ namespace TeamWars
                 }
                 Plugin.LogVerbose("Map filter: " + label + " methods: " + string.Join("; ", methods.ToArray()));
                 List<string> fields = new List<string>();
-                FieldInfo[] algun = type.GetFields(BindingFlags.DeclaredOnly | Any);
-                foreach (FieldInfo field in algun)
+                foreach (FieldInfo field in type.GetFields(BindingFlags.DeclaredOnly | Any))
                 {
                     fields.Add(field.FieldType.Name + " " + field.Name);
                 }
