@@ -58,12 +58,12 @@ namespace TeamWars
             // even if it was swapped out since load.
             Register();
             // Fold this level's contributions into the earned totals at save time.
-            int[] frac = TeamHaul.LevelContributions();
+            int[] contributions = TeamHaul.LevelContributions();
             // Earned in the save includes this level's contributions, but TeamState.Earned itself
             // is not changed here. Repeated saves in one level therefore add the same
             // contributions to the same base and do not double-count.
-            int red = TeamState.Earned[0] + frac[0];
-            int blue = TeamState.Earned[1] + frac[1];
+            int red = TeamState.Earned[0] + contributions[0];
+            int blue = TeamState.Earned[1] + contributions[1];
             Live["earnedRed"] = red;
             Live["earnedBlue"] = blue;
             Live["spentRed"] = TeamState.Spent[0];
@@ -114,7 +114,7 @@ namespace TeamWars
             TeamState.ReviveUses = Value("reviveUses");
             // A missing entry means no champion (-1), not 0, which would crown Red.
             TeamState.SeriesWinner = Live.TryGetValue("seriesWinner", out int restoredSeriesWinner)
-                ? restoredSeriesWinner : -1;
+                ? restoredSeriesWinner : TeamApi.TeamNone;
             TeamCharge.RestoreValues(Value("chargeRed"), Value("chargeBlue"),
                                      Value("chargePendRed"), Value("chargePendBlue"));
             TeamState.PurchasedByName.Clear();
@@ -125,7 +125,7 @@ namespace TeamWars
                 if (parts.Length != 3 || parts[0] != "purch" || parts[2] != "0" && parts[2] != "1")
                     continue;
                 if (entry.Value > 0)
-                    TeamState.AddPurchased(parts[1], parts[2] == "0" ? 0 : 1, entry.Value);
+                    TeamState.AddPurchased(parts[1], parts[2] == "0" ? TeamState.Red : TeamState.Blue, entry.Value);
             }
             // Replay in the original chronological order when the save carries
             // one, so "last bought" stays last.
@@ -152,7 +152,7 @@ namespace TeamWars
                 // '|'.
                 string name = string.Join("|", parts, 3, parts.Length - 3);
                 if (!string.IsNullOrEmpty(name))
-                    order.Add((index, name, parts[2] == "0" ? 0 : 1));
+                    order.Add((index, name, parts[2] == "0" ? TeamState.Red : TeamState.Blue));
             }
             // With no ord| entries, the PurchaseOrder cleared by Restore stays empty.
             if (order.Count == 0)
@@ -173,7 +173,7 @@ namespace TeamWars
             TeamState.Earned[0] = 0; TeamState.Earned[1] = 0;
             TeamState.Spent[0] = 0; TeamState.Spent[1] = 0;
             TeamState.RoundsWon[0] = 0; TeamState.RoundsWon[1] = 0;
-            TeamState.SeriesWinner = -1;
+            TeamState.SeriesWinner = TeamApi.TeamNone;
             TeamState.ReviveUses = 0;
             TeamState.PurchasedByName.Clear();
             TeamState.PurchaseOrder.Clear();
