@@ -113,7 +113,7 @@ internal static class CheckCapacityPatch
         }
         int soulOwner = TeamSouls.OwnerOf(__instance.gameObject);
         // Items already owned by team 0 or 1 through TeamSouls skip all capacity rules.
-        if (soulOwner == 0 || soulOwner == 1)
+        if (soulOwner == TeamState.Red || soulOwner == TeamState.Blue)
         {
             return true;
         }
@@ -131,7 +131,7 @@ internal static class CheckCapacityPatch
                 {
                     TeamExclusiveClaims.MarkOwnerDelivered(claimed);
                 }
-                else if (deliverer != -1 && !TeamExclusiveClaims.OwnerDelivered(claimed))
+                else if (deliverer != TeamApi.TeamNone && !TeamExclusiveClaims.OwnerDelivered(claimed))
                 {
                     GameInternals.ClearCheckLatch(__instance);
                     TeamHaul.NoteVetoed(__instance.gameObject, owner);
@@ -149,7 +149,7 @@ internal static class CheckCapacityPatch
         }
 
         int team = TeamHaul.PreviewTeam(__instance.gameObject);
-        if (team != 0 && team != 1)
+        if (team != TeamState.Red && team != TeamState.Blue)
         {
             return true;
         }
@@ -175,7 +175,7 @@ internal static class CheckCapacityPatch
         {
             return true;
         }
-        string teamName = team == 0 ? "Rojo" : "Azul";
+        string teamName = team == TeamState.Red ? "Rojo" : "Azul";
         // A newcomer may still be admitted if it makes a better fill; the postfix then trims the
         // losers.
         if (TeamRound.AdmitsNewcomer(team, check, __instance.gameObject.GetInstanceID(), value))
