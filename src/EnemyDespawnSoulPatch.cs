@@ -61,7 +61,7 @@ namespace TeamWars
                 if (enemy == null) return;
                 int killer = TeamSouls.KillerOf(enemy.GetInstanceID());
                 // Only kills credited to team 0 or 1 pin souls.
-                if (killer != 0 && killer != 1) return;
+                if (killer != TeamState.Red && killer != TeamState.Blue) return;
 
                 Vector3 origin = enemy.CenterTransform != null ? enemy.CenterTransform.position : __instance.transform.position;
                 int pinned = 0;
@@ -85,7 +85,7 @@ namespace TeamWars
 
                 if (pinned == 0)
                 {
-                    Plugin.Log("Soul orb: kill by " + (killer == 0 ? "Rojo" : "Azul") + " dropped no pinnable orb (unknown prefab name or no spawn)");
+                    Plugin.Log("Soul orb: kill by " + (killer == TeamState.Red ? "Rojo" : "Azul") + " dropped no pinnable orb (unknown prefab name or no spawn)");
                 }
             }
             catch (Exception)
