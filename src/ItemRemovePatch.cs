@@ -12,8 +12,8 @@ namespace TeamWars
     internal static class ItemRemovePatch
     {
         private static string pendingKey;
-        private static int pendingOwner = -1;
-        private static int pendingUser = -1;
+        private static int pendingOwner = TeamApi.TeamNone;
+        private static int pendingUser = TeamApi.TeamNone;
 
         /// <summary>
         /// The item is gone by the time the postfix runs, so its owner and user are read here first
@@ -24,8 +24,8 @@ namespace TeamWars
             // Reset first, so a call that exits early never hands values from an earlier removal
             // to the postfix.
             pendingKey = null;
-            pendingOwner = -1;
-            pendingUser = -1;
+            pendingOwner = TeamApi.TeamNone;
+            pendingUser = TeamApi.TeamNone;
             if (TeamGate.Disabled || !TeamNetworking.IsMasterSession || string.IsNullOrEmpty(instanceName)) return;
 
             try
@@ -50,7 +50,7 @@ namespace TeamWars
                     pendingUser = GameInternals.DelivererTeam(body);
                     // Without a deliverer team, the team of whoever has the item equipped is used;
                     // -1 stays when neither is known.
-                    if (pendingUser == -1) pendingUser = GameInternals.EquippedOwnerTeam(item);
+                    if (pendingUser == TeamApi.TeamNone) pendingUser = GameInternals.EquippedOwnerTeam(item);
                     break;
                 }
             }
@@ -66,8 +66,8 @@ namespace TeamWars
             int owner = pendingOwner;
             int user = pendingUser;
             pendingKey = null;
-            pendingOwner = -1;
-            pendingUser = -1;
+            pendingOwner = TeamApi.TeamNone;
+            pendingUser = TeamApi.TeamNone;
             if (string.IsNullOrEmpty(key) || TeamGate.Disabled || !TeamNetworking.IsMasterSession) return;
 
             ShopPurchases.OnConsumed(key, owner, user);
