@@ -19,7 +19,7 @@ namespace TeamWars
             if (RunManager.instance == null || !SemiFunc.RunIsLevel()) return;
             if (!GameInternals.IsTruckScreen(__instance.gameObject)) return;
             // -1 means no team has won yet, so grabbing the screen then does nothing.
-            if (TeamRound.Winner() == -1) return;
+            if (TeamRound.Winner() == TeamApi.TeamNone) return;
 
             string blocker;
             if (!TeamRound.CanClose(out blocker)) { Plugin.Log("Round finish refused at the truck screen: " + blocker); return; }
