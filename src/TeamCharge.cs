@@ -96,7 +96,7 @@ namespace TeamWars
 
         private static void FlushPending(int energy)
         {
-            for (var team = 0; team <= 1; team++)
+            for (var team = 0; team < TeamState.TeamSlots; team++)
             {
                 if (pendingCrystals[team] <= 0) continue;
                 TeamState.Charge[team] += pendingCrystals[team] * energy;
@@ -227,7 +227,7 @@ namespace TeamWars
                 var n = drawShare[0] + drawShare[1];
                 if (n > 0)
                 {
-                    for (var team = 0; team <= 1; team++)
+                    for (var team = 0; team < TeamState.TeamSlots; team++)
                     {
                         if (drawShare[team] <= 0) continue;
                         // Each team pays the drop in proportion to its batteries in the batch.

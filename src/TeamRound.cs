@@ -307,7 +307,7 @@ namespace TeamWars
             var list = director != null ? director.dollarHaulList : null;
             if (list == null)
                 return;
-            for (int team = TeamState.Red; team <= TeamState.Blue; team++)
+            for (int team = 0; team < TeamState.TeamSlots; team++)
             {
                 int cap = CheckIntakeCap(team);
                 if (cap <= 0)

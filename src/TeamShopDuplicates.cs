@@ -145,7 +145,7 @@ namespace TeamWars
                     if (originalGrab != null) TeamOwnership.Tint(originalGrab.gameObject, TeamState.Red);
                     // Each copy's id and team go out to the other players as a pair, e.g.
                     // {originalView, 0} for the first team.
-                    TeamNetworking.Instance?.BroadcastOwnership(new int[]{ originalView, TeamState.Red }, 1);
+                    TeamNetworking.Instance?.BroadcastOwnership(new int[]{ originalView, TeamState.Red }, TeamNetworking.OwnershipShopStock);
                 }
                 if (twinView != 0)
                 {
@@ -153,7 +153,7 @@ namespace TeamWars
                     TeamOwnership.MarkPermanent(twinView);
                     TeamOwnership.MarkShopStock(twinView);
                     if (twinGrab != null) TeamOwnership.Tint(twinGrab.gameObject, TeamState.Blue);
-                    TeamNetworking.Instance?.BroadcastOwnership(new int[]{ twinView, TeamState.Blue }, 1);
+                    TeamNetworking.Instance?.BroadcastOwnership(new int[]{ twinView, TeamState.Blue }, TeamNetworking.OwnershipShopStock);
                 }
                 Plugin.LogVerbose(string.Format("Shop stock: {0} duplicated Rojo {1} / Azul {2}", GameInternals.ItemName(original), originalView, twinView));
             }

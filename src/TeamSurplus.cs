@@ -66,7 +66,7 @@ internal static class TeamSurplus
 
         GameInternals.SurplusLights(point);
         var shares = new int[TeamState.TeamSlots];
-        for (int t = 0; t <= 1; t++)
+        for (int t = 0; t < TeamState.TeamSlots; t++)
             shares[t] = (int)((long)surplus * contribs[t] / total);
         int lost = surplus - shares[0] - shares[1];
         if (lost > 0)
@@ -80,7 +80,7 @@ internal static class TeamSurplus
         side = side.normalized;
 
         int unpaid = 0;
-        for (int team = 0; team <= 1; team++)
+        for (int team = 0; team < TeamState.TeamSlots; team++)
         {
             int share = shares[team];
             // A team whose share truncates to zero gets no bag.
