@@ -110,7 +110,7 @@ internal static class ShopPurchases
         }
         pendingBulk.Clear();
         if (!charged[0] && !charged[1]) { return; }
-        for (int team = 0; team < 2; team++)
+        for (int team = 0; team < TeamState.TeamSlots; team++)
         {
             // Never blocked, so a paying team can end below zero; said once per bulk buy.
             int funds = TeamState.ReviveFunds(team);
@@ -190,9 +190,9 @@ internal static class ShopPurchases
 
     // ---- helpers ----
 
-    private static bool IsTeam(int team) => team == 0 || team == 1;
+    private static bool IsTeam(int team) => team == TeamState.Red || team == TeamState.Blue;
 
-    private static string TeamLabel(int team) => team == 0 ? "Rojo" : team == 1 ? "Azul" : "sin equipo";
+    private static string TeamLabel(int team) => team == TeamState.Red ? "Rojo" : team == TeamState.Blue ? "Azul" : "sin equipo";
 
     private static List<ItemAttributes> ShopList(ShopManager shop)
     {
@@ -282,7 +282,7 @@ internal static class ShopPurchases
                 freeLeft[entry.Team]--;
                 free += entry.Value;
             }
-            else if (entry.Team == 0) { red += entry.Value; }
+            else if (entry.Team == TeamState.Red) { red += entry.Value; }
             else { blue += entry.Value; }
         }
     }
@@ -318,7 +318,7 @@ internal static class ShopPurchases
         {
             if (TeamState.PurchaseOrder[index].Item1 == itemName) { return TeamState.PurchaseOrder[index].Item2; }
         }
-        return -1;
+        return TeamApi.TeamNone;
     }
 
     // Keeps the chronological list in step with the counts (the save writes both).

@@ -23,7 +23,7 @@ internal static class TeamCarts
     /// <summary>Host: cart view ids handed out or confirmed this level, with their team.</summary>
     private static readonly Dictionary<int, int> assigned = new();
     /// <summary>Host: view id of each team's main cart (0 none yet).</summary>
-    private static readonly int[] mainCart = new int[2];
+    private static readonly int[] mainCart = new int[TeamState.TeamSlots];
     /// <summary>Host: when each unowned cart was first seen.</summary>
     private static readonly Dictionary<int, float> firstSeen = new();
     private static float nextScan;
@@ -58,7 +58,7 @@ internal static class TeamCarts
         {
             int viewId = ViewIdOf(cart);
             int owner = TeamOwnership.TeamOfByView(viewId);
-            if ((owner == 0 || owner == 1) && (!assigned.TryGetValue(viewId, out int known) || known != owner))
+            if ((owner == TeamState.Red || owner == TeamState.Blue) && (!assigned.TryGetValue(viewId, out int known) || known != owner))
             {
                 Give(cart, viewId, owner, false);
             }
@@ -72,7 +72,7 @@ internal static class TeamCarts
             }
             int viewId = ViewIdOf(cart);
             int owner = TeamOwnership.TeamOfByView(viewId);
-            if (owner == 0 || owner == 1)
+            if (owner == TeamState.Red || owner == TeamState.Blue)
             {
                 continue;
             }
@@ -85,7 +85,7 @@ internal static class TeamCarts
             {
                 continue;
             }
-            Give(cart, viewId, mainCart[0] == 0 ? 0 : 1, true);
+            Give(cart, viewId, mainCart[0] == 0 ? TeamState.Red : TeamState.Blue, true);
         }
     }
 
@@ -101,8 +101,8 @@ internal static class TeamCarts
         // Carts keep their team for the whole level, inside a check or not.
         TeamOwnership.MarkPermanent(viewId);
         TeamOwnership.Tint(cart.gameObject, team);
-        TeamNetworking.Instance?.BroadcastOwnership(new[] { viewId, team }, 3);
-        Plugin.Log($"Team carts: {cart.name} -> {(team == 0 ? "Rojo" : "Azul")}{(main ? " (main cart)" : " (owned)")}");
+        TeamNetworking.Instance?.BroadcastOwnership(new[] { viewId, team }, TeamNetworking.OwnershipPurchase);
+        Plugin.Log($"Team carts: {cart.name} -> {(team == TeamState.Red ? "Rojo" : "Azul")}{(main ? " (main cart)" : " (owned)")}");
     }
 
     /// <summary>
@@ -124,7 +124,7 @@ internal static class TeamCarts
         foreach (PhysGrabCart cart in LiveCarts())
         {
             int team = TeamOfCart(cart);
-            if (team != 0 && team != 1)
+            if (team != TeamState.Red && team != TeamState.Blue)
             {
                 continue;
             }
@@ -134,7 +134,7 @@ internal static class TeamCarts
                 near[team] = true;
             }
         }
-        for (int team = 0; team <= 1; team++)
+        for (int team = 0; team < TeamState.TeamSlots; team++)
         {
             if (has[team] && !near[team])
             {
@@ -148,7 +148,7 @@ internal static class TeamCarts
     public static IEnumerable<int> ViewIdsForTeam(int team)
     {
         List<int> ids = new List<int>();
-        if (team != 0 && team != 1)
+        if (team != TeamState.Red && team != TeamState.Blue)
         {
             return ids;
         }
@@ -168,7 +168,7 @@ internal static class TeamCarts
     /// </summary>
     public static GameObject MainCartObject(int team)
     {
-        if (team != 0 && team != 1)
+        if (team != TeamState.Red && team != TeamState.Blue)
         {
             return null;
         }
@@ -196,7 +196,7 @@ internal static class TeamCarts
         foreach (PhysGrabCart cart in LiveCarts())
         {
             int team = TeamOfCart(cart);
-            if ((team != 0 && team != 1) || cart.itemsInCart == null)
+            if ((team != TeamState.Red && team != TeamState.Blue) || cart.itemsInCart == null)
             {
                 continue;
             }
@@ -216,7 +216,7 @@ internal static class TeamCarts
     {
         if (cart == null)
         {
-            return -1;
+            return TeamApi.TeamNone;
         }
         return TeamOwnership.TeamOf(cart.GetComponent<PhysGrabObject>());
     }

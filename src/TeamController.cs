@@ -369,7 +369,7 @@ internal class TeamController : MonoBehaviour
     {
         var lines = new List<string>(8);
         int local = TeamState.LocalTeam;
-        string localName = local == 0 || local == 1 ? "Equipo " + TeamName(local) : "Sin equipo";
+        string localName = local == TeamState.Red || local == TeamState.Blue ? "Equipo " + TeamName(local) : "Sin equipo";
         lines.Add($"{localName}  |  Puntos: Rojo {TeamState.Points[0]} - Azul {TeamState.Points[1]}");
         lines.Add($"Botín: Rojo {TeamState.Haul[0]}/{TeamState.Goal[0]}{WipedTag(0)}  |  "
                   + $"Azul {TeamState.Haul[1]}/{TeamState.Goal[1]}{WipedTag(1)}");
@@ -396,7 +396,7 @@ internal class TeamController : MonoBehaviour
             lines.Add($"Check: solo {TeamName(checkTeam)}, se libera en {Clock(checkSecs)}");
         }
 
-        if (local == 0 || local == 1)
+        if (local == TeamState.Red || local == TeamState.Blue)
         {
             int dead = TeamRevive.DeadTeammates(local).Count;
             if (dead > 0)
@@ -405,12 +405,12 @@ internal class TeamController : MonoBehaviour
             }
         }
 
-        if (Time.time < TeamState.OverlayUntil && (TeamState.LastWinner == 0 || TeamState.LastWinner == 1))
+        if (Time.time < TeamState.OverlayUntil && (TeamState.LastWinner == TeamState.Red || TeamState.LastWinner == TeamState.Blue))
         {
             lines.Add($"¡RONDA PARA {TeamName(TeamState.LastWinner).ToUpperInvariant()}! "
                       + $"(rondas Rojo {TeamState.RoundsWon[0]} - Azul {TeamState.RoundsWon[1]})");
         }
-        if (TeamState.SeriesWinner == 0 || TeamState.SeriesWinner == 1)
+        if (TeamState.SeriesWinner == TeamState.Red || TeamState.SeriesWinner == TeamState.Blue)
         {
             lines.Add($"Campeón de la serie: Equipo {TeamName(TeamState.SeriesWinner)}");
         }
@@ -425,7 +425,7 @@ internal class TeamController : MonoBehaviour
 
     private static string TeamName(int team)
     {
-        return team == 0 ? "Rojo" : team == 1 ? "Azul" : "?";
+        return team == TeamState.Red ? "Rojo" : team == TeamState.Blue ? "Azul" : "?";
     }
 
     // Minutes and zero-padded seconds, rounded up so a countdown never shows 0:00 before it ends:

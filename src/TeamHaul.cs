@@ -44,7 +44,7 @@ internal static class TeamHaul
     /// <summary>Checks whose completion was already booked: a check pays its point once.</summary>
     private static readonly HashSet<int> awarded = new();
     /// <summary>This level's delivered value per team, from the checks already booked.</summary>
-    private static readonly int[] contributions = new int[2];
+    private static readonly int[] contributions = new int[TeamState.TeamSlots];
 
     private static readonly HashSet<int> seenScratch = new();
     private static readonly List<int> idScratch = new();
@@ -77,7 +77,7 @@ internal static class TeamHaul
     {
         if (target == null)
         {
-            return -1;
+            return TeamApi.TeamNone;
         }
         int id = target.GetInstanceID();
         if (claims.TryGetValue(id, out int claimed))
@@ -87,7 +87,7 @@ internal static class TeamHaul
         if (owners)
         {
             int soul = TeamSouls.OwnerOf(target);
-            if (soul == 0 || soul == 1)
+            if (soul == TeamState.Red || soul == TeamState.Blue)
             {
                 return soul;
             }
@@ -103,7 +103,7 @@ internal static class TeamHaul
         if (grabObject != null)
         {
             int holder = GameInternals.DelivererTeam(grabObject);
-            if (holder == 0 || holder == 1)
+            if (holder == TeamState.Red || holder == TeamState.Blue)
             {
                 return holder;
             }
@@ -116,18 +116,18 @@ internal static class TeamHaul
         {
             // OwnerOfPosition takes the nearest check, so it is asked only for items that sit in one.
             int owner = TeamExclusiveClaims.OwnerOfPosition(target.transform.position);
-            if (owner == 0 || owner == 1)
+            if (owner == TeamState.Red || owner == TeamState.Blue)
             {
                 return owner;
             }
         }
-        return -1;
+        return TeamApi.TeamNone;
     }
 
     /// <summary>Explicit team of an item (surplus bags, soul orbs).</summary>
     public static void Claim(GameObject target, int team, bool takeOwnership)
     {
-        if (target == null || (team != 0 && team != 1))
+        if (target == null || (team != TeamState.Red && team != TeamState.Blue))
         {
             return;
         }
@@ -152,14 +152,14 @@ internal static class TeamHaul
         }
         TeamOwnership.Set(viewId, team);
         TeamOwnership.Tint(target, team);
-        TeamNetworking.Instance?.BroadcastOwnership(new[] { viewId, team }, 3);
+        TeamNetworking.Instance?.BroadcastOwnership(new[] { viewId, team }, TeamNetworking.OwnershipPurchase);
         Plugin.LogVerbose($"Haul claim: {target.name} -> {TeamName(team)}");
     }
 
     /// <summary>The delivering team of a valuable or box (TeamController.PinDeliverer).</summary>
     public static void Pin(GameObject target, int team)
     {
-        if (target == null || (team != 0 && team != 1))
+        if (target == null || (team != TeamState.Red && team != TeamState.Blue))
         {
             return;
         }
@@ -185,7 +185,7 @@ internal static class TeamHaul
         }
         PhysGrabCart cart = valuable != null ? GameInternals.CurrentCart(valuable) : detector.currentCart;
         int team = TeamCarts.TeamOfCart(cart);
-        if (team != 0 && team != 1)
+        if (team != TeamState.Red && team != TeamState.Blue)
         {
             return;
         }
@@ -228,7 +228,7 @@ internal static class TeamHaul
     public static int PendingForTeamInCheck(int team, ExtractionPoint point)
     {
         RoundDirector director = RoundDirector.instance;
-        if (point == null || director == null || (team != 0 && team != 1))
+        if (point == null || director == null || (team != TeamState.Red && team != TeamState.Blue))
         {
             return 0;
         }
@@ -245,7 +245,7 @@ internal static class TeamHaul
                 continue;
             }
             int soul = TeamSouls.OwnerOf(body);
-            if (soul == 0 || soul == 1 || PreviewTeam(body) != team)
+            if (soul == TeamState.Red || soul == TeamState.Blue || PreviewTeam(body) != team)
             {
                 continue;
             }
@@ -422,7 +422,7 @@ internal static class TeamHaul
             }
         }
         int team = PreviewTeam(body);
-        if (team != 0 && team != 1)
+        if (team != TeamState.Red && team != TeamState.Blue)
         {
             return true;
         }
@@ -562,14 +562,14 @@ internal static class TeamHaul
                 }
                 continue;
             }
-            if (!Extracted(entry) || (entry.Team != 0 && entry.Team != 1))
+            if (!Extracted(entry) || (entry.Team != TeamState.Red && entry.Team != TeamState.Blue))
             {
                 continue;
             }
             int key = entry.Point.GetInstanceID();
             if (!delivered.TryGetValue(key, out int[] sum))
             {
-                sum = new int[2];
+                sum = new int[TeamState.TeamSlots];
                 delivered[key] = sum;
             }
             sum[entry.Team] += entry.Value;
@@ -675,7 +675,7 @@ internal static class TeamHaul
         }
         foreach (Tracked entry in tracked.Values)
         {
-            if (entry.Object == null && (entry.Team == 0 || entry.Team == 1) && Extracted(entry))
+            if (entry.Object == null && (entry.Team == TeamState.Red || entry.Team == TeamState.Blue) && Extracted(entry))
             {
                 result[entry.Team] += entry.Value;
             }
@@ -737,6 +737,6 @@ internal static class TeamHaul
 
     private static string TeamName(int team)
     {
-        return team == 0 ? "Rojo" : "Azul";
+        return team == TeamState.Red ? "Rojo" : "Azul";
     }
 }
